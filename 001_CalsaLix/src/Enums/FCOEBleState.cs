@@ -1,0 +1,13 @@
+namespace CalsaLix.Enums
+{
+    public enum FCOEBleState
+    {
+        Off,
+        On,
+        TurningOff,
+        TurningOn,
+        UnAuthorized,
+        Unavailable,
+        Unknown
+    }
+}

@@ -1,0 +1,10 @@
+namespace CalsaLix.Enums
+{
+	public enum FCOERegisterAccessType
+	{
+		FCT = 0,
+		R,
+		W,
+		RW
+	}
+}

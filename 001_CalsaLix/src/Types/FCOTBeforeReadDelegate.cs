@@ -1,0 +1,4 @@
+namespace CalsaLix.Types
+{
+	public delegate object FCOTBeforeReadDelegate();
+}

@@ -1,0 +1,22 @@
+using PelmeTro.ArgumentsOptions;
+using PelmeTro.Enums;
+using PelmeTro.Exceptions;
+using PelmeTro.Interfaces;
+using PelmeTro.Resources;
+using PelmeTro.Servers;
+using PelmeTro.Types;
+using ZenmeRel;
+using ZenmeRel.Interfaces;
+
+namespace PelmeTro.Devices
+{
+    /// <summary>
+    /// The class holds no state or behaviour. The constructor does nothing.
+    /// </summary>
+    public class FCOCBTHT
+    {
+        public FCOCBTHT()
+        {
+        }
+    }
+}
