@@ -47,7 +47,7 @@ namespace CalsaLix.Clients
 					int nNextIndex = 0;
 					int nAnswerIndex = 0;
 
-					while (nReceivedByteCount < aucBuffer.Length)
+					while (nReceivedByteCount < aucBuffer.Length && !m_oCts.IsCancellationRequested)
 					{
 						nReceivedByteCount += m_oComPort.GetData(aucBuffer, nReceivedByteCount, aucBuffer.Length - nReceivedByteCount);
 						if (nReceivedByteCount > 0)
@@ -75,6 +75,13 @@ namespace CalsaLix.Clients
 										nReceivedByteCount = 0;
 										nAnswerIndex = 0;
 									}
+									nNextIndex = 0;
+									break;
+								case EValidationResult.NotForUs:
+								case EValidationResult.BadChecksum:
+									// Frames for another address or with a bad checksum are skipped without an answer.
+									Array.Copy(aucBuffer, nNextIndex, aucBuffer, 0, nReceivedByteCount - nNextIndex);
+									nReceivedByteCount -= nNextIndex;
 									nNextIndex = 0;
 									break;
 							}
@@ -194,9 +201,10 @@ namespace CalsaLix.Clients
 							byte[] dataToSend = oRegister.Encode(oRegister.Value, true);
 							aucResponse.Add((byte)(0x20 | (nNbRequested & 0x1F)));
 							aucResponse.Add((byte)nRegAddress);
-							foreach (byte bEncodedByte in dataToSend)
+							// Exactly the announced byte count: a shorter value is padded with zeros, a longer one cut.
+							for (int nCpt = 0; nCpt < nNbRequested; nCpt++)
 							{
-								aucResponse.Add(bEncodedByte);
+								aucResponse.Add(nCpt < dataToSend.Length ? dataToSend[nCpt] : (byte)0);
 							}
 						}
 						else

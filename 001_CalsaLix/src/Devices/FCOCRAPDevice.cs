@@ -46,7 +46,8 @@ namespace CalsaLix.Devices
         private static readonly object ms_oLogFileMutex = new();
         private int m_nMaxPacketSize = INITMAXPACKETSIZE;
         /// <summary>
-        /// The packet size is clamped to both this device's buffer and the parent's buffer limit.
+        /// The packet size is clamped to both this device's buffer and the parent's buffer limit;
+        /// a negative parent limit means there is none.
         /// </summary>
         public int MaxPacketSize
         {
@@ -55,7 +56,7 @@ namespace CalsaLix.Devices
             {
                 if (value > m_nBufferSize)
                     value = m_nBufferSize;
-                if (value > m_nParentMaxBufferSize)
+                if (m_nParentMaxBufferSize >= 0 && value > m_nParentMaxBufferSize)
                     value = m_nParentMaxBufferSize;
                 m_nMaxPacketSize = value;
             }
@@ -154,9 +155,9 @@ namespace CalsaLix.Devices
         }
         public new void SetBufferSize(int nBufferSize)
         {
-            // The buffer size is capped at the parent's limit, and the packet size is then pulled
-            // down to fit.
-            if (nBufferSize <= m_nParentMaxBufferSize) base.SetBufferSize(nBufferSize);
+            // The buffer size is capped at the parent's limit (none when negative), and the packet
+            // size is then pulled down to fit.
+            if (m_nParentMaxBufferSize < 0 || nBufferSize <= m_nParentMaxBufferSize) base.SetBufferSize(nBufferSize);
             else m_nBufferSize = m_nParentMaxBufferSize;
             if (m_nMaxPacketSize > m_nBufferSize) m_nMaxPacketSize = m_nBufferSize;
         }
@@ -175,8 +176,8 @@ namespace CalsaLix.Devices
         public void SetDebugLogEnabled(bool isEnabled, string szLogFilename)
         {
             m_isDebugLogEnabled = isEnabled;
-            // A name without a directory separator is replaced with the documents folder path.
-            if (!szLogFilename.Contains(Path.DirectorySeparatorChar)) szLogFilename = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            // A name without a directory separator is placed in the documents folder.
+            if (!szLogFilename.Contains(Path.DirectorySeparatorChar)) szLogFilename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), szLogFilename);
             m_szLogFilename = szLogFilename;
         }
         protected void WriteComLog(string szDesc, byte[]? aucBuffer, int nFirstIndex, int nLastIndex, bool isAddExtraReturn)
@@ -331,7 +332,7 @@ namespace CalsaLix.Devices
                         oRegister = oQueueElement.m_oRegister;
                         if (oQueueElement.m_isReadRequest == false)
                         {
-                            if (oQueueElement.m_oValue == null && oQueueElement.m_oRegister.AccessType != FCOERegisterAccessType.ReadOnly)
+                            if (oQueueElement.m_oValue == null && oQueueElement.m_oRegister.AccessType != FCOERegisterAccessType.FCT)
                                 throw new NullReferenceException("m_oValue of a register to write cannot be null");
                             else
                             {
@@ -481,7 +482,8 @@ namespace CalsaLix.Devices
                                 nBufferOffset += 2;
                                 // Parsing stops before the end marker, frame ID and checksum, so
                                 // only register blocks are read.
-                                for (int nIndex = nBufferOffset; nIndex < nDataSize + nInitialStartIndex + nBufferOffsetDelta - 2; nIndex++)    // Parse only useful data, skip end text (0xFF), checksum and FrameID
+                                int nIndex;
+                                for (nIndex = nBufferOffset; nIndex < nDataSize + nInitialStartIndex + nBufferOffsetDelta - 2; nIndex++)    // Parse only useful data, skip end text (0xFF), checksum and FrameID
                                 {
                                     switch ((aucBuffer[nIndex] & 0xFF))    // Byte size
                                     {
@@ -594,10 +596,10 @@ namespace CalsaLix.Devices
                                                                 if (oNestedDeviceKeyValuePair.Value.GetInterface() == nNestedInterface)
                                                                 {
                                                                     // The inner frame is handed to the nested device on
-                                                                    // the same interface. A zero result aborts parsing
-                                                                    // of the whole answer.
+                                                                    // the same interface. It returns the index it reached,
+                                                                    // and a zero result aborts parsing of the whole answer.
                                                                     int nDataReceived = oNestedDeviceKeyValuePair.Value.HandleAnswer(nNestedDataSize, aucBuffer, nIndex, oDestination);
-                                                                    nIndex += nDataReceived;
+                                                                    nIndex = nDataReceived;
                                                                     if (nDataReceived > 0) break;
                                                                     return 0;
                                                                 }

@@ -1304,7 +1304,7 @@ namespace CalsaLix.Tools
                                         if(m_oMainDevice == m_oDevice && m_oDevice.GetType() == typeof(FCOCRAPDevice))
                                         {
                                             FCOIPort oIPPort = ((FCOCRAPDevice)m_oDevice).GetCommunicationPort();
-                                            if(oIPPort != null && oIPPort.State != FCOEChannelState.Connected)
+                                            if(oIPPort != null && oIPPort.State != FCOEPortState.Open)
                                             {
                                                 // Can't retrieve FW version on this device during reboot
                                                 isReadyToRetry = false;
@@ -2742,7 +2742,7 @@ namespace CalsaLix.Tools
 
         private void OndataDevEvtOccured(object? oSource, FCOCDataDevEventArgs oDataDevEventArgs)
         {
-            if (oDataDevEventArgs.DataState != EDevDataState.Error && oDataDevEventArgs.Data != null)
+            if (oDataDevEventArgs.DataState != FCOEDataState.InvalidRegAccess && oDataDevEventArgs.Data != null)
             {
                 switch (oDataDevEventArgs.RegisterName)
                 {

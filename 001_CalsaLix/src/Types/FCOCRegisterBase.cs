@@ -36,7 +36,7 @@ namespace CalsaLix.Types
         {
             // A size of zero is allowed; only function registers (access NONE) require it.
             if (nSize < 0) throw new ArgumentOutOfRangeException(nameof(nSize), "Register size cannot be negative !");
-            if (eAccessType == FCOERegisterAccessType.NONE && nSize > 0) throw new ArgumentException("Function size must be 0 !", nameof(nSize));
+            if (eAccessType == FCOERegisterAccessType.FCT && nSize > 0) throw new ArgumentException("Function size must be 0 !", nameof(nSize));
 
             switch (eDataType)
             {

@@ -26,9 +26,9 @@ namespace CalsaLix.Types
             AutoReadPreWrite = oAutoReadPreWrite;
 
             
-            // Function registers (access NONE) keep null; others start at the zero value of their
+            // Function registers (access FCT) keep null; others start at the zero value of their
             // data type so readers see a typed default.
-            if (eAccessType != FCOERegisterAccessType.NONE)
+            if (eAccessType != FCOERegisterAccessType.FCT)
             {
                 switch (eDataType)
                 {
