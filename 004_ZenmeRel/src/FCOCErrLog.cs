@@ -26,7 +26,10 @@ namespace ZenmeRel
         /// </summary>
         internal const Int32 MAXFILESIZE = 10485760;
 
-        private const string POSTURL = "https://backend.torsanex.example/api/v0/";
+        /// <summary>
+        /// Base address SendLog posts to.
+        /// </summary>
+        public static string POSTURL { get; set; } = "https://backend.torsanex.example/api/v0/";
         private const string PASSWORD = "<PASSWORD>";
 
         private FileStream? m_oFileStream = null;
@@ -169,7 +172,7 @@ namespace ZenmeRel
 
             string szFileUri = this.m_szFileUri;
             // The live log is held open by this process, so a copy with "tmp" before the extension
-            // is opened instead, e.g. "App_12.err.log" becomes "App_12.err.tmplog".
+            // is opened instead, e.g. "App_12.err.log" becomes "App_12.errtmp.log".
             if (m_oFileStream != null)
             {
                 string szFileExt = System.IO.Path.GetExtension(this.m_szFileUri);
@@ -208,6 +211,10 @@ namespace ZenmeRel
                 }
             }
 
+            // Remembered so DeleteTempFile can remove the copy later, whether or not it could be
+            // opened; set even when the original file is opened directly.
+            this.m_szFileTempUri = szFileUri;
+
             try
             {
                 System.Diagnostics.Process p = new()
@@ -238,10 +245,6 @@ namespace ZenmeRel
                     return new string[] { this.m_szFileUri, ex1.Message + "\n\r" + ex2.Message + "\n\rPath has been copied to clipboard.", "ERROR" };
                 }
             }
-
-            // Remembered so DeleteTempFile can remove the copy later; set even when the original
-            // file was opened directly.
-            this.m_szFileTempUri = szFileUri;
 
             return null;
         }
@@ -418,8 +421,9 @@ namespace ZenmeRel
         }
 
         /// <summary>
-        /// Rotation handler: closes the full file and starts a new numbered one. The error writer
-        /// is replaced too but not subscribed, since both share the stream.
+        /// Rotation handler: closes the full file and starts a new numbered one, then installs the
+        /// new writers. The error writer is replaced too but not subscribed, since both share the
+        /// stream.
         /// </summary>
         private void ChangeErrorFile(object? oSource, FCOCStringArrayEventArgs oEvtArgs)
         {
@@ -434,6 +438,10 @@ namespace ZenmeRel
                 this.m_oOutStreamWriter = new FCOCErrFileStreamWriter("Mesg ", this.m_oFileStream);
                 this.m_oErrorStreamWriter = new FCOCErrFileStreamWriter("Error", this.m_oFileStream);
                 ((FCOCErrFileStreamWriter)this.m_oOutStreamWriter).FileTooBigEvent += this.ChangeErrorFile;
+                this.m_oOutStreamWriter.AutoFlush = true;
+                this.m_oErrorStreamWriter.AutoFlush = true;
+                Console.SetOut(this.m_oOutStreamWriter);
+                Console.SetError(this.m_oErrorStreamWriter);
             }
             else
             {

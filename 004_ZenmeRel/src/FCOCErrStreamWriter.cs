@@ -119,8 +119,9 @@ namespace ZenmeRel
                     this.m_lRepetition++;
                 }
 
-                // Trimming here also strips leading spaces from the next buffered line.
-                this.m_szCurrentMsg = this.m_szCurrentMsg.Substring(nEol, this.m_szCurrentMsg.Length - nEol).Trim();
+                // Trimming the start drops the handled newline, and leading spaces of the next
+                // buffered line, but keeps that line's own newline.
+                this.m_szCurrentMsg = this.m_szCurrentMsg.Substring(nEol, this.m_szCurrentMsg.Length - nEol).TrimStart();
             }
         }
 
@@ -135,7 +136,7 @@ namespace ZenmeRel
         }
 
         /// <summary>
-        /// Skips frames from files whose path contains "FCOCErrLog", returning the first caller's
+        /// Skips frames from the log's own files (path containing "FCOCErr"), returning the first caller's
         /// file and line; without debug symbols no frame has a file and the result is null.
         /// </summary>
         protected static string? GetTORTEDORCallerClassName()
@@ -148,7 +149,7 @@ namespace ZenmeRel
                 if (frame != null)
                 {
                     string? szFilename = frame.GetFileName();
-                    if (szFilename != null && !szFilename.Contains("FCOCErrLog"))
+                    if (szFilename != null && !szFilename.Contains("FCOCErr"))
                     {
                         szFilename = szFilename.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
                         string szSimpleFilename = Path.GetFileName(szFilename);
@@ -170,7 +171,7 @@ namespace ZenmeRel
                 if (frame != null)
                 {
                     string? szFilename = frame.GetFileName();
-                    if (szFilename != null && !szFilename.Contains("FCOCErrLog"))
+                    if (szFilename != null && !szFilename.Contains("FCOCErr"))
                     {
                         MethodBase? method = frame.GetMethod();
                         if (method != null)

@@ -165,11 +165,11 @@ namespace Tests.CalsaLix
 			m_oMaster.SetDebugLogEnabled(true, szLogFile);
 			Open();
 			Read("Value");
+			TestWait.Until(() => File.ReadAllText(szLogFile).Contains("Rec FRAP packet from 0x55"));
 			m_oMaster.SetDebugLogEnabled(false, szLogFile);
 			string szLog = File.ReadAllText(szLogFile);
 			File.Delete(szLogFile);
 			Assert.Contains("Snd FRAP packet to   0x55", szLog);
-			Assert.Contains("Rec FRAP packet from 0x55", szLog);
 			// The read request block: size 2, address 4.
 			Assert.Contains("02 04 E3", szLog);
 		}
