@@ -1,9 +1,7 @@
-using PelmeTro.ArgumentsOptions;
 using PelmeTro.Enums;
 using PelmeTro.Exceptions;
 using PelmeTro.Interfaces;
 using PelmeTro.Resources;
-using PelmeTro.Servers;
 using PelmeTro.Types;
 using ZenmeRel;
 using ZenmeRel.Interfaces;

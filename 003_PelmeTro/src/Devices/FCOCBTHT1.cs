@@ -1,10 +1,7 @@
 using PelmeTro.Enums;
-using PelmeTro.ArgumentsOptions;
 using PelmeTro.EventArguments;
 using PelmeTro.Exceptions;
 using PelmeTro.Interfaces;
-using PelmeTro.ReportMessages;
-using PelmeTro.Servers;
 using PelmeTro.Types;
 using PelmeTro.Resources;
 using System.Linq;

@@ -375,7 +375,7 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
                 PutDataTimeout = BLEWriteTimeout
             };
 
-            if (m_oPortBLE.State != FCOEPortState.nOpen)
+            if (m_oPortBLE.State != FCOEPortState.Open)
             {
                 Console.Error.WriteLine($"Unable to open BLE port to {BleDevice.Id} !");
                 try
@@ -411,7 +411,7 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
             // through ReadFRAPRegister in this mode are never completed by OnDeviceDataEvent.
             if (isSafe)
             {
-                FRAPDevice.AddRegister("KeepOpen", 0, 4, FCOERegisterAccessType.nR, FCOERegisterDataType.nDT_None, true); //Avoid disconnect in safe mode.
+                FRAPDevice.AddRegister("KeepOpen", 0, 4, FCOERegisterAccessType.R, FCOERegisterDataType.UINT, true); //Avoid disconnect in safe mode.
                 NotifyConnectionStatus(new(FCOEConnectionEvents.nSuccessful, this));
                 return true;
             }
@@ -631,7 +631,7 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
 
                     // The new size is applied only for a FRAP interface that reports a positive
                     // maximum packet size.
-                    if (oIntInfo.InterfaceType != FCOEInterfaceType.nNO_INTERFACE
+                    if (oIntInfo.InterfaceType != FCOEInterfaceType.NONE
                         && oIntInfo.IsFrap
                         && oIntInfo.MaxPacketSize > 0)
                     {
@@ -1375,11 +1375,10 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
     /// <param name="oCts">The cancellation token source to cancel on error.</param>
     protected void HandleComEvent(FCOEComState eComState, CancellationTokenSource oCts)
     {
-        // The range test relies on the enum's declaration order: every state from
-        // nNO_VALID_ANSWER_ERR through nUNEXPECTED_EOF_ERR counts as an error, plus
-        // nPORT_CLOSED_DURING_TRANSMISSION_ERR. Reordering the enum changes which states cancel
-        // pending work.
-        if (eComState is >= FCOEComState.nNO_VALID_ANSWER_ERR and <= FCOEComState.nUNEXPECTED_EOF_ERR or FCOEComState.nPORT_CLOSED_DURING_TRANSMISSION_ERR)
+        // The error states cancel pending work: a port closed during transmission (Lost), no or
+        // a bad answer, and a failure. Normal states such as Fragmented or PeriodTooShort do not.
+        if (eComState is FCOEComState.Lost or FCOEComState.Timeout or FCOEComState.ChecksumError or FCOEComState.FrameIDError
+            or FCOEComState.FrameSizeError or FCOEComState.FrameDataError or FCOEComState.UnknownError or FCOEComState.Failed)
         {
             Console.WriteLine($"{GetType().Name} - {nameof(HandleComEvent)} received {eComState}.");
             try
@@ -1452,7 +1451,7 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
         // started through ReadFRAPRegister are not completed here and wait until their token is
         // cancelled.
         if (SuspendDefaultDataHandler == false
-            && oEvtArg.DataState == CalsaLix.Enums.FCOEDataState.nGET)
+            && oEvtArg.DataState == CalsaLix.Enums.FCOEDataState.ValidDataEvent)
         {
             // Each branch is chosen by the TaskCompletionSource type that ReadFRAPRegister<T>
             // passed as the callback parameter, so T must match one of these branches exactly.
@@ -1553,28 +1552,28 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
     /// </summary>
     private static readonly Dictionary<string, FCOCTHEyeRegisterInfo> ms_oBaseRegistersUsedList = new Dictionary<string, FCOCTHEyeRegisterInfo>()
     {
-        { "Type", new FCOCTHEyeRegisterInfo() { Address = 0, Size = 4, AccessType = FCOERegisterAccessType.nR, IsAutoReadEnabled = false, TCSType = typeof(uint) } },
-        { "Version", new FCOCTHEyeRegisterInfo() { Address = 1, Size = 4, AccessType = FCOERegisterAccessType.nR, IsAutoReadEnabled = false, TCSType = typeof(uint) } },
-        { "ComOptions", new FCOCTHEyeRegisterInfo() { Address = 16, Size = 4, AccessType = FCOERegisterAccessType.nRW, IsAutoReadEnabled = false, TCSType = typeof(uint) } },
-        { "Name", new FCOCTHEyeRegisterInfo() { Address = 21, Size = 16, AccessType = FCOERegisterAccessType.nRW, IsAutoReadEnabled = false, TCSType = typeof(string) } },
-        { "DeviceUUID", new FCOCTHEyeRegisterInfo() { Address = 17, Size = 6, AccessType = FCOERegisterAccessType.nR, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
-        { "UniversalKeyID", new FCOCTHEyeRegisterInfo() { Address = 100, Size = 4, AccessType = FCOERegisterAccessType.nR, IsAutoReadEnabled = false, TCSType = typeof(int) } },
-        { "UserConfig", new FCOCTHEyeRegisterInfo() { Address = 103, Size = 8, AccessType = FCOERegisterAccessType.nRW, IsAutoReadEnabled = false, TCSType = typeof(FCOCUserConfiguration) } },
-        { "Permissions", new FCOCTHEyeRegisterInfo() { Address = 104, Size = 8, AccessType = FCOERegisterAccessType.nR, IsAutoReadEnabled = false, TCSType = typeof(FCOCUserConfiguration) } },
-        { "DefaultUserConfiguration", new FCOCTHEyeRegisterInfo() { Address = 123, Size = 8, AccessType = FCOERegisterAccessType.nR, IsAutoReadEnabled = false, TCSType = typeof(FCOCUserConfiguration) } },
-        { "DeviceLockStatus", new FCOCTHEyeRegisterInfo() { Address = 102, Size = 1, AccessType = FCOERegisterAccessType.nR, IsAutoReadEnabled = false, TCSType = typeof(uint) } },
-        { "Reset", new FCOCTHEyeRegisterInfo() { Address = 2, Size = 0, AccessType = FCOERegisterAccessType.nCALL, IsAutoReadEnabled = false, TCSType = typeof(int) } },
-        { "SaveParameters", new FCOCTHEyeRegisterInfo() { Address = 3, Size = 0, AccessType = FCOERegisterAccessType.nCALL, IsAutoReadEnabled = false, TCSType = typeof(int) } },
-        { "RestoreParameters", new FCOCTHEyeRegisterInfo() { Address = 4, Size = 0, AccessType = FCOERegisterAccessType.nCALL, IsAutoReadEnabled = false, TCSType = typeof(int) } },
-        { "RestoreFactoryParameters", new FCOCTHEyeRegisterInfo() { Address = 5, Size = 0, AccessType = FCOERegisterAccessType.nCALL, IsAutoReadEnabled = false, TCSType = typeof(int) } },
-        { "SaveDefaultUserConfigurations", new FCOCTHEyeRegisterInfo() { Address = 122, Size = 0, AccessType = FCOERegisterAccessType.nCALL, IsAutoReadEnabled = false, TCSType = typeof(int) } },
-        { "BLEFrapAddress", new FCOCTHEyeRegisterInfo() { Address = 18, Size = 1, AccessType = FCOERegisterAccessType.nRW, IsAutoReadEnabled = false, TCSType = typeof(int) } },
-        { "OwnershipToken", new FCOCTHEyeRegisterInfo() { Address = 96, Size = 16, AccessType = FCOERegisterAccessType.nR, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
-        { "OwnershipCode", new FCOCTHEyeRegisterInfo() { Address = 97, Size = 16, AccessType = FCOERegisterAccessType.nW, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
-        { "LockCode", new FCOCTHEyeRegisterInfo() { Address = 98, Size = 8, AccessType = FCOERegisterAccessType.nR, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
-        { "LockToken", new FCOCTHEyeRegisterInfo() { Address = 99, Size = 24, AccessType = FCOERegisterAccessType.nW, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
-        { "Password", new FCOCTHEyeRegisterInfo() { Address = 101, Size = 16, AccessType = FCOERegisterAccessType.nW, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
-        { "ServerConfigurationToken", new FCOCTHEyeRegisterInfo() { Address = 119, Size = 24, AccessType = FCOERegisterAccessType.nW, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
-        { "ServerPermissionToken", new FCOCTHEyeRegisterInfo() { Address = 120, Size = 24, AccessType = FCOERegisterAccessType.nW, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
+        { "Type", new FCOCTHEyeRegisterInfo() { Address = 0, Size = 4, AccessType = FCOERegisterAccessType.R, IsAutoReadEnabled = false, TCSType = typeof(uint) } },
+        { "Version", new FCOCTHEyeRegisterInfo() { Address = 1, Size = 4, AccessType = FCOERegisterAccessType.R, IsAutoReadEnabled = false, TCSType = typeof(uint) } },
+        { "ComOptions", new FCOCTHEyeRegisterInfo() { Address = 16, Size = 4, AccessType = FCOERegisterAccessType.RW, IsAutoReadEnabled = false, TCSType = typeof(uint) } },
+        { "Name", new FCOCTHEyeRegisterInfo() { Address = 21, Size = 16, AccessType = FCOERegisterAccessType.RW, IsAutoReadEnabled = false, TCSType = typeof(string) } },
+        { "DeviceUUID", new FCOCTHEyeRegisterInfo() { Address = 17, Size = 6, AccessType = FCOERegisterAccessType.R, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
+        { "UniversalKeyID", new FCOCTHEyeRegisterInfo() { Address = 100, Size = 4, AccessType = FCOERegisterAccessType.R, IsAutoReadEnabled = false, TCSType = typeof(int) } },
+        { "UserConfig", new FCOCTHEyeRegisterInfo() { Address = 103, Size = 8, AccessType = FCOERegisterAccessType.RW, IsAutoReadEnabled = false, TCSType = typeof(FCOCUserConfiguration) } },
+        { "Permissions", new FCOCTHEyeRegisterInfo() { Address = 104, Size = 8, AccessType = FCOERegisterAccessType.R, IsAutoReadEnabled = false, TCSType = typeof(FCOCUserConfiguration) } },
+        { "DefaultUserConfiguration", new FCOCTHEyeRegisterInfo() { Address = 123, Size = 8, AccessType = FCOERegisterAccessType.R, IsAutoReadEnabled = false, TCSType = typeof(FCOCUserConfiguration) } },
+        { "DeviceLockStatus", new FCOCTHEyeRegisterInfo() { Address = 102, Size = 1, AccessType = FCOERegisterAccessType.R, IsAutoReadEnabled = false, TCSType = typeof(uint) } },
+        { "Reset", new FCOCTHEyeRegisterInfo() { Address = 2, Size = 0, AccessType = FCOERegisterAccessType.FCT, IsAutoReadEnabled = false, TCSType = typeof(int) } },
+        { "SaveParameters", new FCOCTHEyeRegisterInfo() { Address = 3, Size = 0, AccessType = FCOERegisterAccessType.FCT, IsAutoReadEnabled = false, TCSType = typeof(int) } },
+        { "RestoreParameters", new FCOCTHEyeRegisterInfo() { Address = 4, Size = 0, AccessType = FCOERegisterAccessType.FCT, IsAutoReadEnabled = false, TCSType = typeof(int) } },
+        { "RestoreFactoryParameters", new FCOCTHEyeRegisterInfo() { Address = 5, Size = 0, AccessType = FCOERegisterAccessType.FCT, IsAutoReadEnabled = false, TCSType = typeof(int) } },
+        { "SaveDefaultUserConfigurations", new FCOCTHEyeRegisterInfo() { Address = 122, Size = 0, AccessType = FCOERegisterAccessType.FCT, IsAutoReadEnabled = false, TCSType = typeof(int) } },
+        { "BLEFrapAddress", new FCOCTHEyeRegisterInfo() { Address = 18, Size = 1, AccessType = FCOERegisterAccessType.RW, IsAutoReadEnabled = false, TCSType = typeof(int) } },
+        { "OwnershipToken", new FCOCTHEyeRegisterInfo() { Address = 96, Size = 16, AccessType = FCOERegisterAccessType.R, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
+        { "OwnershipCode", new FCOCTHEyeRegisterInfo() { Address = 97, Size = 16, AccessType = FCOERegisterAccessType.W, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
+        { "LockCode", new FCOCTHEyeRegisterInfo() { Address = 98, Size = 8, AccessType = FCOERegisterAccessType.R, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
+        { "LockToken", new FCOCTHEyeRegisterInfo() { Address = 99, Size = 24, AccessType = FCOERegisterAccessType.W, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
+        { "Password", new FCOCTHEyeRegisterInfo() { Address = 101, Size = 16, AccessType = FCOERegisterAccessType.W, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
+        { "ServerConfigurationToken", new FCOCTHEyeRegisterInfo() { Address = 119, Size = 24, AccessType = FCOERegisterAccessType.W, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
+        { "ServerPermissionToken", new FCOCTHEyeRegisterInfo() { Address = 120, Size = 24, AccessType = FCOERegisterAccessType.W, IsAutoReadEnabled = false, TCSType = typeof(byte[]) } },
     };
 }

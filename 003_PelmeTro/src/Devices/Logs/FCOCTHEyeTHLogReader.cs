@@ -6,7 +6,6 @@ using PelmeTro.APITypes;
 using System.Collections.Generic;
 using System.IO;
 using System;
-using static ZenmeRel.ZenmeRelString;
 using System.Threading.Tasks;
 using System.Linq;
 using ZenmeRel;

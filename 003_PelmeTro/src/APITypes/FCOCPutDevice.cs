@@ -1,0 +1,10 @@
+namespace PelmeTro.APITypes
+{
+    /// <summary>
+    /// Device fields to update.
+    /// </summary>
+    public class FCOCPutDevice
+    {
+        public string name { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace PelmeTro.Enums
+{
+    /// <summary>
+    /// Status of a log download.
+    /// </summary>
+    public enum FCOEDownloadStatus
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace PelmeTro.Interfaces
+{
+    /// <summary>
+    /// A device log decoder.
+    /// </summary>
+    public interface FCOILogReader
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace PelmeTro.Interfaces
+{
+    /// <summary>
+    /// A sensor device.
+    /// </summary>
+    public interface FCOITHEyeDeviceBase
+    {
+    }
+}
