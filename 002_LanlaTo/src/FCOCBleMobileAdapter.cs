@@ -33,7 +33,7 @@ namespace LanlaTo
                         Plugin.BLE.Abstractions.Contracts.BluetoothState.On => FCOEBleState.On,
                         Plugin.BLE.Abstractions.Contracts.BluetoothState.TurningOff => FCOEBleState.TurningOff,
                         Plugin.BLE.Abstractions.Contracts.BluetoothState.TurningOn => FCOEBleState.TurningOn,
-                        Plugin.BLE.Abstractions.Contracts.BluetoothState.Unauthorized => FCOEBleState.Unauthorized,
+                        Plugin.BLE.Abstractions.Contracts.BluetoothState.Unauthorized => FCOEBleState.UnAuthorized,
                         Plugin.BLE.Abstractions.Contracts.BluetoothState.Unavailable => FCOEBleState.Unavailable,
                         _ => FCOEBleState.Unknown,
                     };
@@ -132,6 +132,24 @@ namespace LanlaTo
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Connects a known device by its Bluetooth address, which the native device ID carries in
+        /// its last six bytes, and initialises its FRAP service.
+        /// </summary>
+        public async Task<FCOIBleDevice> ConnectToDeviceAsync(ulong ulBluetoothAddress, CancellationToken oCt)
+        {
+            if (this.m_oAdapter == null)
+            {
+                throw new NullReferenceException($"{this.GetType().Name} - {nameof(this.ConnectToDeviceAsync)}: Adapter object is null!");
+            }
+            var oDeviceId = Guid.Parse($"00000000-0000-0000-0000-{ulBluetoothAddress:x12}");
+            var oConnectParameters = new ConnectParameters(autoConnect: false, forceBleTransport: true);
+            IDevice oNativeDevice = await this.m_oAdapter.ConnectToKnownDeviceAsync(oDeviceId, oConnectParameters, oCt);
+            var oBleMobileDevice = new FCOCBleMobileDevice(oNativeDevice, oNativeDevice.Name ?? string.Empty, [], null!, this.m_oFRAPServiceDef[0]);
+            await oBleMobileDevice.InitFRAPServiceAsync(oCt);
+            return oBleMobileDevice;
         }
 
         public async Task DisconnectFromDeviceAsync(FCOIBleDevice oBleDevice)

@@ -1,3 +1,4 @@
+using CalsaLix.Enums;
 using CalsaLix.EventArguments;
 using CalsaLix.Interfaces;
 using CalsaLix.Types;
