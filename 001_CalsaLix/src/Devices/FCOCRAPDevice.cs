@@ -136,7 +136,9 @@ namespace CalsaLix.Devices
         }
         public FCOCDevice AddOtherDevice(string szOtherDeviceName, int nAddress, int nNumberOfRegisters)
         {
-            FCOCRAPDevice otherDevice = new(nNumberOfRegisters, INITMAXPACKETSIZE, null!, m_nLocalAddress, nAddress, -1, false, 
+            // Like a nested device, an other device has no port or thread of its own: this device's
+            // thread drives it.
+            FCOCRAPDevice otherDevice = new(nNumberOfRegisters, INITMAXPACKETSIZE, null!, m_nLocalAddress, nAddress, -1, true, 
                                     nParentMaxBufferSize: -1, nTimeout: DEFAULTROUTINGTIMEOUT);
             return m_oOtherDevicesList.TryAdd(szOtherDeviceName, otherDevice) == false ? throw new ArgumentException("An other device with Key = " + szOtherDeviceName + " already exists.", nameof(szOtherDeviceName)) : otherDevice;
         }
@@ -479,7 +481,9 @@ namespace CalsaLix.Devices
                             if ((aucBuffer[nBufferOffset] & 0xD0) == 0xD0 || (aucBuffer[nBufferOffset] & 0xE4) == 0xE4 || m_nRemoteAddress == 0 || (aucBuffer[nBufferOffset] == 0xE2 && aucBuffer[nBufferOffset + 1] == (byte)nWaitedFrameID))
                             {
                                 m_nLastTreatedFrameID = nWaitedFrameID;
-                                nBufferOffset += 2;
+                                // The ack and its frame ID are skipped; a routed answer has none,
+                                // its block is parsed below.
+                                if ((aucBuffer[nBufferOffset] & 0xF8) != 0xD0) nBufferOffset += 2;
                                 // Parsing stops before the end marker, frame ID and checksum, so
                                 // only register blocks are read.
                                 int nIndex;
@@ -596,10 +600,11 @@ namespace CalsaLix.Devices
                                                                 if (oNestedDeviceKeyValuePair.Value.GetInterface() == nNestedInterface)
                                                                 {
                                                                     // The inner frame is handed to the nested device on
-                                                                    // the same interface. It returns the index it reached,
-                                                                    // and a zero result aborts parsing of the whole answer.
+                                                                    // the same interface. It returns the index of the inner
+                                                                    // end marker, and parsing resumes after the inner
+                                                                    // checksum. A zero result aborts parsing of the whole answer.
                                                                     int nDataReceived = oNestedDeviceKeyValuePair.Value.HandleAnswer(nNestedDataSize, aucBuffer, nIndex, oDestination);
-                                                                    nIndex = nDataReceived;
+                                                                    nIndex = nDataReceived + 1;
                                                                     if (nDataReceived > 0) break;
                                                                     return 0;
                                                                 }
