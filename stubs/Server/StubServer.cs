@@ -16,6 +16,7 @@ namespace Stubs.Server
 			oBuilder.Logging.ClearProviders();
 			WebApplication oApp = oBuilder.Build();
 			ErrorLogRoutes.Map(oApp, Path.Combine(Path.GetTempPath(), "stub-server", "error_logs"));
+			SignInRoutes.Map(oApp);
 			return oApp;
 		}
 
