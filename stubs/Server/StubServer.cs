@@ -17,6 +17,7 @@ namespace Stubs.Server
 			WebApplication oApp = oBuilder.Build();
 			ErrorLogRoutes.Map(oApp, Path.Combine(Path.GetTempPath(), "stub-server", "error_logs"));
 			SignInRoutes.Map(oApp);
+			BackendRoutes.Map(oApp);
 			return oApp;
 		}
 
