@@ -323,7 +323,8 @@ namespace CalsaLix.Tools
                 aucProcessor[i] = 0;
             }
 
-            byte[] aucSignaturesx86 = new byte[SIGNATUREMAXLENGTH + 1];
+            // Room for the longest signature and its terminator.
+            byte[] aucSignaturesx86 = new byte[ms_aszSignatures.Max(szSignature => szSignature.Length) + 1];
             bool isSignTablePresent = false;
             byte[] aucBuf = new byte[ENDPATTERNLENGTH];
 
@@ -2045,14 +2046,16 @@ namespace CalsaLix.Tools
                     byte[][] cBuf = new byte[3][];
                     byte[] ucSignProc = new byte[3];
 
-                    // Reads 8 bytes at each of the LT, BG and BL signature addresses. Byte 5 must
-                    // be identical in all three, and bytes 6..7 must be identical for LT and BG.
+                    // Reads each LT, BG and BL signature with the 3 bytes after it. The processor
+                    // byte right after the signature must be identical in all three, and the
+                    // 2-byte structure ID after it must be identical for LT and BG.
+                    int nSignLength = ms_aszSignatures[(int)ESignatures.nSIGN_5COLT].Length;
                     for (int i = (int)ESignatures.nSIGN_5COLT; i <= (int)ESignatures.nSIGN_5COBL; i++)
                     {
-                        cBuf[i] = new byte[8];
+                        cBuf[i] = new byte[nSignLength + 3];
                         m_oBinFile.Seek(m_anSignaturesAdd[i], SeekOrigin.Begin);
-                        m_oBinFile.Read(cBuf[i], 0, 8);                      // Reads a signature block of code.
-                        ucSignProc[i] = cBuf[i][5];
+                        m_oBinFile.Read(cBuf[i], 0, nSignLength + 3);                      // Reads a signature block of code.
+                        ucSignProc[i] = cBuf[i][nSignLength];
                     }
 
                     if (ucSignProc[0] == ucSignProc[1] && ucSignProc[0] == ucSignProc[2])
@@ -2069,7 +2072,7 @@ namespace CalsaLix.Tools
 
                     for (int i = (int)ESignatures.nSIGN_5COLT; i <= (int)ESignatures.nSIGN_5COBG; i++)
                     {
-                        unSignatureID[i] = (ushort)(cBuf[i][6] + ((ushort)(cBuf[i][7] << 8) & 0xFF00));
+                        unSignatureID[i] = (ushort)(cBuf[i][nSignLength + 1] + ((ushort)(cBuf[i][nSignLength + 2] << 8) & 0xFF00));
                     }
 
                     if (unSignatureID[0] == unSignatureID[1])
@@ -2082,7 +2085,7 @@ namespace CalsaLix.Tools
                         return false;
                     }
 
-                    m_usBootloaderVersion = (ushort)(cBuf[(int)ESignatures.nSIGN_5COBL][6] + (cBuf[(int)ESignatures.nSIGN_5COBL][7] << 8) & 0xFF00);
+                    m_usBootloaderVersion = (ushort)(cBuf[(int)ESignatures.nSIGN_5COBL][nSignLength + 1] + (cBuf[(int)ESignatures.nSIGN_5COBL][nSignLength + 2] << 8) & 0xFF00);
 
                     // The processor code selects page size, soft-device start and the upper limit
                     // of the BG end-marker search. Only codes 0x01 and 0x05 are accepted; any
@@ -2604,7 +2607,8 @@ namespace CalsaLix.Tools
                     m_unPacketNumber = 0;
                     // Read-back starts before the state changes. The state tested just below still
                     // tells the first image from the BG image.
-                    ReadNextPackets(m_unReadPacketSimultaneous);
+                    // The first batch is capped to the packets there are, as the later ones are.
+                    ReadNextPackets(Math.Min(m_unReadPacketSimultaneous, (m_unFileLength - 1) / 64 + 1));
                     if (m_eState == EGeneralState.nWRITEFLASHBIG)
                     {
                         FwUpgraderRaiseEvent(FCOEMessageType.Comment, "End of upload bin file 2, Starting verification download...");
