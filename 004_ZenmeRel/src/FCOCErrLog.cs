@@ -412,9 +412,9 @@ namespace ZenmeRel
                 // close log
                 this.m_oFileStream.Close();
 
-                // restore console streams
-                this.m_oOutStreamWriter = new StreamWriter(Console.OpenStandardOutput());
-                this.m_oErrorStreamWriter = new StreamWriter(Console.OpenStandardError());
+                // restore console streams, flushed on every write as the constructor's are
+                this.m_oOutStreamWriter = new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true };
+                this.m_oErrorStreamWriter = new StreamWriter(Console.OpenStandardError()) { AutoFlush = true };
                 Console.SetOut(this.m_oOutStreamWriter);
                 Console.SetError(this.m_oErrorStreamWriter);
             }
