@@ -23,9 +23,10 @@ namespace Stubs.Devices
 			lock (m_aucInput)
 			{
 				DateTime oEnd = DateTime.UtcNow.AddMilliseconds(nTimeout);
-				while (m_aucInput.Count < nLength && DateTime.UtcNow < oEnd)
+				TimeSpan oLeft;
+				while (m_aucInput.Count < nLength && (oLeft = oEnd - DateTime.UtcNow) > TimeSpan.Zero)
 				{
-					Monitor.Wait(m_aucInput, oEnd - DateTime.UtcNow);
+					Monitor.Wait(m_aucInput, oLeft);
 				}
 				int nCount = Math.Min(nLength, m_aucInput.Count);
 				m_aucInput.CopyTo(0, aucBuffer, nOffset, nCount);

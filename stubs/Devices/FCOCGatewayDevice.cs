@@ -22,7 +22,8 @@ namespace Stubs.Devices
 			m_oUpstream = oUpstream;
 			m_nAddress = nAddress;
 			Client = new FCOCFRAPClient(32, 512, m_oOwnLink.SlaveEnd, nAddress);
-			_ = Task.Run(Route);
+			// Routing blocks while it waits for frames: it gets a thread of its own.
+			_ = Task.Factory.StartNew(Route, TaskCreationOptions.LongRunning);
 		}
 
 		/// <summary>

@@ -207,16 +207,16 @@ namespace Tests.CalsaLix
 		private void AnswerRaw(Func<byte, byte[]> oAnswer)
 		{
 			m_oSlave.Dispose();
-			_ = Task.Run(() =>
+			_ = Task.Factory.StartNew(() =>
 			{
 				byte[] aucRequest = new byte[9];
-				while (m_oLink.SlaveEnd.GetData(aucRequest, 0, 9, 10000) == 9)
+				while (m_oLink.SlaveEnd.GetData(aucRequest, 0, 9, 3000) == 9)
 				{
 					byte[] aucAnswer = oAnswer(aucRequest[4]);
 					aucAnswer[^1] = (byte)(aucAnswer[..^1].Sum(b => b) + aucAnswer[^1]);
 					m_oLink.SlaveEnd.PutData(aucAnswer, 0, aucAnswer.Length);
 				}
-			});
+			}, TaskCreationOptions.LongRunning);
 		}
 
 		[Theory]

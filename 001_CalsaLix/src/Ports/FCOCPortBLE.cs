@@ -63,9 +63,10 @@ namespace CalsaLix.Ports
 			lock (m_aucInputBuffer)
 			{
 				DateTime oEnd = DateTime.UtcNow.AddMilliseconds(nTimeout);
-				while (m_aucInputBuffer.Count < nLength && DateTime.UtcNow < oEnd)
+				TimeSpan oLeft;
+				while (m_aucInputBuffer.Count < nLength && (oLeft = oEnd - DateTime.UtcNow) > TimeSpan.Zero)
 				{
-					Monitor.Wait(m_aucInputBuffer, oEnd - DateTime.UtcNow);
+					Monitor.Wait(m_aucInputBuffer, oLeft);
 				}
 				return GetData(aucBuffer, nOffset, nLength);
 			}
