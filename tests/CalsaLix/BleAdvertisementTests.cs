@@ -1,4 +1,5 @@
 using CalsaLix.Types;
+using Stubs.Devices;
 
 namespace Tests.CalsaLix
 {
@@ -12,13 +13,13 @@ namespace Tests.CalsaLix
 		public static readonly List<FCOCBleAdvertisementType> ms_oTypes = [new(1, 0x00C1_0002, typeof(CTestAdvertisement))];
 
 		/// <summary>
-		/// Company ID, then [version | length][model][type][specific data][short UUID][checksum].
+		/// The sensor's manufacturer data for this type (model 2), its checksum shifted by nChecksumShift.
 		/// </summary>
-		public static byte[] Message(ushort usType, int nChecksumShift = 0, ushort usModel = 2)
+		public static byte[] Message(ushort usType, int nChecksumShift = 0)
 		{
-			byte[] aucPayload = [(1 << 5) | 9, (byte)usModel, (byte)(usModel >> 8), (byte)usType, (byte)(usType >> 8), 0xAA, 0xBB, 0x12, 0x34, 0];
-			aucPayload[^1] = (byte)(aucPayload.Sum(b => b) + nChecksumShift);
-			return [0x0E, 0x07, .. aucPayload];
+			byte[] aucMessage = FCOCSensorDevice.ManufacturerData(((uint)usType << 16) | 2);
+			aucMessage[^1] += (byte)nChecksumShift;
+			return aucMessage;
 		}
 	}
 
