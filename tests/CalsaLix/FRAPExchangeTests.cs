@@ -152,8 +152,8 @@ namespace Tests.CalsaLix
 			Assert.Equal(FCOEInterfaceType.BLE, m_oMaster.InterfacesInfo[1].InterfaceType);
 			Assert.Equal(0x55, m_oMaster.InterfacesInfo[1].Address);
 			Assert.Equal(244, m_oMaster.InterfacesInfo[1].MaxPacketSize);
-			Assert.False(m_oMaster.GetRegisterAddress("FlashPointer", out _));
-			Assert.False(m_oMaster.GetRegisterAddress("FlashData3", out _));
+			// The master's thread removes the auto-created registers after raising the event.
+			TestWait.Until(() => !m_oMaster.GetRegisterAddress("FlashPointer", out _) && !m_oMaster.GetRegisterAddress("FlashData3", out _));
 		}
 
 		[Fact]

@@ -127,7 +127,7 @@ namespace Tests.CalsaLix
 			var (oStandIn, oMaster) = await Connect(0xB001, 0x0100_0102, usMaxPacketSize: 488);
 			// Interface info and a large packet: six read-backs at once, more than the five packets of the file.
 			Assert.True(oMaster.AskGetInterfaceInfo(true));
-			TestWait.Until(() => oMaster.GetThisInterfaceInfo() >= 0);
+			TestWait.Until(() => oMaster.GetThisInterfaceInfo() >= 0 && !oMaster.GetRegisterAddress("FlashData3", out _));
 			oMaster.SetBufferSize(488);
 			oMaster.MaxPacketSize = 488;
 			byte[] aucFile = Arm32(TYPEMODEL, 1, 3);

@@ -186,7 +186,8 @@ namespace Tests.PelmeTro
 			m_oStandIn.IsAnswering = false;
 			using CancellationTokenSource oCts = new(10000);
 			Assert.Equal((false, null), await m_oSensor.GetLockStatus(oCts));
-			Assert.Contains(FCOEConnectionEvents.nLost, m_oStatuses);
+			// The com thread notifies nLost after it has cancelled the pending read.
+			TestWait.Until(() => m_oStatuses.Contains(FCOEConnectionEvents.nLost));
 		}
 	}
 }
