@@ -41,6 +41,7 @@ namespace ZenmeRel
         private readonly string m_szErrorApp, m_szAppName, m_szAppUID, m_szVersion, m_szSource;
         private readonly Assembly m_oMainAssembly;
         private readonly string? m_szSaveDirectory;
+        private readonly FCOEErrTypes m_eErrorType;
 
         public string? LogFilePath { get; private set; }
 
@@ -73,6 +74,7 @@ namespace ZenmeRel
             // Keeps the full, unstripped version string, unlike m_szVersion.
             m_szErrorApp = szVersion;
             m_szSaveDirectory = szSaveDirectory;
+            m_eErrorType = eErrorType;
 
             // The current console writers are closed before being replaced; failures are ignored
             // since they may already be closed.
@@ -298,8 +300,10 @@ namespace ZenmeRel
                     {
                         ((FCOCErrFileStreamWriter)this.m_oOutStreamWriter).FileTooBigEvent -= this.ChangeErrorFile;
                     }
-                    this.m_oOutStreamWriter = new FCOCErrFileStreamWriter("Mesg ", this.m_oFileStream, Console.OpenStandardOutput());
-                    this.m_oErrorStreamWriter = new FCOCErrFileStreamWriter("Error", this.m_oFileStream, Console.OpenStandardError());
+                    // The new file's writers echo to the console only in CONSOLE_AND_FILE mode, as
+                    // the constructor's do.
+                    this.m_oOutStreamWriter = new FCOCErrFileStreamWriter("Mesg ", this.m_oFileStream, m_eErrorType == FCOEErrTypes.CONSOLE_AND_FILE ? Console.OpenStandardOutput() : null);
+                    this.m_oErrorStreamWriter = new FCOCErrFileStreamWriter("Error", this.m_oFileStream, m_eErrorType == FCOEErrTypes.CONSOLE_AND_FILE ? Console.OpenStandardError() : null);
                     ((FCOCErrFileStreamWriter)this.m_oOutStreamWriter).FileTooBigEvent += this.ChangeErrorFile;
                 }
                 else
@@ -422,8 +426,8 @@ namespace ZenmeRel
 
         /// <summary>
         /// Rotation handler: closes the full file and starts a new numbered one, then installs the
-        /// new writers. The error writer is replaced too but not subscribed, since both share the
-        /// stream.
+        /// new writers, which echo to the console only in CONSOLE_AND_FILE mode. The error writer
+        /// is replaced too but not subscribed, since both share the stream.
         /// </summary>
         private void ChangeErrorFile(object? oSource, FCOCStringArrayEventArgs oEvtArgs)
         {
@@ -435,8 +439,8 @@ namespace ZenmeRel
                 {
                     ((FCOCErrFileStreamWriter)this.m_oOutStreamWriter).FileTooBigEvent -= this.ChangeErrorFile;
                 }
-                this.m_oOutStreamWriter = new FCOCErrFileStreamWriter("Mesg ", this.m_oFileStream);
-                this.m_oErrorStreamWriter = new FCOCErrFileStreamWriter("Error", this.m_oFileStream);
+                this.m_oOutStreamWriter = new FCOCErrFileStreamWriter("Mesg ", this.m_oFileStream, m_eErrorType == FCOEErrTypes.CONSOLE_AND_FILE ? Console.OpenStandardOutput() : null);
+                this.m_oErrorStreamWriter = new FCOCErrFileStreamWriter("Error", this.m_oFileStream, m_eErrorType == FCOEErrTypes.CONSOLE_AND_FILE ? Console.OpenStandardError() : null);
                 ((FCOCErrFileStreamWriter)this.m_oOutStreamWriter).FileTooBigEvent += this.ChangeErrorFile;
                 this.m_oOutStreamWriter.AutoFlush = true;
                 this.m_oErrorStreamWriter.AutoFlush = true;

@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Stubs.Server;
 using ZenmeRel;
 
@@ -26,6 +27,34 @@ namespace Tests.ZenmeRel
 
 		private FCOCErrLog Start(FCOEErrTypes eType, string szSource = "", long lUID = 42) =>
 			m_oLog = new FCOCErrLog("App", lUID, "1.2.3-beta", Assembly.GetExecutingAssembly(), m_szFolder, eType, szSource);
+
+		[DllImport("libc")] private static extern int dup(int nFd);
+		[DllImport("libc")] private static extern int dup2(int nFd, int nNewFd);
+		[DllImport("libc")] private static extern int close(int nFd);
+
+		/// <summary>
+		/// Runs oAction with the process's standard output (descriptor 1) sent to a file, and returns what reached it:
+		/// the console streams that the log opens meanwhile write there.
+		/// </summary>
+		private async Task<string> StandardOutputOf(Func<Task> oAction)
+		{
+			string szPath = Path.Combine(m_szFolder, "stdout.txt");
+			using (FileStream oFile = File.Create(szPath))
+			{
+				int nSaved = dup(1);
+				dup2((int)oFile.SafeFileHandle.DangerousGetHandle(), 1);
+				try
+				{
+					await oAction();
+				}
+				finally
+				{
+					dup2(nSaved, 1);
+					close(nSaved);
+				}
+			}
+			return File.ReadAllText(szPath);
+		}
 
 		/// <summary>
 		/// The live log is held open without sharing: the logger is closed before its file is read.
@@ -81,15 +110,23 @@ namespace Tests.ZenmeRel
 		}
 
 		[Fact]
-		public void PastTheMaximumSizeANewNumberedFileTakesTheLines()
+		public async Task PastTheMaximumSizeANewNumberedFileTakesTheLines()
 		{
 			FCOCErrLogPatternConfig.TORTEDORClassNameIncluded = false;
-			FCOCErrLog oLog = Start(FCOEErrTypes.FILE);
-			string szFirstPath = oLog.LogFilePath!;
-			string szFiller = new('x', 1000);
-			for (int i = 0; oLog.LogFilePath == szFirstPath; i++) Console.WriteLine($"{i} {szFiller}");
-			Console.WriteLine("after rotation");
+			FCOCErrLog oLog = null!;
+			string szFirstPath = "";
+			string szConsole = await StandardOutputOf(() =>
+			{
+				oLog = Start(FCOEErrTypes.CONSOLE_AND_FILE);
+				szFirstPath = oLog.LogFilePath!;
+				string szFiller = new('x', 1000);
+				for (int i = 0; oLog.LogFilePath == szFirstPath; i++) Console.WriteLine($"{i} {szFiller}");
+				Console.WriteLine("after rotation");
+				return Task.CompletedTask;
+			});
 
+			// The mode is kept: after the rotation the lines still reach the console too.
+			Assert.Contains("] after rotation", szConsole);
 			Assert.Equal(Path.GetFileName(szFirstPath).Replace(".err.log", "_000.err.log"), Path.GetFileName(oLog.LogFilePath));
 			Assert.True(new FileInfo(szFirstPath).Length > 10 * 1024 * 1024);
 			Assert.Contains("] after rotation", ReadClosed(oLog));
@@ -148,8 +185,15 @@ namespace Tests.ZenmeRel
 				Assert.Equal([true, false], oEnded);
 
 				FCOCErrLog.POSTURL = "http://127.0.0.1:1/";
-				await Assert.ThrowsAsync<Exception>(() => oLog.SendLog(false));
+				string szConsole = await StandardOutputOf(async () =>
+				{
+					await Assert.ThrowsAsync<Exception>(() => oLog.SendLog(false));
+					Console.WriteLine("after send");
+				});
 				Assert.Equal([true, false, false], oEnded);
+				// FILE mode is kept: the new log file takes the later lines, the console none.
+				Assert.DoesNotContain("after send", szConsole);
+				Assert.Contains("] after send", ReadClosed(oLog));
 			}
 			finally
 			{
