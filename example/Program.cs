@@ -101,8 +101,8 @@ try
 	BitConverter.GetBytes(36u).CopyTo(aucFirmware, 0);
 	"TorsaNex32"u8.ToArray().CopyTo(aucFirmware, 4);
 	BitConverter.GetBytes(TYPEMODEL).CopyTo(aucFirmware, 14);
-	new byte[] { 4, 1, 0, 2, 0, 1 }.CopyTo(aucFirmware, 18);
-	BitConverter.GetBytes(256u).CopyTo(aucFirmware, 24);
+	new byte[] { 4, 1, 0, 2, 0, 1, 0, 1 }.CopyTo(aucFirmware, 18);
+	BitConverter.GetBytes(256u).CopyTo(aucFirmware, 26);
 	FCOCFirmwareStream oFirmware = FCOCFwUpgrader.GetFileInfo(new MemoryStream(aucFirmware))!;
 	Console.WriteLine($"Firmware file: type {oFirmware.TypeModel.VersionUInt:X8}, firmware {oFirmware.FirmwareVersionLittle.Version} (from {oFirmware.FirmwareMinVersionLittle.Version}), " +
 		$"hardware {oFirmware.HardwareMinVersionLittle.Version} to {oFirmware.HardwareVersionLittle.Version}");

@@ -2,7 +2,8 @@
 // command (bytes 0..3 offset | command, 4..5 = 55 AA) it writes the 64 bytes of FlashData0..3 into its flash (0x02),
 // reads 64 bytes of flash back into them (0x01), commits the flashed image (0x06; 0x26 for the little image of an LTBGBL
 // file) or switches from big to little mode (0x16). After a commit or a switch it is silent a moment, then its Version
-// register reports the version found in the committed image's header, or the little code's, with bit 0x80 in little mode.
+// register reports the version found in the committed image's header (ARM32, MIMXRT, LTBGBL or PIC, where the upgrader's
+// parser reads it), or the little code's, with bit 0x80 in little mode.
 using System.Text;
 
 namespace Stubs.Devices
@@ -65,7 +66,8 @@ namespace Stubs.Devices
 						}
 						break;
 					case 0x06:
-						Restart(ImageVersion("TorsaNex32", 10) ?? ImageVersion("ixvaRiaBg", 12));
+						// "TorsaNex" also begins "TorsaNex32": the PIC signature is looked for last.
+						Restart(ImageVersion("TorsaNex32", 10) ?? ImageVersion("ixvaRiaBg", 12) ?? ImageVersion("TorsaNex", 8, 6, 7));
 						break;
 					case 0x26:
 						LittleVersion = ImageVersion("ixvaRiaLt", 12) ?? LittleVersion;
@@ -80,15 +82,16 @@ namespace Stubs.Devices
 
 		/// <summary>
 		/// Firmware version (major &lt;&lt; 8 | minor) in the header of the flashed image: the header follows the signature
-		/// at nHeaderOffset, and holds the minor then the major number at its bytes 4 and 5.
+		/// at nHeaderOffset, and holds the major and minor numbers at its bytes nMajorAt and nMinorAt (5 and 4 in the
+		/// little-endian ARM headers, 6 and 7 in the big-endian PIC one).
 		/// </summary>
-		private ushort? ImageVersion(string szSignature, int nHeaderOffset)
+		private ushort? ImageVersion(string szSignature, int nHeaderOffset, int nMajorAt = 5, int nMinorAt = 4)
 		{
 			byte[] aucImage = [.. m_aucFlash];
 			byte[] aucSignature = Encoding.ASCII.GetBytes(szSignature);
 			int nAt = aucImage.AsSpan().IndexOf(aucSignature);
-			return nAt < 0 || nAt + nHeaderOffset + 6 > aucImage.Length ? null
-				: (ushort)(aucImage[nAt + nHeaderOffset + 5] << 8 | aucImage[nAt + nHeaderOffset + 4]);
+			return nAt < 0 || nAt + nHeaderOffset + 12 > aucImage.Length ? null
+				: (ushort)(aucImage[nAt + nHeaderOffset + nMajorAt] << 8 | aucImage[nAt + nHeaderOffset + nMinorAt]);
 		}
 
 		/// <summary>

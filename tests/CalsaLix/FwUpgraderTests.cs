@@ -26,19 +26,60 @@ namespace Tests.CalsaLix
 		private static void Put(byte[] aucFile, int nAt, string szText) => Put(aucFile, nAt, Encoding.ASCII.GetBytes(szText));
 
 		/// <summary>
-		/// ARM32: header size 36, "TorsaNex32", then the header: type, firmware minor and major, hardware minor and
-		/// major, minimum firmware minor and major; the file size, 256 (0x100), stands at signature + 20, so the last
-		/// two header bytes give a minimum hardware of 1.0.
+		/// A file of nLength bytes whose code, from nCodeAt on, is a pattern.
 		/// </summary>
-		internal static byte[] Arm32(uint unType, byte ucFwMajor, byte ucFwMinor, byte ucHwMajor = 2)
+		private static byte[] Code(int nLength, int nCodeAt)
 		{
-			byte[] aucFile = new byte[256];
-			for (int i = 40; i < aucFile.Length; i++) aucFile[i] = (byte)(i * 7);
+			byte[] aucFile = new byte[nLength];
+			for (int i = nCodeAt; i < aucFile.Length; i++) aucFile[i] = (byte)(i * 7);
+			return aucFile;
+		}
+
+		/// <summary>
+		/// The header of the ARM types at nAt: type, then firmware, hardware, minimum firmware (1.0) and minimum hardware,
+		/// each minor then major; the file size follows it.
+		/// </summary>
+		private static byte[] ArmHeader(byte[] aucFile, int nAt, uint unType, byte ucFwMajor, byte ucFwMinor, byte ucHwMajor, byte ucMinHwMajor)
+		{
+			Put(aucFile, nAt, unType);
+			Put(aucFile, nAt + 4, ucFwMinor, ucFwMajor, 0, ucHwMajor, 0, 1, 0, ucMinHwMajor);
+			Put(aucFile, nAt + 12, (uint)aucFile.Length);
+			return aucFile;
+		}
+
+		/// <summary>
+		/// ARM32: header size 36, "TorsaNex32", then the header.
+		/// </summary>
+		internal static byte[] Arm32(uint unType, byte ucFwMajor, byte ucFwMinor, byte ucHwMajor = 2, byte ucMinHwMajor = 1)
+		{
+			byte[] aucFile = Code(256, 40);
 			Put(aucFile, 0, 36u);
 			Put(aucFile, 4, "TorsaNex32");
-			Put(aucFile, 14, unType);
-			Put(aucFile, 18, ucFwMinor, ucFwMajor, 0, ucHwMajor, 0, 1);
-			Put(aucFile, 24, (uint)aucFile.Length);
+			return ArmHeader(aucFile, 14, unType, ucFwMajor, ucFwMinor, ucHwMajor, ucMinHwMajor);
+		}
+
+		/// <summary>
+		/// MIMXRT: header size 0x100, the BG signature, the processor byte (MIMXRT1176) and the structure ID, then the
+		/// header of the ARM types.
+		/// </summary>
+		private static byte[] Mimxrt(byte ucFwMajor, byte ucFwMinor)
+		{
+			byte[] aucFile = Code(512, 0x120);
+			Put(aucFile, 0x100, 0x100u);
+			Put(aucFile, 0x104, "ixvaRiaBg");
+			Put(aucFile, 0x10D, 0x40, 0x34, 0x12);
+			return ArmHeader(aucFile, 0x110, TYPEMODEL, ucFwMajor, ucFwMinor, 3, 1);
+		}
+
+		/// <summary>
+		/// PIC: "TorsaNex" at 16, then the big-endian header as the parser hands it on: type, hardware (2.0), firmware,
+		/// minimum hardware (1.0) and minimum firmware (1.0), each major then minor.
+		/// </summary>
+		private static byte[] Pic(byte ucFwMajor, byte ucFwMinor)
+		{
+			byte[] aucFile = Code(200, 40);
+			Put(aucFile, 16, "TorsaNex");
+			Put(aucFile, 24, 0x00, 0xC1, 0x00, 0x04, 2, 0, ucFwMajor, ucFwMinor, 1, 0, 1, 0);
 			return aucFile;
 		}
 
@@ -85,20 +126,11 @@ namespace Tests.CalsaLix
 		[Fact]
 		public void FileInfoOfEveryFileType()
 		{
-			byte[] aucPic = new byte[64];
-			Put(aucPic, 8, "TorsaNex");
-			Put(aucPic, 16, 0x00, 0xC1, 0x00, 0x04, 2, 1, 1, 3, 1, 0, 1, 1);
-			byte[] aucMimxrt = new byte[512];
-			Put(aucMimxrt, 0x100, 0x100u);
-			Put(aucMimxrt, 0x104, "ixvaRiaBg");
-			Put(aucMimxrt, 0x10D, 0x40, 0x00, 0x00, 4, 2, 0, 3, 2, 1, 0, 1);
-			Put(aucMimxrt, 0x118, 512u);
-
 			var oCases = new (byte[], uint, uint, uint, uint, uint)[]
 			{
-				(aucPic, TYPEMODEL, 0x0001_0003, 0x0001_0001, 0x0002_0001, 0x0001_0000),
-				(Arm32(TYPEMODEL, 1, 3), TYPEMODEL, 0x0001_0003, 0x0001_0000, 0x0002_0000, 0x0001_0000),
-				(aucMimxrt, 0x0000_4067, 0x0002_0004, 0x0001_0002, 0x0003_0000, 0x0001_0000),
+				(Pic(1, 3), TYPEMODEL, 0x0001_0003, 0x0001_0000, 0x0002_0000, 0x0001_0000),
+				(Arm32(TYPEMODEL, 1, 3, ucMinHwMajor: 3), TYPEMODEL, 0x0001_0003, 0x0001_0000, 0x0002_0000, 0x0003_0000),
+				(Mimxrt(2, 4), TYPEMODEL, 0x0002_0004, 0x0001_0000, 0x0003_0000, 0x0001_0000),
 				(Ltbgbl(), TYPEMODEL, 0x0001_0005, 0x0001_0000, 0x0002_0000, 0x0001_0000),
 			};
 			foreach (var (aucFile, unType, unFw, unFwMin, unHw, unHwMin) in oCases)
@@ -121,8 +153,11 @@ namespace Tests.CalsaLix
 			Assert.Equal(("LT : 1.5", "BG : 1.6"), (oUpgrader.Version1, oUpgrader.Version2));
 		}
 
-		[Fact]
-		public async Task SingleImageUpgradeOverBle()
+		[Theory]
+		[InlineData("ARM32")]
+		[InlineData("PIC")]
+		[InlineData("MIMXRT")]
+		public async Task SingleImageUpgradeOverBle(string szType)
 		{
 			var (oStandIn, oMaster) = await Connect(0xB001, 0x0100_0102, usMaxPacketSize: 488);
 			// Interface info and a large packet: six read-backs at once, more than the five packets of the file.
@@ -130,11 +165,13 @@ namespace Tests.CalsaLix
 			TestWait.Until(() => oMaster.GetThisInterfaceInfo() >= 0 && !oMaster.GetRegisterAddress("FlashData3", out _));
 			oMaster.SetBufferSize(488);
 			oMaster.MaxPacketSize = 488;
-			byte[] aucFile = Arm32(TYPEMODEL, 1, 3);
+			byte[] aucFile = szType switch { "PIC" => Pic(1, 3), "MIMXRT" => Mimxrt(1, 3), _ => Arm32(TYPEMODEL, 1, 3) };
 
 			Assert.True(await Upgrader(oMaster, aucFile).Upgrade(CancellationToken.None));
 
-			Assert.Equal(aucFile, oStandIn.Flash[..aucFile.Length]);
+			// A PIC image is sent from 16 bytes before its signature, behind 55 AA.
+			byte[] aucImage = szType == "PIC" ? [0x55, 0xAA, .. aucFile] : aucFile;
+			Assert.Equal(aucImage, oStandIn.Flash[..aucImage.Length]);
 			Assert.Equal(0x0100_0103UL, oStandIn["Version"]);
 			Assert.Contains(m_oEvents, e => e.MessageType == FCOEMessageType.Write);
 			Assert.Contains(m_oEvents, e => e.MessageType == FCOEMessageType.Read);
@@ -164,19 +201,23 @@ namespace Tests.CalsaLix
 			var (oStandIn, oMaster) = await Connect(0xB003, 0x0100_0102);
 			var oCases = new (string, Action<FCOCFwUpgrader>?, byte[])[]
 			{
-				("wrong type", null, Arm32(TYPEMODEL + 1, 1, 3)),
-				("hardware out of range", null, Arm32(TYPEMODEL, 1, 3, ucHwMajor: 0)),
-				("downgrade refused", null, Arm32(TYPEMODEL, 1, 1)),
-				("canceled", oUpgrader => oUpgrader.Cancel(), Arm32(TYPEMODEL, 1, 3)),
-				("error status", _ => oStandIn.IsFlashFailing = true, Arm32(TYPEMODEL, 1, 3)),
+				("Type mismatch.", null, Arm32(TYPEMODEL + 1, 1, 3)),
+				("Older hardware version not valid. Actual hadware of the device must be at least 2.0", null, Arm32(TYPEMODEL, 1, 3, ucMinHwMajor: 2)),
+				("Refused to downgrade.", null, Arm32(TYPEMODEL, 1, 1)),
+				("Error while writing flash.", _ => oStandIn.IsFlashFailing = true, Arm32(TYPEMODEL, 1, 3)),
+				// Last: an answer still on its way after a cancel finds its register removed, and the master reports
+				// the link lost.
+				("Upgrading canceled.", oUpgrader => oUpgrader.Cancel(), Arm32(TYPEMODEL, 1, 3)),
 			};
 			foreach (var (szCase, oDuring, aucFile) in oCases)
 			{
 				m_oEvents.Clear();
+				oStandIn.IsFlashFailing = false;
 				FCOCFwUpgrader oUpgrader = Upgrader(oMaster, aucFile, isDowngradeAccepted: false);
 				if (oDuring != null) oUpgrader.FwUpgraderEvent += (_, e) => { if (e.MessageType == FCOEMessageType.Write) oDuring(oUpgrader); };
 				Assert.False(await oUpgrader.Upgrade(CancellationToken.None), szCase);
 				Assert.Contains(m_oEvents, e => e.MessageType == FCOEMessageType.Error && e.Message == "Upgrade failed");
+				Assert.True(m_oEvents.Any(e => e.Message.StartsWith(szCase)), szCase + string.Join(" / ", m_oEvents.Select(e => e.Message)));
 				Assert.Equal(0x0100_0102UL, oStandIn["Version"]);
 			}
 		}

@@ -486,9 +486,9 @@ namespace CalsaLix.Tools
                 return [];
             }
 
-            // The file size stored 20 bytes after the signature (ROUTING_MAX_NB used as the
-            // offset) must equal the stream length. A truncated or padded file is refused.
-            oBinFile.Seek(nSignatureAddress + ROUTING_MAX_NB, SeekOrigin.Begin);
+            // The file size stored right after the 12 header bytes must equal the stream length. A
+            // truncated or padded file is refused.
+            oBinFile.Seek(nSignatureAddress + ms_aszSignatures[(int)ESignatures.nSIGN_TORSANEX32].Length + 12, SeekOrigin.Begin);
             oBinFile.Read(aucBuf, 0, 4);
             uint unBinFileSizeInHeader = BitConverter.ToUInt32(aucBuf);
 
@@ -559,7 +559,10 @@ namespace CalsaLix.Tools
                 return [];
             }
 
-            oBinFile.Seek(nSignatureAddress + ROUTING_MAX_NB, SeekOrigin.Begin);
+            // As in the LTBGBL blocks, the processor byte and the 2-byte structure ID follow the
+            // signature, then the 12 header bytes, then the file size.
+            int nHeaderAddress = nSignatureAddress + ms_aszSignatures[(int)ESignatures.nSIGN_5COBG].Length + 3;
+            oBinFile.Seek(nHeaderAddress + 12, SeekOrigin.Begin);
             oBinFile.Read(aucBuf, 0, 4);
             uint unBinFileSizeInHeader = BitConverter.ToUInt32(aucBuf);
 
@@ -569,9 +572,7 @@ namespace CalsaLix.Tools
                 return [];
             }
 
-            // Skips the 8 bytes after the signature, as the existing comment explains, to reach
-            // the 12 version bytes.
-            oBinFile.Seek(nSignatureAddress + 8, SeekOrigin.Begin);   // 8 = NameOfCode (4 octets) + ByteAlignement(4 octets)
+            oBinFile.Seek(nHeaderAddress, SeekOrigin.Begin);
             oBinFile.Read(aucBufHeaderData, 0, 12);
 
             return aucBufHeaderData;
