@@ -72,14 +72,14 @@ namespace Tests.CalsaLix
 		}
 
 		/// <summary>
-		/// PIC: "TorsaNex" at 16, then the big-endian header as the parser hands it on: type, hardware (2.0), firmware,
-		/// minimum hardware (1.0) and minimum firmware (1.0), each major then minor.
+		/// PIC: "TorsaNex" at 16, then the big-endian header as the parser hands it on: type, hardware (2.1), firmware,
+		/// minimum hardware (1.0) and minimum firmware (1.1), each major then minor.
 		/// </summary>
 		private static byte[] Pic(byte ucFwMajor, byte ucFwMinor)
 		{
 			byte[] aucFile = Code(200, 40);
 			Put(aucFile, 16, "TorsaNex");
-			Put(aucFile, 24, 0x00, 0xC1, 0x00, 0x04, 2, 0, ucFwMajor, ucFwMinor, 1, 0, 1, 0);
+			Put(aucFile, 24, 0x00, 0xC1, 0x00, 0x04, 2, 1, ucFwMajor, ucFwMinor, 1, 0, 1, 1);
 			return aucFile;
 		}
 
@@ -128,7 +128,7 @@ namespace Tests.CalsaLix
 		{
 			var oCases = new (byte[], uint, uint, uint, uint, uint)[]
 			{
-				(Pic(1, 3), TYPEMODEL, 0x0001_0003, 0x0001_0000, 0x0002_0000, 0x0001_0000),
+				(Pic(1, 3), TYPEMODEL, 0x0001_0003, 0x0001_0001, 0x0002_0001, 0x0001_0000),
 				(Arm32(TYPEMODEL, 1, 3, ucMinHwMajor: 3), TYPEMODEL, 0x0001_0003, 0x0001_0000, 0x0002_0000, 0x0003_0000),
 				(Mimxrt(2, 4), TYPEMODEL, 0x0002_0004, 0x0001_0000, 0x0003_0000, 0x0001_0000),
 				(Ltbgbl(), TYPEMODEL, 0x0001_0005, 0x0001_0000, 0x0002_0000, 0x0001_0000),
