@@ -217,7 +217,7 @@ namespace Tests.CalsaLix
 				if (oDuring != null) oUpgrader.FwUpgraderEvent += (_, e) => { if (e.MessageType == FCOEMessageType.Write) oDuring(oUpgrader); };
 				Assert.False(await oUpgrader.Upgrade(CancellationToken.None), szCase);
 				Assert.Contains(m_oEvents, e => e.MessageType == FCOEMessageType.Error && e.Message == "Upgrade failed");
-				Assert.True(m_oEvents.Any(e => e.Message.StartsWith(szCase)), szCase + string.Join(" / ", m_oEvents.Select(e => e.Message)));
+				Assert.True(m_oEvents.Any(e => e.Message.StartsWith(szCase)), szCase + " not in: " + string.Join(" / ", m_oEvents.Select(e => e.Message)));
 				Assert.Equal(0x0100_0102UL, oStandIn["Version"]);
 			}
 		}
