@@ -40,7 +40,7 @@ namespace Tests.CalsaLix
 		{
 			var aoRegisters = new (string, int, FCOERegisterDataType, object)[]
 			{
-				("Int", 2, FCOERegisterDataType.INT, 1234L), ("UInt", 4, FCOERegisterDataType.UINT, 70000UL),
+				("Int", 2, FCOERegisterDataType.INT, -1234L), ("UInt", 4, FCOERegisterDataType.UINT, 70000UL),
 				("Bin", 1, FCOERegisterDataType.BIN, new BitArray(new byte[] { 0x05 })), ("Percent", 1, FCOERegisterDataType.PERCENT, 50.0),
 				("Text", 8, FCOERegisterDataType.TEXT, "abc"), ("Array", 3, FCOERegisterDataType.ARRAY, new byte[] { 1, 2, 3 }),
 				("Fixed", 2, FCOERegisterDataType.FIXEDP_50_50, 1.5),
@@ -120,6 +120,12 @@ namespace Tests.CalsaLix
 		{
 			m_oSlave.AddRegister("Value", 4, 2, FCOERegisterAccessType.R, FCOERegisterDataType.UINT, 9UL);
 			m_oMaster.AddRegister("Value", 4, 2, FCOERegisterAccessType.R, FCOERegisterDataType.UINT, false);
+			ConcurrentQueue<FCOEComState> oStates = new();
+			m_oMaster.ComDevEvtOccured += (_, e) => oStates.Enqueue(e.ComState);
+			// While the port opens, a few poll periods pass without Connected.
+			TestWait.Until(() => m_oMaster.ComState == FCOEComState.Connecting);
+			Thread.Sleep(200);
+			Assert.DoesNotContain(FCOEComState.Connected, oStates);
 			Open();
 			TestWait.Until(() => m_oMaster.ComState == FCOEComState.Connected);
 			Assert.Equal(9UL, Read("Value").Data);
@@ -202,9 +208,9 @@ namespace Tests.CalsaLix
 	
 		/// <summary>
 		/// Answers the master's read of register 4 (2 bytes) with the frame that oAnswer makes from the
-		/// request's frame ID, from the place of the slave.
+		/// request, from the place of the slave.
 		/// </summary>
-		private void AnswerRaw(Func<byte, byte[]> oAnswer)
+		private void AnswerRaw(Func<byte[], byte[]> oAnswer)
 		{
 			m_oSlave.Dispose();
 			_ = Task.Factory.StartNew(() =>
@@ -212,7 +218,7 @@ namespace Tests.CalsaLix
 				byte[] aucRequest = new byte[9];
 				while (m_oLink.SlaveEnd.GetData(aucRequest, 0, 9, 3000) == 9)
 				{
-					byte[] aucAnswer = oAnswer(aucRequest[4]);
+					byte[] aucAnswer = oAnswer(aucRequest.ToArray());
 					aucAnswer[^1] = (byte)(aucAnswer[..^1].Sum(b => b) + aucAnswer[^1]);
 					m_oLink.SlaveEnd.PutData(aucAnswer, 0, aucAnswer.Length);
 				}
@@ -225,23 +231,42 @@ namespace Tests.CalsaLix
 		public void BadAnswersAreReported(int nChecksumShift, int nFrameIdShift, FCOEComState eExpected)
 		{
 			m_oMaster.AddRegister("Value", 4, 2, FCOERegisterAccessType.R, FCOERegisterDataType.UINT, false);
-			AnswerRaw(ucFrameId => [1, 85, 8, 0xE2, (byte)(ucFrameId + nFrameIdShift), 0x22, 4, 9, 0, 0xE3, (byte)nChecksumShift]);
+			AnswerRaw(aucRequest => [1, 85, 8, 0xE2, (byte)(aucRequest[4] + nFrameIdShift), 0x22, 4, 9, 0, 0xE3, (byte)nChecksumShift]);
 			Open();
 			TestWait.For<FCOCComDevEventArgs>(h => m_oMaster.ComDevEvtOccured += h, e => e.ComState == eExpected,
 				() => m_oMaster.GetValue("Value", true));
 		}
 
 		[Fact]
-		public void SlaveSkipsFramesForOthersAndWithBadChecksum()
+		public void RetrySendsTheRequestAgainAfterAnIncompleteAnswer()
+		{
+			m_oMaster.RetryCount = 1;
+			m_oMaster.AddRegister("Value", 4, 2, FCOERegisterAccessType.R, FCOERegisterDataType.UINT, false);
+			ConcurrentQueue<byte[]> oRequests = new();
+			// The first answer stops after the frame ID.
+			AnswerRaw(aucRequest =>
+			{
+				oRequests.Enqueue(aucRequest);
+				return oRequests.Count == 1 ? [1, 85, 8, 0xE2, aucRequest[4], 0] : [1, 85, 8, 0xE2, aucRequest[4], 0x22, 4, 9, 0, 0xE3, 0];
+			});
+			Open();
+			Assert.Equal(9UL, Read("Value").Data);
+			Assert.Equal(oRequests.First(), oRequests.Last());
+		}
+
+		[Fact]
+		public void SlaveSkipsFramesForOthersWithBadChecksumOrAnUnknownCode()
 		{
 			m_oSlave.AddRegister("Value", 4, 2, FCOERegisterAccessType.R, FCOERegisterDataType.UINT, 9UL);
 			m_oMaster.AddRegister("Value", 4, 2, FCOERegisterAccessType.R, FCOERegisterDataType.UINT, false);
 			byte[] aucForeign = [86, 1, 6, 0xE1, 0, 2, 4, 0xE3, 0];
 			aucForeign[^1] = (byte)aucForeign.Sum(b => b);
 			byte[] aucCorrupt = [85, 1, 6, 0xE1, 0, 2, 4, 0xE3, 0x55];
-			m_oLink.MasterEnd.PutData(aucForeign, 0, aucForeign.Length);
-			m_oLink.MasterEnd.PutData(aucCorrupt, 0, aucCorrupt.Length);
+			byte[] aucUnknown = [85, 1, 5, 0xE1, 0, 0xE7, 0xE3, 0];
+			aucUnknown[^1] = (byte)aucUnknown.Sum(b => b);
 			Open();
+			foreach (byte[] aucFrame in new[] { aucForeign, aucCorrupt, aucUnknown })
+				Assert.True(m_oLink.MasterEnd.PutData(aucFrame, 0, aucFrame.Length));
 			Assert.Equal(9UL, Read("Value").Data);
 		}
 	}

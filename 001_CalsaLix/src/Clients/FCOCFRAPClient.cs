@@ -61,7 +61,16 @@ namespace CalsaLix.Clients
 								case EValidationResult.Valid:
 									byte[] aucRequest = new byte[nNextIndex];
 									Array.Copy(aucBuffer, aucRequest, nSize + 2 + nSizeByteCount);
-									byte[] aucOneAnswer = HandleRequest(aucRequest, nSize, nSizeByteCount, m_nBufferSize - nAnswerIndex);
+									byte[] aucOneAnswer;
+									try
+									{
+										aucOneAnswer = HandleRequest(aucRequest, nSize, nSizeByteCount, m_nBufferSize - nAnswerIndex);
+									}
+									catch (NotSupportedException)
+									{
+										// A request with an unknown command or action code is skipped without an answer.
+										aucOneAnswer = [];
+									}
 									Array.Copy(aucOneAnswer, 0, aucAnswer, nAnswerIndex, aucOneAnswer.Length);
 									nAnswerIndex += aucOneAnswer.Length;
 									if (nNextIndex < nReceivedByteCount)
@@ -71,7 +80,7 @@ namespace CalsaLix.Clients
 									}
 									else
 									{
-										m_oComPort.PutData(aucAnswer, 0, nAnswerIndex);
+										if (nAnswerIndex > 0) m_oComPort.PutData(aucAnswer, 0, nAnswerIndex);
 										nReceivedByteCount = 0;
 										nAnswerIndex = 0;
 									}

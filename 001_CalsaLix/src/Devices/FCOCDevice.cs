@@ -443,7 +443,7 @@ namespace CalsaLix.Devices
         {
             // oAsker is handed back unchanged in InterfaceInfoReceived, so the caller can match
             // the answer to its own request.
-            CGetIntInfoPara oGetIntInfoPara = new CGetIntInfoPara(oAsker, false);
+            CGetIntInfoPara oGetIntInfoPara = new CGetIntInfoPara(oAsker);
             if (!GetRegisterAddress("FlashPointer", out _))
             {
                 if (!isCreateRegisters)
@@ -454,10 +454,9 @@ namespace CalsaLix.Devices
                 // The true passed here is taken as the general callback parameter, since there is
                 // no named argument. The register still has autoread disabled.
                 AddRegister("FlashPointer", 0x1C, 6, FCOERegisterAccessType.RW, FCOERegisterDataType.ARRAY, false, true);
-                // AutoCreated is set when any one of the registers had to be created. Completion
-                // then removes all six registers, including any that already existed before this
-                // call.
-                oGetIntInfoPara = new CGetIntInfoPara(oAsker, true);
+                // AutoCreated lists the registers that had to be created. Completion removes only
+                // those, so registers that existed before this call stay.
+                oGetIntInfoPara.AutoCreated.Add("FlashPointer");
 
             }
             if (!GetRegisterAddress("ForceDataFlash", out _))
@@ -468,7 +467,7 @@ namespace CalsaLix.Devices
                     return false;
                 }
                 AddRegister("ForceDataFlash", 0x1D, 0, FCOERegisterAccessType.FCT, FCOERegisterDataType.ARRAY, false, true);
-                oGetIntInfoPara = new CGetIntInfoPara(oAsker, true);
+                oGetIntInfoPara.AutoCreated.Add("ForceDataFlash");
             }
 
             if (!GetRegisterAddress("FlashData0", out _))
@@ -479,7 +478,7 @@ namespace CalsaLix.Devices
                     return false;
                 }
                 AddRegister("FlashData0", 0x18, 16, FCOERegisterAccessType.RW, FCOERegisterDataType.ARRAY, false, true);
-                oGetIntInfoPara = new CGetIntInfoPara(oAsker, true);
+                oGetIntInfoPara.AutoCreated.Add("FlashData0");
             }
             if (!GetRegisterAddress("FlashData1", out _))
             {
@@ -489,7 +488,7 @@ namespace CalsaLix.Devices
                     return false;
                 }
                 AddRegister("FlashData1", 0x19, 16, FCOERegisterAccessType.RW, FCOERegisterDataType.ARRAY, false, true);
-                oGetIntInfoPara = new CGetIntInfoPara(oAsker, true);
+                oGetIntInfoPara.AutoCreated.Add("FlashData1");
             }
             if (!GetRegisterAddress("FlashData2", out _))
             {
@@ -499,7 +498,7 @@ namespace CalsaLix.Devices
                     return false;
                 }
                 AddRegister("FlashData2", 0x1A, 16, FCOERegisterAccessType.RW, FCOERegisterDataType.ARRAY, false, true);
-                oGetIntInfoPara = new CGetIntInfoPara(oAsker, true);
+                oGetIntInfoPara.AutoCreated.Add("FlashData2");
             }
             if (!GetRegisterAddress("FlashData3", out _))
             {
@@ -509,7 +508,7 @@ namespace CalsaLix.Devices
                     return false;
                 }
                 AddRegister("FlashData3", 0x1B, 16, FCOERegisterAccessType.RW, FCOERegisterDataType.ARRAY, false, true);
-                oGetIntInfoPara = new CGetIntInfoPara(oAsker, true);
+                oGetIntInfoPara.AutoCreated.Add("FlashData3");
             }
 
             // Clears earlier results so that GetThisInterfaceInfo cannot return stale entries from
@@ -519,9 +518,9 @@ namespace CalsaLix.Devices
                 m_aoInterfacesInfo[i] = null;
             }
 
-            // Each call adds another subscription, and only a successful completion removes one.
-            // Repeated asks before an answer can therefore run the handler more than once for the
-            // same answer.
+            // Removed first, so repeated asks before an answer keep a single subscription and the
+            // handler runs once per answer; a successful completion removes it.
+            DataDevEvtOccured -= OccuredDataEventOnThisDevice;
             DataDevEvtOccured += OccuredDataEventOnThisDevice;
 
             // The order of the queue matters. It writes the command into FlashPointer, calls
@@ -668,14 +667,9 @@ namespace CalsaLix.Devices
                     }
                     InterfaceInfoReceived?.Invoke(this, new FCOCInterfaceInfoReceivedEventArgs(m_aoInterfacesInfo, oGetIntInfoPara.CallerCallBackPara));
 
-                    if (oGetIntInfoPara.AutoCreated == true)
+                    foreach (string szRegisterName in oGetIntInfoPara.AutoCreated)
                     {
-                        RemoveRegister("FlashPointer");
-                        RemoveRegister("ForceDataFlash");
-                        RemoveRegister("FlashData0");
-                        RemoveRegister("FlashData1");
-                        RemoveRegister("FlashData2");
-                        RemoveRegister("FlashData3");
+                        RemoveRegister(szRegisterName);
                     }
 
                 }
@@ -938,18 +932,17 @@ namespace CalsaLix.Devices
 
         /// <summary>
         /// Callback parameter that marks the final FlashPointer read of an interface info request.
-        /// It also records whether the registers were auto-created and must be removed afterwards.
+        /// It also records which registers were auto-created and must be removed afterwards.
         /// </summary>
         private class CGetIntInfoPara
         {
-            public CGetIntInfoPara(object oCallerCallBackPara, bool isAutoCreated)
+            public CGetIntInfoPara(object oCallerCallBackPara)
             {
                 CallerCallBackPara = oCallerCallBackPara;
-                AutoCreated = isAutoCreated;
             }
 
             public object CallerCallBackPara { get; private set; }
-            public bool AutoCreated { get; private set; }
+            public List<string> AutoCreated { get; } = [];
         }
 
     }

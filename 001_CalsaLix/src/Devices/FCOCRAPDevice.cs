@@ -735,8 +735,9 @@ namespace CalsaLix.Devices
                                                 // When the inner frame is under 128 bytes, its
                                                 // extended size slot is removed. If the whole outer
                                                 // frame is also under 128, the outer extended slot
-                                                // is removed too. nNewDataOffset counts how far the
-                                                // inner data must move down, either 1 or 2.
+                                                // is removed too, else it is written in two bytes.
+                                                // nNewDataOffset counts how far the inner data must
+                                                // move down, either 1 or 2.
                                                 if (nDataSize < INITMAXPACKETSIZE)
                                                 {
                                                     int nNewDataOffset = 0;
@@ -748,6 +749,12 @@ namespace CalsaLix.Devices
                                                         nNewDataOffset++;
                                                         aucBuffer[nTmpBufferOffset + 2] = (byte)(nDataSize & 0x7F);
                                                         for (int i = nTmpBufferOffset + 4; i < (nIndexData - 1); i++) aucBuffer[i - 1] = aucBuffer[i];
+                                                    }
+                                                    else
+                                                    {
+                                                        // The outer frame keeps the two-byte size form.
+                                                        aucBuffer[nTmpBufferOffset + 2] = (byte)(nDataSize | INITMAXPACKETSIZE);
+                                                        aucBuffer[nTmpBufferOffset + 3] = (byte)((nDataSize >> 7) & 0x7F);
                                                     }
                                                     for (int i = nIndexData; i < oGNPResult.BufferOffset; i++) aucBuffer[i - nNewDataOffset] = aucBuffer[i];
                                                     oGNPResult.BufferOffset -= nNewDataOffset;
@@ -967,6 +974,9 @@ namespace CalsaLix.Devices
                             // RetryCount counts extra attempts beyond the first one, so 0 means a
                             // single send.
                             uint tryCount = RetryCount + 1;
+                            // The answer is read into the same buffer, so a retry sends this copy
+                            // of the request.
+                            byte[] aucRequest = aucBuffer[..nBufferOffset];
                             while (tryCount > 0 & isComConnected)
                             {
                                 if (m_oComPort == null || m_oComPort.State != FCOEPortState.Open)
@@ -980,9 +990,9 @@ namespace CalsaLix.Devices
                                     // Stale input is discarded before sending, so the next read
                                     // only sees the answer to this frame.
                                     m_oComPort.DiscardInputBuffer();
-                                    m_oComPort.PutData(aucBuffer, 0, nBufferOffset);
+                                    m_oComPort.PutData(aucRequest, 0, nBufferOffset);
                                     if (m_isDebugLogEnabled)
-                                        WriteComLog("Snd FRAP packet to   0x" + string.Format("{0,2:X2}", aucBuffer[0]), aucBuffer, 0, nBufferOffset, false);
+                                        WriteComLog("Snd FRAP packet to   0x" + string.Format("{0,2:X2}", aucRequest[0]), aucRequest, 0, nBufferOffset, false);
                                     if (nResponseExpectedCount > 0) isResponseExpected = true;
                                 }
                                 catch (Exception ex)
@@ -1023,7 +1033,7 @@ namespace CalsaLix.Devices
                                             if (tryCount > 1)
                                             {    // After the last try, we consider the manager doesn't have information to send and loop should stop
                                                 Console.WriteLine("FCOCRAPDevice : Retry to Send");
-                                                if (m_isDebugLogEnabled) WriteComLog("Retry to send !", aucBuffer, 0, nBufferOffset, false);
+                                                if (m_isDebugLogEnabled) WriteComLog("Retry to send !", aucRequest, 0, nBufferOffset, false);
                                             }
                                             else
                                             {
@@ -1060,7 +1070,8 @@ namespace CalsaLix.Devices
                 {
                     if (delayCancellationTokenSource != null)
                     {
-                        if (delayCancellationTokenSource.IsCancellationRequested)
+                        // Connected is notified again only while the port is connected.
+                        if (delayCancellationTokenSource.IsCancellationRequested || !isComConnected)
                         {
                         }
                         else

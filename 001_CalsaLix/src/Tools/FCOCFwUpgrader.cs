@@ -1477,6 +1477,13 @@ namespace CalsaLix.Tools
                     }
                 }, oCt);
             }
+            catch (OperationCanceledException)
+            {
+                // The token was cancelled before the worker started: nothing was saved, attached
+                // or created, and an upgrade already running is left alone.
+                FwUpgraderRaiseEvent(FCOEMessageType.Comment, "Upgrading canceled.");
+                return false;
+            }
             catch (Exception e)
             {
                 System.Console.Error.WriteLine("Error during upgrade : " + e.Message);
@@ -2577,7 +2584,7 @@ namespace CalsaLix.Tools
                     FwUpgraderRaiseEvent(FCOEMessageType.Write, String.Format("Writing flash: {0} / {1} bytes", m_unPacketNumber * 64, m_unFileLength), m_dProgress);
                 }
 
-                int nTmpMaxWriteInterval = (DateTime.Now - m_oStartWriteTime).Milliseconds;
+                int nTmpMaxWriteInterval = (int)(DateTime.Now - m_oStartWriteTime).TotalMilliseconds;
                 m_unMoyWriteInterval += (uint)nTmpMaxWriteInterval;
 
                 if (nTmpMaxWriteInterval > m_nMaxWriteInterval || m_unPacketNumber == 1)
@@ -2675,7 +2682,7 @@ namespace CalsaLix.Tools
                     }
 
                     int nTmpMaxWriteInterval;
-                    nTmpMaxWriteInterval = (DateTime.Now - m_oStartWriteTime).Milliseconds;
+                    nTmpMaxWriteInterval = (int)(DateTime.Now - m_oStartWriteTime).TotalMilliseconds;
                     m_unMoyWriteInterval += (uint)nTmpMaxWriteInterval;
 
                     if (nTmpMaxWriteInterval > m_nMaxWriteInterval)

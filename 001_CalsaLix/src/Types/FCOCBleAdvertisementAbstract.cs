@@ -60,12 +60,13 @@ namespace CalsaLix.Types
                     continue;
                 }
 
-                // Payload length after the two company ID bytes; it must fall between 5 and 29.
+                // Payload length after the two company ID bytes; it must fall between 7 and 29, the
+                // least that the advertisement constructor reads.
                 int nDataLength = aucFullMessage.Length - 2;
 
                 //  in the method we check the length reasonability:
                 if (nDataLength > 29) throw new Exception("Length should not be bigger than 29");
-                if (nDataLength < 5) throw new Exception("Length should not be bigger than 29");
+                if (nDataLength < 7) throw new Exception("Length should not be smaller than 7");
 
                 byte[] aucMessage = new byte[nDataLength];
 

@@ -100,9 +100,7 @@ namespace CalsaLix.Types
 
         public byte[] Encode(object oValue, bool isLittleEndian = true)
         {
-            // ThrowIfNull receives the name string here, not oValue, so a null value reaches
-            // ChangeType.
-            ArgumentNullException.ThrowIfNull(nameof(oValue));
+            ArgumentNullException.ThrowIfNull(oValue);
             
             try
             {
@@ -123,7 +121,7 @@ namespace CalsaLix.Types
                 FCOERegisterDataType.BIN => AsByteArray((BitArray)oValue),
                 FCOERegisterDataType.TEXT => 
                     ((string)oValue).Length > Size ? 
-                    Encoding.ASCII.GetBytes(((string)oValue).Substring(0, Size - 1)) :
+                    Encoding.ASCII.GetBytes(((string)oValue).Substring(0, Size)) :
                     Encoding.ASCII.GetBytes((string)oValue),
                 FCOERegisterDataType.ARRAY => (byte[])oValue,
                 FCOERegisterDataType.FIXEDP_50_50 => this.ArrayFrom((long)((double)oValue * Math.Pow(2, (8 * Size / 2)))),
@@ -153,14 +151,15 @@ namespace CalsaLix.Types
         }
 
         /// <summary>
-        /// Values shorter than 8 bytes are zero-padded on the high side before the little-endian
-        /// read, so INT values are not sign-extended.
+        /// Values shorter than 8 bytes are padded on the high side before the little-endian read:
+        /// with zeros, or with ones for a negative INT value, so INT values are sign-extended.
         /// </summary>
         private T ArrayTo<T>(byte[] aucValue) where T : struct
         {
             if (Size < 8)
             {
                 byte[] ucTempArray = new byte[8];
+                if (DataType == FCOERegisterDataType.INT && Size > 0 && (aucValue[Size - 1] & 0x80) != 0) Array.Fill(ucTempArray, (byte)0xFF);
                 Array.Copy(aucValue, ucTempArray, Size);
                 aucValue = ucTempArray;
             }
