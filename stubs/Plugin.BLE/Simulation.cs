@@ -116,10 +116,9 @@ namespace Plugin.BLE
 			return oPeripheral;
 		}
 
-		public Task DisconnectDeviceAsync(IDevice device)
+		public async Task DisconnectDeviceAsync(IDevice device)
 		{
-			((SimulatedPeripheral)device).Disconnect();
-			return Task.CompletedTask;
+			await ((SimulatedPeripheral)device).DisconnectAsync();
 		}
 	}
 
@@ -206,8 +205,12 @@ namespace Plugin.BLE
 			State = DeviceState.Connected;
 		}
 
-		internal void Disconnect()
+		/// <summary>
+		/// The link goes down a moment after the request, as a radio reports it.
+		/// </summary>
+		internal async Task DisconnectAsync()
 		{
+			await Task.Delay(20);
 			State = DeviceState.Disconnected;
 			m_oTx.IsNotifying = false;
 		}

@@ -29,6 +29,7 @@ namespace Stubs.Server
 		private static readonly List<string> ms_oEncryptedLogs = [];
 		private static readonly JsonObject ms_oProfile = new() { ["id"] = int.Parse(SignInRoutes.USERID), ["email"] = "user@example.com", ["first_name"] = "", ["last_name"] = "", ["unicode_locale_id"] = "en" };
 		private static int ms_nTooManyRequests;
+		private static int ms_nBadGatewayPages;
 
 		/// <summary>
 		/// The next n requests are answered 429.
@@ -39,11 +40,22 @@ namespace Stubs.Server
 			set => ms_nTooManyRequests = value;
 		}
 
+		/// <summary>
+		/// The next n requests are answered 502 with an HTML page, as a proxy in front of the API does.
+		/// </summary>
+		public static int BadGatewayPages
+		{
+			get => ms_nBadGatewayPages;
+			set => ms_nBadGatewayPages = value;
+		}
+
 		public static void Map(WebApplication oApp)
 		{
 			RouteGroupBuilder oApi = oApp.MapGroup("/api/v0");
 			oApi.AddEndpointFilter(async (oContext, oNext) =>
-				Interlocked.Decrement(ref ms_nTooManyRequests) >= 0 ? Status(429, "Too many requests.") : await oNext(oContext));
+				Interlocked.Decrement(ref ms_nTooManyRequests) >= 0 ? Status(429, "Too many requests.")
+				: Interlocked.Decrement(ref ms_nBadGatewayPages) >= 0 ? Results.Content("<html><body><h1>502 Bad Gateway</h1></body></html>", "text/html", statusCode: 502)
+				: await oNext(oContext));
 			oApi.MapGet("/", () => Results.Json(new { api_version = "0.1", server_version = typeof(BackendRoutes).Assembly.GetName().Version!.ToString() }));
 			oApi.MapGet("/discovery/device-specifications/", () =>
 			{

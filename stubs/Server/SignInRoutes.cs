@@ -1,7 +1,7 @@
 // Stand-in for the sign-in service (an OpenID Connect provider), which is not rebuilt: one user, no password, just what
 // the OIDC client and the login manager call. Discovery and key set, authorize (redirects at once to the redirect URI with
-// a code and the state), token (authorization code with PKCE, refresh token), userinfo, introspection (2xx only for a
-// live token) and revocation, all on the server's own base address.
+// a code and the state), token (authorization code with PKCE, refresh token), userinfo, introspection ("active" true only
+// for a live token) and revocation, all on the server's own base address.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -93,7 +93,7 @@ namespace Stubs.Server
 			oApp.MapGet("/connect/userinfo", (HttpRequest oRequest) =>
 				UserOf(oRequest) is string szUser ? Results.Json(new { sub = szUser, email = "user@example.com" }) : Results.Unauthorized());
 			oApp.MapPost("/connect/introspect", async (HttpRequest oRequest) =>
-				IsLive((await oRequest.ReadFormAsync())["token"].ToString()) ? Results.Json(new { active = true, sub = USERID }) : Results.Unauthorized());
+				IsLive((await oRequest.ReadFormAsync())["token"].ToString()) ? Results.Json(new { active = true, sub = USERID }) : Results.Json(new { active = false }));
 			oApp.MapPost("/connect/revocation", async (HttpRequest oRequest) =>
 			{
 				string szToken = (await oRequest.ReadFormAsync())["token"].ToString();

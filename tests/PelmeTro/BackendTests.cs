@@ -110,6 +110,10 @@ namespace Tests.PelmeTro
 			Assert.True((await m_oService.GetApiVersionAsync(m_oCt)).Item1);
 			Assert.Equal(-1, Math.Sign(BackendRoutes.TooManyRequests));
 
+			// A proxy's HTML error page is no answer.
+			BackendRoutes.BadGatewayPages = 1;
+			Assert.Equal((false, null), await m_oService.GetApiVersionAsync(m_oCt));
+
 			await m_oServer.Offline(async () => Assert.Equal((false, null), await m_oService.GetApiVersionAsync(m_oCt)));
 
 			await FCOCAuthenticationManager.Current.LogOut();

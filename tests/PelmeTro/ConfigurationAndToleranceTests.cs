@@ -47,11 +47,12 @@ namespace Tests.PelmeTro
 			Assert.Equal(1.5f, oInside.HumidityTolerance, 3);
 			Assert.True(oInside.DewPointUpperBound < 0 && oInside.DewPointLowerBound > 0);
 
-			// Outside the table the first segment is extrapolated; two years of drift widen the bounds.
-			FCOCTHEyeTolerances oOutside = FCOCUtils.EstimateTolerances(-10, 50, oSpecs, DateTime.UtcNow.AddYears(-2).AddDays(-1))!;
-			Assert.Equal(-0.7f, oOutside.TemperatureIncertitude, 3);
-			Assert.Equal(0.7f, oOutside.TemperatureTolerance, 3);
-			Assert.Equal(2.5f, oOutside.HumidityTolerance, 3);
+			// Outside the table the first segment is extrapolated; a year and a half of drift widens the bounds.
+			TimeSpan oYear = DateTime.UtcNow.AddYears(1) - DateTime.UtcNow;
+			FCOCTHEyeTolerances oOutside = FCOCUtils.EstimateTolerances(-10, 50, oSpecs, DateTime.UtcNow - oYear * 1.5)!;
+			Assert.Equal(-0.65f, oOutside.TemperatureIncertitude, 3);
+			Assert.Equal(0.65f, oOutside.TemperatureTolerance, 3);
+			Assert.Equal(2.25f, oOutside.HumidityTolerance, 3);
 
 			oSpecs.sensor_parameters.temperature_accuracy.typical.accuracy = [0.4f];
 			Assert.Null(FCOCUtils.EstimateTolerances(20, 50, oSpecs, DateTime.UtcNow));

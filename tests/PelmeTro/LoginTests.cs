@@ -26,7 +26,14 @@ namespace Tests.PelmeTro
 		private async Task<bool> IsLiveAtTheServer(string szToken)
 		{
 			using HttpClient oClient = new();
-			return (await oClient.PostAsync(m_oServer.BaseUrl + "connect/introspect", new FormUrlEncodedContent([new("token", szToken)]))).IsSuccessStatusCode;
+			HttpResponseMessage oAnswer = await oClient.PostAsync(m_oServer.BaseUrl + "connect/introspect", new FormUrlEncodedContent([new("token", szToken)]));
+			return (await oAnswer.Content.ReadAsStringAsync()).Contains("\"active\":true");
+		}
+
+		private async Task Revoke(string szToken)
+		{
+			using HttpClient oClient = new();
+			(await oClient.PostAsync(m_oServer.BaseUrl + "connect/revocation", new FormUrlEncodedContent([new("token", szToken)]))).EnsureSuccessStatusCode();
 		}
 
 		[Fact]
@@ -54,6 +61,12 @@ namespace Tests.PelmeTro
 			FCOCTokens oFirst = m_oManager.Tokens!;
 			Assert.True(await m_oManager.LogIn(CancellationToken.None));
 			Assert.Same(oFirst, m_oManager.Tokens);
+
+			// A token revoked at the server is not reused: the browser signs in again.
+			await Revoke(oFirst.AccessToken);
+			Assert.True(await m_oManager.LogIn(CancellationToken.None));
+			Assert.Equal(nBrowser + 1, m_oServer.Browser.Invocations);
+			Assert.True(await IsLiveAtTheServer(m_oManager.Tokens!.AccessToken));
 
 			// An expired access token is refreshed.
 			await m_oManager.LogOut();
@@ -93,6 +106,12 @@ namespace Tests.PelmeTro
 			Assert.NotEqual(szExpired, oClient.DefaultRequestHeaders.Authorization.Parameter);
 			Assert.Equal(m_oManager.Tokens!.AccessToken, oClient.DefaultRequestHeaders.Authorization.Parameter);
 
+			// An expired token that cannot be refreshed is not sent.
+			await m_oManager.LogOut();
+			await m_oServer.Storage.SetAsync("oauth-tokens", "{\"AccessToken\":\"old\",\"RefreshToken\":null,\"ExpirationTime\":\"2020-01-01T00:00:00Z\"}", CancellationToken.None);
+			Assert.False(await m_oManager.SetHeaderTokenAsync(oClient, CancellationToken.None));
+			Assert.True(string.IsNullOrEmpty(oClient.DefaultRequestHeaders.Authorization.Parameter));
+
 			string? szClientId = FCOCAuthenticationManager.ClientID;
 			FCOCAuthenticationManager.ClientID = null;
 			try
@@ -119,17 +138,24 @@ namespace Tests.PelmeTro
 		}
 
 		[Fact]
-		public async Task OfflineEverythingFailsAndClearsTheTokens()
+		public async Task OfflineEverythingFailsAndOnlyLogOutClearsTheTokens()
 		{
 			Assert.True(await m_oManager.LogIn(CancellationToken.None));
+			FCOCTokens oTokens = m_oManager.Tokens!;
 			using FCOCHttpClientWrapper oClient = new();
 			await m_oServer.Offline(async () =>
 			{
 				Assert.False(await m_oManager.SetHeaderTokenAsync(oClient, CancellationToken.None));
-				Assert.Null(m_oManager.Tokens);
 				Assert.False(await m_oManager.LogIn(CancellationToken.None));
-				Assert.False(await m_oManager.LogOut());
+				// The tokens may still be valid: they are kept for when the network is back.
+				Assert.Same(oTokens, m_oManager.Tokens);
+				Assert.NotNull(await m_oServer.Storage.GetAsync("oauth-tokens", CancellationToken.None));
 			});
+			Assert.True(await m_oManager.LogIn(CancellationToken.None, isSilent: true));
+			Assert.Same(oTokens, m_oManager.Tokens);
+
+			await m_oServer.Offline(async () => Assert.False(await m_oManager.LogOut()));
+			Assert.Null(m_oManager.Tokens);
 			Assert.False(m_oManager.IsAuthenticated);
 		}
 	}

@@ -35,12 +35,13 @@ namespace Tests.PelmeTro
 		private readonly FCOCBleManager m_oManager = new(new FCOCBleMobileAdapter([FCOCBleFRAPPeripheral.ServiceDef],
 			[new FCOCBleAdvertisementType(1, (uint)MODEL, typeof(CTestAdvertisement))]));
 		private readonly CSensor m_oSensor;
+		private readonly FCOIBleDevice m_oDevice;
 		private readonly ConcurrentQueue<FCOEConnectionEvents> m_oStatuses = new();
 
 		public SensorDeviceTests()
 		{
 			using CancellationTokenSource oCts = new();
-			FCOIBleDevice oDevice = TestWait.For<FCOCBleDeviceEventArgs>(h => m_oManager.AdvertisementReceived += h, e => e.BleDevice.Name == "Fridge",
+			FCOIBleDevice oDevice = m_oDevice = TestWait.For<FCOCBleDeviceEventArgs>(h => m_oManager.AdvertisementReceived += h, e => e.BleDevice.Name == "Fridge",
 				() => _ = m_oManager.ScanAsync(new FCOCBleAdvertisementType(1, (uint)MODEL, typeof(CTestAdvertisement)), FCOCSensorDevice.COMPANYID, 5000, oCts.Token)).BleDevice;
 			oCts.Cancel();
 			TestWait.Until(() => !m_oManager.IsScanning);
@@ -67,8 +68,7 @@ namespace Tests.PelmeTro
 
 			Assert.True(await m_oSensor.ConnectAsync());
 
-			Assert.Equal(FCOEConnectionEvents.nAttempting, m_oStatuses.First());
-			Assert.Equal(FCOEConnectionEvents.nSuccessful, m_oStatuses.Last());
+			Assert.Equal([FCOEConnectionEvents.nAttempting, FCOEConnectionEvents.nSuccessful], m_oStatuses);
 			Assert.Equal(MODEL, m_oSensor.Versions!.TypeModel);
 			Assert.Equal(0x0103u, m_oSensor.Versions.Versions);
 			Assert.Equal("Fridge", m_oSensor.Name);
@@ -97,6 +97,12 @@ namespace Tests.PelmeTro
 			m_oStandIn.Peripheral.IsInRange = false;
 			Assert.False(await m_oSensor.ConnectAsync());
 			Assert.Equal(FCOEConnectionEvents.nFailed, m_oSensor.ConnectionState);
+
+			// Every attempt times out: one retry, then the failure.
+			m_oStandIn.Peripheral.IsInRange = true;
+			m_oStatuses.Clear();
+			Assert.False(await m_oSensor.ConnectAsync(2, 1));
+			Assert.Equal([FCOEConnectionEvents.nAttempting, FCOEConnectionEvents.nRetrying, FCOEConnectionEvents.nFailed], m_oStatuses);
 		}
 
 		[Fact]
@@ -108,6 +114,17 @@ namespace Tests.PelmeTro
 			int nReads = m_oStandIn.Reads.Values.Sum();
 			await Task.Delay(300);
 			Assert.Equal(nReads, m_oStandIn.Reads.Values.Sum());
+			Assert.Equal(Plugin.BLE.Abstractions.DeviceState.Disconnected, m_oStandIn.Peripheral.State);
+		}
+
+		[Fact]
+		public async Task DisposeDisconnectsBeforeTheBleDeviceIsDisposed()
+		{
+			Assert.True(await m_oSensor.ConnectAsync());
+			m_oSensor.Dispose();
+			// The BLE device refuses to be disposed while connected: it goes once the disconnect has ended.
+			TestWait.Until(() => m_oDevice.State == FCOEBleDeviceState.Unknown);
+			Assert.Equal(FCOEConnectionEvents.nClosed, m_oSensor.ConnectionState);
 			Assert.Equal(Plugin.BLE.Abstractions.DeviceState.Disconnected, m_oStandIn.Peripheral.State);
 		}
 

@@ -2,6 +2,7 @@ using PelmeTro.Interfaces;
 using PelmeTro.Types;
 using ZenmeRel.Interfaces;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -96,7 +97,8 @@ public class FCOCAuthenticationManager
 
     /// <summary>
     /// Tries in order: the in-memory token, the stored token, a refresh, and finally the browser
-    /// login unless isSilent is set. Every failure path clears the stored tokens.
+    /// login unless isSilent is set. Every failure path but a missing web access clears the stored
+    /// tokens.
     /// </summary>
     public async Task<bool> LogIn(CancellationToken oCt, bool isSilent = false)
     {
@@ -108,11 +110,11 @@ public class FCOCAuthenticationManager
         }
 
         // The connectivity check is given 10000, the same value passed in every method here; when
-        // it fails, the local tokens are cleared even though they might still be valid.
+        // it fails, the local tokens are kept, since they may still be valid.
         if (!await Connectivity.CheckForInternetConnectionAsync(oCt, 10000))
         {
             return SetDisconnected($"{GetType().Name} - {nameof(LogIn)}: Web access " +
-                                    $"unavailable.", isError: false);
+                                    $"unavailable.", isError: false, isTokenRemoved: false);
         }
 
         FCOCTokens? oTokens = Tokens;
@@ -263,7 +265,7 @@ public class FCOCAuthenticationManager
         if (!await Connectivity.CheckForInternetConnectionAsync(oCt, 10000))
         {
             return SetDisconnected($"{GetType().Name} - {nameof(SetHeaderTokenAsync)}: Web access " +
-                                    $"unavailable.", isError: false);
+                                    $"unavailable.", isError: false, isTokenRemoved: false);
         }
 
         FCOCTokens? oTokens = Tokens;
@@ -285,7 +287,7 @@ public class FCOCAuthenticationManager
                     (isSuccess, oTokens) = await RefreshTokenAsync(oTokens, oCt);
 
                     // When the refresh fails, oTokens is null and the block below clears both the
-                    // header and storage.
+                    // header and storage, as it does for any access token still expired.
                     if (isSuccess)
                     {
                         Console.WriteLine($"{GetType().Name} - LogIn: Stored token refreshed.");
@@ -299,7 +301,7 @@ public class FCOCAuthenticationManager
 
         // An empty bearer value replaces any earlier header, so a shared client never keeps
         // sending a previous user's token.
-        if (oTokens is null || string.IsNullOrEmpty(oTokens.AccessToken))
+        if (oTokens is null || string.IsNullOrEmpty(oTokens.AccessToken) || oTokens.ExpirationTime < DateTime.UtcNow)
         {
             oHttpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "");
             SecurelyRemoveToken();
@@ -315,12 +317,12 @@ public class FCOCAuthenticationManager
     #region Private Methods
 
     /// <summary>
-    /// Sends an OAuth token introspection request and treats any 2xx status as valid; the response
-    /// body is not read.
+    /// Sends an OAuth token introspection request; the token is valid when a 2xx answer says it is
+    /// active.
     /// </summary>
     private static async Task<bool> CheckTokenValidity(string szToken, bool isRefreshToken, CancellationToken oCt)
     {
-        HttpClient oClient = new();
+        using HttpClient oClient = new();
 
         List<KeyValuePair<string, string>> oBody = [
             new("token", szToken),
@@ -334,7 +336,7 @@ public class FCOCAuthenticationManager
             oBody.Add(new KeyValuePair<string, string>("token_type_hint", "refresh_token"));
         }
 
-        FormUrlEncodedContent oContent = new(oBody);
+        using FormUrlEncodedContent oContent = new(oBody);
 
         // Basic credentials are the client ID followed by a colon and an empty secret, for example
         // "app:" encoded in Base64.
@@ -343,10 +345,11 @@ public class FCOCAuthenticationManager
                                                           Convert.ToBase64String(
                                                               Encoding.ASCII.GetBytes(ClientID! + ":")));
 
-        HttpResponseMessage
+        using HttpResponseMessage
             oResponse = await oClient.PostAsync(ApiTokenIntrospectionEndpoint!, oContent, oCt);
 
-        return oResponse.IsSuccessStatusCode;
+        return oResponse.IsSuccessStatusCode
+               && JObject.Parse(await oResponse.Content.ReadAsStringAsync(oCt))["active"]?.Value<bool>() == true;
     }
 
     /// <summary>
@@ -600,9 +603,10 @@ public class FCOCAuthenticationManager
     
     /// <summary>
     /// Always returns false, so callers can write "return SetDisconnected(...)" both to log the
-    /// reason and to report failure; isError only selects the output stream.
+    /// reason and to report failure; isError only selects the output stream, and isTokenRemoved
+    /// whether the tokens are cleared.
     /// </summary>
-    private bool SetDisconnected(string szReason, bool isError = true)
+    private bool SetDisconnected(string szReason, bool isError = true, bool isTokenRemoved = true)
     {
         if (isError)
         {
@@ -613,7 +617,10 @@ public class FCOCAuthenticationManager
             Console.WriteLine(szReason);
         }
 
-        SecurelyRemoveToken();
+        if (isTokenRemoved)
+        {
+            SecurelyRemoveToken();
+        }
 
         return false;
     }

@@ -114,11 +114,19 @@ namespace PelmeTro.Backend
                 else if (oHttpResponseMessage.StatusCode != HttpStatusCode.TooManyRequests)
                 {
                     // A non-429 error body is still deserialized as T so the caller can read the
-                    // status fields. If it is not valid JSON this throws out of the method.
-                    var oResponse = await TreatHttpResponseMessage<T>(oHttpResponseMessage, oCt);
+                    // status fields. A body that is not JSON of that shape, such as an HTML error
+                    // page, gives null.
+                    T oResponse = null;
+                    try
+                    {
+                        oResponse = await TreatHttpResponseMessage<T>(oHttpResponseMessage, oCt);
+                    }
+                    catch (JsonException)
+                    {
+                    }
                     Console.Error.WriteLine($"Http Error while getting data from {szApiUri}{szUriPostfix?.Split('?')[0]}: " +
                                             $"{oHttpResponseMessage.StatusCode}");
-                    Console.Error.WriteLine($"Response content:\n{oHttpResponseMessage.Content}");
+                    Console.Error.WriteLine($"Response content:\n{await oHttpResponseMessage.Content.ReadAsStringAsync(oCt)}");
                     return (false, oResponse);
                 }
                 
@@ -192,7 +200,7 @@ namespace PelmeTro.Backend
             // This is also reached on a 2xx reply whose body deserializes to null, so such a
             // success is logged as an error and returned as false.
             Console.Error.WriteLine($"Http Error while putting data to {szApiUri}{szUriPostfix}: {oHttpResponseMessage.StatusCode}");
-            Console.Error.WriteLine($"Response content:\n{oHttpResponseMessage.Content}");
+            Console.Error.WriteLine($"Response content:\n{await oHttpResponseMessage.Content.ReadAsStringAsync(oCt)}");
             return (false, null);
         }
 
@@ -251,7 +259,7 @@ namespace PelmeTro.Backend
             {
                 Console.Error.WriteLine($"Http Error while posting data to {szApiUri}{szUriPostfix}: " +
                                         $"{oHttpResponseMessage.StatusCode}");
-                Console.Error.WriteLine($"Response content:\n{oHttpResponseMessage.Content}");
+                Console.Error.WriteLine($"Response content:\n{await oHttpResponseMessage.Content.ReadAsStringAsync(oCt)}");
             }
 
             return (false, null);

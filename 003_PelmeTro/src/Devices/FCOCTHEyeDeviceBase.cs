@@ -341,10 +341,11 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
 
         bool isBleSuccess = false;
         int nIndex = 0;
-        // Only a timed-out attempt is retried. A failure reported before the per-attempt token
-        // fires is final and notifies nFailed. Cancelling oCt also cancels the linked token, so it
+        // Only a timed-out attempt is retried, and nRetrying is notified before the next attempt.
+        // A failure reported before the per-attempt token fires is final and notifies nFailed, as
+        // does the last attempt timing out. Cancelling oCt also cancels the linked token, so it
         // counts as a timed-out attempt. With unMaxConnectionRetries equal to 0, no attempt is
-        // made and false is returned.
+        // made, nFailed is notified and false is returned.
         while (nIndex < unMaxConnectionRetries && !isBleSuccess)
         {
             Console.WriteLine($"Connection attempt {nIndex + 1} to {BleDevice.Id} (RSSI: {BleDevice.RSSI} db).");
@@ -362,7 +363,10 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
             }
             oPushCts.Dispose();
 
-            NotifyConnectionStatus(new(FCOEConnectionEvents.nRetrying, this));
+            if (!isBleSuccess && nIndex + 1 < unMaxConnectionRetries)
+            {
+                NotifyConnectionStatus(new(FCOEConnectionEvents.nRetrying, this));
+            }
             nIndex += 1;
         }
 
@@ -500,13 +504,14 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
                 var unTempValue = await oLockStatusTCS.Task;
                 LockStatus = new FCOCTHEyeLockStatus(unTempValue);
                 // The RSSI loop uses its own source, not linked to oCt, so only DisconnectAsync
-                // stops it. It polls every 500 ms and ignores update failures.
+                // stops it. It polls every 500 ms and ignores update failures. It keeps its own
+                // source, so a loop still in its delay after a reconnect leaves the new one alone.
                 if (!oCt.IsCancellationRequested)
                 {
-                    m_oUpdateRRSICts = new CancellationTokenSource();
+                    CancellationTokenSource oUpdateRssiCts = m_oUpdateRRSICts = new CancellationTokenSource();
                     _ = Task.Run(async () =>
                     {
-                        while (!m_oUpdateRRSICts.Token.IsCancellationRequested)
+                        while (!oUpdateRssiCts.Token.IsCancellationRequested)
                         {
                             try
                             {
@@ -518,8 +523,8 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
                             catch { }
                             await Task.Delay(500);
                         }
-                        m_oUpdateRRSICts.Dispose();
-                        m_oUpdateRRSICts = null;
+                        oUpdateRssiCts.Dispose();
+                        Interlocked.CompareExchange(ref m_oUpdateRRSICts, null, oUpdateRssiCts);
                     });
                 }
 
@@ -534,6 +539,10 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
             return true;
         }
 
+        if (ConnectionState != FCOEConnectionEvents.nFailed)
+        {
+            NotifyConnectionStatus(new(FCOEConnectionEvents.nFailed, this));
+        }
         return false;
     }
 
@@ -598,8 +607,15 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
         // parameter. If no reply arrives, only oCt can end the wait.
         FRAPDevice.InterfaceInfoReceived += OnInterfacesInfoReceived;
         FRAPDevice.AskGetInterfaceInfo(true, oBaseResult);
-        await oBaseResult.Task;
-        FRAPDevice.InterfaceInfoReceived -= OnInterfacesInfoReceived;
+        try
+        {
+            await oBaseResult.Task;
+        }
+        finally
+        {
+            // Detached on a cancelled wait too.
+            FRAPDevice.InterfaceInfoReceived -= OnInterfacesInfoReceived;
+        }
 
         var nIntInfoIndex = FRAPDevice.GetThisInterfaceInfo();
         // A negative index means the interface in use was not found in the reported list.
@@ -911,11 +927,12 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
 
         CancellationToken oCt = oCts.Token;
 
-        FRAPDevice.ComDevEvtOccured += OnComEvt;
         // The code must be an even-length hex string, and an invalid one throws FormatException to
-        // the caller, since this runs outside the try. 32 hex characters fill the 16-byte
-        // OwnershipCode register.
-        FRAPDevice.SetValue("OwnershipCode", Convert.FromHexString(szOwnershipCode), true);
+        // the caller, since this runs outside the try and before the handler is attached. 32 hex
+        // characters fill the 16-byte OwnershipCode register.
+        byte[] aucOwnershipCode = Convert.FromHexString(szOwnershipCode);
+        FRAPDevice.ComDevEvtOccured += OnComEvt;
+        FRAPDevice.SetValue("OwnershipCode", aucOwnershipCode, true);
 
         try
         {
@@ -971,10 +988,12 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
 
         CancellationToken oCt = oCts.Token;
 
-        FRAPDevice.ComDevEvtOccured += OnComEvt;
         // The token is hex-decoded before writing, and 48 hex characters fill the 24-byte
-        // register. Invalid hex throws FormatException outside the try.
-        FRAPDevice.SetValue("ServerPermissionToken", Convert.FromHexString(szServerPermissionToken), true);
+        // register. Invalid hex throws FormatException outside the try, before the handler is
+        // attached.
+        byte[] aucServerPermissionToken = Convert.FromHexString(szServerPermissionToken);
+        FRAPDevice.ComDevEvtOccured += OnComEvt;
+        FRAPDevice.SetValue("ServerPermissionToken", aucServerPermissionToken, true);
 
         try
         {
@@ -1031,10 +1050,11 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
 
         CancellationToken oCt = oCts.Token;
 
-        FRAPDevice.ComDevEvtOccured += OnComEvt;
         // 48 hex characters fill the 24-byte ServerConfigurationToken register. Invalid hex throws
-        // FormatException outside the try.
-        FRAPDevice.SetValue("ServerConfigurationToken", Convert.FromHexString(szServerConfigurationToken), true);
+        // FormatException outside the try, before the handler is attached.
+        byte[] aucServerConfigurationToken = Convert.FromHexString(szServerConfigurationToken);
+        FRAPDevice.ComDevEvtOccured += OnComEvt;
+        FRAPDevice.SetValue("ServerConfigurationToken", aucServerConfigurationToken, true);
 
         try
         {
@@ -1087,10 +1107,11 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
 
         CancellationToken oCt = oCts.Token;
 
-        FRAPDevice.ComDevEvtOccured += OnComEvt;
         // 48 hex characters fill the 24-byte LockToken register. Invalid hex throws
-        // FormatException outside the try.
-        FRAPDevice.SetValue("LockToken", Convert.FromHexString(szServerLockToken), true);
+        // FormatException outside the try, before the handler is attached.
+        byte[] aucServerLockToken = Convert.FromHexString(szServerLockToken);
+        FRAPDevice.ComDevEvtOccured += OnComEvt;
+        FRAPDevice.SetValue("LockToken", aucServerLockToken, true);
 
         try
         {
@@ -1147,10 +1168,11 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
 
         CancellationToken oCt = oCts.Token;
 
-        FRAPDevice.ComDevEvtOccured += OnComEvt;
         // 48 hex characters fill the 24-byte LockToken register. Invalid hex throws
-        // FormatException outside the try.
-        FRAPDevice.SetValue("LockToken", Convert.FromHexString(szServerLockToken), true);
+        // FormatException outside the try, before the handler is attached.
+        byte[] aucServerLockToken = Convert.FromHexString(szServerLockToken);
+        FRAPDevice.ComDevEvtOccured += OnComEvt;
+        FRAPDevice.SetValue("LockToken", aucServerLockToken, true);
 
         try
         {
@@ -1408,19 +1430,24 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
         {
             // ConnectionState is the last state passed to NotifyConnectionStatus, so a disconnect
             // is started unless nClosed was the last one notified.
+            Task oDisconnect = Task.CompletedTask;
             if (ConnectionState != FCOEConnectionEvents.nClosed)
             {
-                DisconnectAsync();
+                oDisconnect = DisconnectAsync();
             }
 
+            // The device is disposed once the disconnect has ended, at once when there is none.
             // Disposal failures are swallowed so that m_isDisposed is still set and the finalizer
             // path does not throw.
-            try
+            oDisconnect.ContinueWith(_ =>
             {
-                BleDevice.Dispose();
-                m_oPortBLE?.Dispose();
-            }
-            catch { }
+                try
+                {
+                    BleDevice.Dispose();
+                    m_oPortBLE?.Dispose();
+                }
+                catch { }
+            }, TaskContinuationOptions.ExecuteSynchronously);
             m_isDisposed = true;
         }
     }

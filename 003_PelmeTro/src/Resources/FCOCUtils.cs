@@ -23,7 +23,7 @@ namespace PelmeTro.Resources
         public static FCOCTHEyeTolerances EstimateTolerances(float fTemperature, float fHumidity, FCOCDeviceSpecifications oSpecs, DateTime oCalibrationDate)
         {
             //Check arguments validity
-            ArgumentNullException.ThrowIfNull(nameof(oSpecs), "FCOCUtils - EstimateTolerances: Device specifications cannot be null to estimate tolerances.");
+            ArgumentNullException.ThrowIfNull(oSpecs, "FCOCUtils - EstimateTolerances: Device specifications cannot be null to estimate tolerances.");
             // Both checks run before the try block, so any exception they raise reaches the caller
             // instead of the null return below.
             ArgumentNullException.ThrowIfNull(nameof(oCalibrationDate), "FCOCUtils - EstimateTolerances: Device calibration date cannot be null to estimate tolerances.");
@@ -69,8 +69,8 @@ namespace PelmeTro.Resources
                 fTemperatureTolerance = fTable;
 
                 //Update temperature tolerances with drift
-                fTemperatureIncertitude -= oAge.Ticks / oYearSpan.Ticks * oSpecs.sensor_parameters.temperature_drift;
-                fTemperatureTolerance += oAge.Ticks / oYearSpan.Ticks * oSpecs.sensor_parameters.temperature_drift;
+                fTemperatureIncertitude -= (float)oAge.Ticks / oYearSpan.Ticks * oSpecs.sensor_parameters.temperature_drift;
+                fTemperatureTolerance += (float)oAge.Ticks / oYearSpan.Ticks * oSpecs.sensor_parameters.temperature_drift;
 
                 //Find closest humidity
                 int closestHumidity = 0;
@@ -93,8 +93,8 @@ namespace PelmeTro.Resources
                 float fHumidityTolerance = fTable;
 
                 //Update humidity tolerances with drift
-                fHumidityIncertitude -= oAge.Ticks / oYearSpan.Ticks * oSpecs.sensor_parameters.humidity_drift;
-                fHumidityTolerance += oAge.Ticks / oYearSpan.Ticks * oSpecs.sensor_parameters.humidity_drift;
+                fHumidityIncertitude -= (float)oAge.Ticks / oYearSpan.Ticks * oSpecs.sensor_parameters.humidity_drift;
+                fHumidityTolerance += (float)oAge.Ticks / oYearSpan.Ticks * oSpecs.sensor_parameters.humidity_drift;
 
                 //Prepare constants to compute tolerance
                 float a = 17.62f;
@@ -113,14 +113,13 @@ namespace PelmeTro.Resources
                 //Compute humidity incertitude
                 float fFourthDecomposition = 0;
                 // Guards against taking the log of zero or a negative value. When the lower
-                // humidity bound reaches 0 or below, that log term is left at 0.
+                // humidity bound reaches 0 or below, the whole humidity term is left at 0.
                 if (fHumidity / 100f + fHumidityIncertitude / 100f > 0)
                 {
                     fFourthDecomposition = (float)Math.Log(fHumidity / 100f + fHumidityIncertitude / 100f);
+                    fFourthDecomposition -= (float)Math.Log(fHumidity / 100f);
                 }
                 //Else humidity is 0 (Log(0) will raise NaN, so pass...)
-
-                fFourthDecomposition -= (float)Math.Log(fHumidity / 100f);
 
                 //Compute tolerances
                 float fupTD = (b * (fFourthDecomposition + fThirdDecomposition) / (a - fFourthDecomposition - fThirdDecomposition));

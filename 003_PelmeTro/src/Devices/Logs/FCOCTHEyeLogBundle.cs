@@ -109,11 +109,10 @@ namespace PelmeTro.Devices.Logs
                 throw new System.ArgumentOutOfRangeException(nameof(nLastIndex), "Last point must be greater than 0.");
             }
 
-            // nLastIndex equal to Count passes this check but is then read as
-            // PointsDateTime[nLastIndex].
-            if (nLastIndex > oLogBundle.PointsDateTime.Count)
+            // nLastIndex is read as PointsDateTime[nLastIndex], so it must stay below Count.
+            if (nLastIndex >= oLogBundle.PointsDateTime.Count)
             {
-                throw new System.ArgumentOutOfRangeException(nameof(nLastIndex), $"Last point must be lower or equal to " +
+                throw new System.ArgumentOutOfRangeException(nameof(nLastIndex), $"Last point must be lower than " +
                     $"full log points count ({oLogBundle.PointsDateTime.Count}).");
             }
 
