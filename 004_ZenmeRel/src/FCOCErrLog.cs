@@ -174,8 +174,9 @@ namespace ZenmeRel
 
             string szFileUri = this.m_szFileUri;
             // The live log is held open by this process, so a copy with "tmp" before the extension
-            // is opened instead, e.g. "App_12.err.log" becomes "App_12.errtmp.log".
-            if (m_oFileStream != null)
+            // is opened instead, e.g. "App_12.err.log" becomes "App_12.errtmp.log". A log already
+            // closed is opened directly.
+            if (m_oFileStream != null && m_oFileStream.CanRead)
             {
                 string szFileExt = System.IO.Path.GetExtension(this.m_szFileUri);
                 szFileUri = this.m_szFileUri[..^szFileExt.Length];
@@ -197,6 +198,10 @@ namespace ZenmeRel
                     return null;
                 }
 
+                // Remembered so DeleteTempFile can remove the copy later, whether or not it can be
+                // filled and opened; never the log itself.
+                this.m_szFileTempUri = szFileUri;
+
                 try
                 {
                     // Rewinding moves the shared write position; the next log write starts from
@@ -208,14 +213,11 @@ namespace ZenmeRel
                 }
                 catch (System.Exception ex)
                 {
+                    fsTempLogFile.Close();
                     Console.WriteLine("ERROR : Unable to copy log file : " + ex.Message);
                     return null;
                 }
             }
-
-            // Remembered so DeleteTempFile can remove the copy later, whether or not it could be
-            // opened; set even when the original file is opened directly.
-            this.m_szFileTempUri = szFileUri;
 
             try
             {
@@ -322,10 +324,11 @@ namespace ZenmeRel
 
             try
             {
-                HttpClient oClientHttp = new();
+                using HttpClient oClientHttp = new();
                 var message = new HttpRequestMessage(HttpMethod.Post, POSTURL + "softwares/" + m_szAppUID + "/versions/" + m_szVersion + "/error_log/");
-                // These are request options, not HTTP headers, so they are not sent on the wire.
-                message.Options.Set(new HttpRequestOptionsKey<string>("User-Agent"), userAgent);
+                // The user agent goes out as a header; the entries below are request options, not
+                // HTTP headers, so they are not sent on the wire.
+                message.Headers.TryAddWithoutValidation("User-Agent", userAgent);
                 message.Options.Set(new HttpRequestOptionsKey<string>("Connection"), "Keep-Alive");
                 message.Options.Set(new HttpRequestOptionsKey<string>("Cache-Control"), "no-cache");
                 message.Options.Set(new HttpRequestOptionsKey<string>("Content-Type"), "multipart/form-data; boundary=" + szBoundary);

@@ -225,8 +225,8 @@ namespace ZenmeRel
             base.Write(szMsg);
 
             // Fires once per writer; rotation replaces the writer, which re-arms the check on the
-            // new file.
-            if (!this.m_isFileSizeWarningDone && this.m_oFileStream.Length > FCOCErrLog.MAXFILESIZE)
+            // new file. A closed file has no length to check.
+            if (!this.m_isFileSizeWarningDone && this.m_oFileStream.CanWrite && this.m_oFileStream.Length > FCOCErrLog.MAXFILESIZE)
             {
                 this.FireFileTooBigEvtOccured("Log file  begins to be too big ! Check it now.", "Warning");
                 this.m_isFileSizeWarningDone = true;

@@ -148,9 +148,12 @@ namespace Tests.ZenmeRel
 			oLog.DeleteTempFile();
 			Assert.False(File.Exists(szCopy));
 
+			TextWriter oLogWriter = Console.Out;
 			oLog.Close();
 			Console.WriteLine("after close");
 			Assert.DoesNotContain("after close", File.ReadAllText(oLog.LogFilePath));
+			// A writer of the closed log still takes lines without throwing.
+			oLogWriter.WriteLine("late");
 		}
 
 		[Fact]
