@@ -188,13 +188,19 @@ namespace LanlaTo
             // parser. A null list disables the manufacturer filter.
             this.m_oCompanyIDList = oCompanyIDList;
             // The handler is attached only for the duration of the scan. It is removed once the
-            // awaited scan ends, whether by timeout, cancellation or stop.
+            // awaited scan ends, whether by timeout, cancellation, stop or failure.
             this.m_oAdapter.DeviceAdvertised += this.AdvertisementHandler;
-            // Duplicates are allowed so that every advertisement from a known device is reported,
-            // which keeps its RSSI and data current.
-            await this.m_oAdapter.StartScanningForDevicesAsync(scanFilterOptions: oScanFilterOptions, deviceFilter: null,
-                allowDuplicatesKey: true, cancellationToken: oCt);
-            this.m_oAdapter.DeviceAdvertised -= this.AdvertisementHandler;
+            try
+            {
+                // Duplicates are allowed so that every advertisement from a known device is
+                // reported, which keeps its RSSI and data current.
+                await this.m_oAdapter.StartScanningForDevicesAsync(scanFilterOptions: oScanFilterOptions, deviceFilter: null,
+                    allowDuplicatesKey: true, cancellationToken: oCt);
+            }
+            finally
+            {
+                this.m_oAdapter.DeviceAdvertised -= this.AdvertisementHandler;
+            }
         }
 
         public async Task StopScanningForDevicesAsync()

@@ -28,15 +28,12 @@ namespace LanlaTo
         public string? Name => m_szName;
 
         /// <summary>
-        /// -1000 marks a device with no native handle and lies far outside any real RSSI.
+        /// -1000 marks a device with no native handle and lies far outside any real RSSI. The
+        /// handle is read once, as Dispose may clear it meanwhile.
         /// </summary>
-        public int RSSI => this.m_oBleNativeDevice == null
-            ? -1000
-            : this.m_oBleNativeDevice.Rssi;
+        public int RSSI => this.m_oBleNativeDevice?.Rssi ?? -1000;
 
-        public FCOEBleDeviceState State => m_oBleNativeDevice == null
-            ? FCOEBleDeviceState.Unknown
-            : m_oBleNativeDevice.State switch
+        public FCOEBleDeviceState State => m_oBleNativeDevice?.State switch
             {
                 Plugin.BLE.Abstractions.DeviceState.Connected => FCOEBleDeviceState.Connected,
                 Plugin.BLE.Abstractions.DeviceState.Connecting => FCOEBleDeviceState.Connecting,
@@ -71,26 +68,34 @@ namespace LanlaTo
             this.m_oUpdateState = new CancellationTokenSource();
             // A background loop checks the state every 100 ms and raises StateChanged only when
             // the value differs from the last one. The first check always fires because the
-            // previous value starts as null.
+            // previous value starts as null. It holds the device only weakly, so a device that its
+            // owner drops is still finalized; the loop then ends.
+            WeakReference<FCOCBleMobileDevice> oWeakDevice = new(this);
+            CancellationTokenSource oUpdateState = this.m_oUpdateState;
             try
             {
                 Task.Run(async () =>
                 {
                     FCOEBleDeviceState? ePreviousState = null;
-                    while (!this.m_oUpdateState.Token.IsCancellationRequested)
+                    while (!oUpdateState.Token.IsCancellationRequested && oWeakDevice.TryGetTarget(out FCOCBleMobileDevice? oDevice))
                     {
-                        var eNewState = this.State;
+                        var eNewState = oDevice.State;
                         if (eNewState != ePreviousState)
                         {
-                            this.OnDeviceStateChange(eNewState);
+                            oDevice.OnDeviceStateChange(eNewState);
                             ePreviousState = eNewState;
                         }
+                        oDevice = null;
                         await Task.Delay(100);
                     }
                     // The token source is disposed by the loop itself after cancellation, so
-                    // nothing else should touch it after Cancel.
-                    this.m_oUpdateState.Dispose();
-                }, this.m_oUpdateState.Token);
+                    // nothing else should touch it after Cancel. After a collected device, the
+                    // finalizer still cancels it.
+                    if (oUpdateState.IsCancellationRequested)
+                    {
+                        oUpdateState.Dispose();
+                    }
+                }, oUpdateState.Token);
             }
             catch { }
         }
@@ -145,6 +150,10 @@ namespace LanlaTo
                 }
                 this.m_oRx = await oFRAPService.GetCharacteristicAsync(this.m_oFRAPServiceDef.UUIDRx);
                 this.m_oTx = await oFRAPService.GetCharacteristicAsync(this.m_oFRAPServiceDef.UUIDTx);
+                if (this.m_oRx == null || this.m_oTx == null)
+                {
+                    return false;
+                }
 
                 // Writes to Rx go without a response, so success means the write was queued rather
                 // than acknowledged by the device.

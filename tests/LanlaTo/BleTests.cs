@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using CalsaLix.Devices;
 using CalsaLix.Enums;
 using CalsaLix.EventArguments;
@@ -140,6 +141,25 @@ namespace Tests.LanlaTo
 			TestWait.For<FCOCComDevEventArgs>(h => oMaster.ComDevEvtOccured += h, e => e.ComState == FCOEComState.Lost,
 				() => Assert.True(m_oManager.DisconnectFromDeviceAsync(oDevice).Result));
 			Assert.Equal(FCOEPortState.Closed, oPort.State);
+		}
+
+		/// <summary>
+		/// A device made as the adapter makes one for an advertisement, then dropped without Dispose.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static WeakReference Dropped() =>
+			new(new FCOCBleMobileDevice(new SimulatedPeripheral(0x31, "Dropped", -60, null), "Dropped", ms_aucCompanyId, null!, FCOCBleFRAPPeripheral.ServiceDef));
+
+		[Fact]
+		public void ADroppedDeviceIsCollected()
+		{
+			WeakReference oDevice = Dropped();
+			TestWait.Until(() =>
+			{
+				GC.Collect();
+				GC.WaitForPendingFinalizers();
+				return !oDevice.IsAlive;
+			});
 		}
 
 		[Fact]
