@@ -255,7 +255,7 @@ namespace Tests.CalsaLix
 		}
 
 		[Fact]
-		public void SlaveSkipsFramesForOthersWithBadChecksumOrAnUnknownCode()
+		public void SlaveSkipsForeignBadOrUnknownFramesAndStopsWhenDisposed()
 		{
 			m_oSlave.AddRegister("Value", 4, 2, FCOERegisterAccessType.R, FCOERegisterDataType.UINT, 9UL);
 			m_oMaster.AddRegister("Value", 4, 2, FCOERegisterAccessType.R, FCOERegisterDataType.UINT, false);
@@ -268,6 +268,13 @@ namespace Tests.CalsaLix
 			foreach (byte[] aucFrame in new[] { aucForeign, aucCorrupt, aucUnknown })
 				Assert.True(m_oLink.MasterEnd.PutData(aucFrame, 0, aucFrame.Length));
 			Assert.Equal(9UL, Read("Value").Data);
+
+			// Disposed, the slave reads no more.
+			m_oSlave.Dispose();
+			Thread.Sleep(100);
+			Assert.True(m_oLink.MasterEnd.PutData(aucForeign, 0, aucForeign.Length));
+			Thread.Sleep(200);
+			Assert.Equal(aucForeign.Length, m_oLink.SlaveEnd.GetData(new byte[16], 0, 16));
 		}
 	}
 }
