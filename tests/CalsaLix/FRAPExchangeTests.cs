@@ -165,10 +165,12 @@ namespace Tests.CalsaLix
 		[Fact]
 		public void DebugLogHoldsTheSentAndReceivedFrames()
 		{
-			string szLogFile = Path.Combine(Path.GetTempPath(), $"frap-{Guid.NewGuid()}.txt");
+			// A name without a folder is placed in the documents folder.
+			string szLogName = $"frap-{Guid.NewGuid()}.txt";
+			string szLogFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), szLogName);
 			m_oSlave.AddRegister("Value", 4, 2, FCOERegisterAccessType.R, FCOERegisterDataType.UINT, 9UL);
 			m_oMaster.AddRegister("Value", 4, 2, FCOERegisterAccessType.R, FCOERegisterDataType.UINT, false);
-			m_oMaster.SetDebugLogEnabled(true, szLogFile);
+			m_oMaster.SetDebugLogEnabled(true, szLogName);
 			Open();
 			Read("Value");
 			TestWait.Until(() => File.ReadAllText(szLogFile).Contains("Rec FRAP packet from 0x55"));
