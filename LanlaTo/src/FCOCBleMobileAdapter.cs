@@ -29,12 +29,12 @@ namespace LanlaTo
                     ? FCOEBleState.Unknown
                     : this.m_oBLE.State switch
                     {
-                        Plugin.BLE.Abstractions.Contracts.BluetoothState.Off => FCOEBleState.Off,
-                        Plugin.BLE.Abstractions.Contracts.BluetoothState.On => FCOEBleState.On,
-                        Plugin.BLE.Abstractions.Contracts.BluetoothState.TurningOff => FCOEBleState.TurningOff,
-                        Plugin.BLE.Abstractions.Contracts.BluetoothState.TurningOn => FCOEBleState.TurningOn,
-                        Plugin.BLE.Abstractions.Contracts.BluetoothState.Unauthorized => FCOEBleState.UnAuthorized,
-                        Plugin.BLE.Abstractions.Contracts.BluetoothState.Unavailable => FCOEBleState.Unavailable,
+                        BluetoothState.Off => FCOEBleState.Off,
+                        BluetoothState.On => FCOEBleState.On,
+                        BluetoothState.TurningOff => FCOEBleState.TurningOff,
+                        BluetoothState.TurningOn => FCOEBleState.TurningOn,
+                        BluetoothState.Unauthorized => FCOEBleState.UnAuthorized,
+                        BluetoothState.Unavailable => FCOEBleState.Unavailable,
                         _ => FCOEBleState.Unknown,
                     };
         }
@@ -248,10 +248,9 @@ namespace LanlaTo
             FCOCBleAdvertisementAbstract? oBleTagAdv = null;
             string? szId = null;
             var aucCompanyId = new byte[] { };
-            var szData = "";
             // szData is only assembled for the trace line. It does not affect which devices are
             // reported.
-            szData += $"Adv {e!.Device.Id}: {e.Device.AdvertisementRecords.Count} rec :";
+            var szData = $"Adv {e!.Device.Id}: {e.Device.AdvertisementRecords.Count} rec :";
             foreach (var r in e.Device.AdvertisementRecords!)
             {
                 switch (r.Type)
@@ -312,7 +311,7 @@ namespace LanlaTo
             {
                 // The complete local name in the advertisement takes precedence over the name the
                 // platform reports.
-                szId ??= e.Device.Name == null ? "" : e.Device.Name;
+                szId ??= e.Device.Name ?? "";
 
                 // An advertisement with no name is never reported, even if its data was
                 // recognised.

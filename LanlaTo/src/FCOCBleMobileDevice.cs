@@ -35,10 +35,10 @@ namespace LanlaTo
 
         public FCOEBleDeviceState State => m_oBleNativeDevice?.State switch
             {
-                Plugin.BLE.Abstractions.DeviceState.Connected => FCOEBleDeviceState.Connected,
-                Plugin.BLE.Abstractions.DeviceState.Connecting => FCOEBleDeviceState.Connecting,
-                Plugin.BLE.Abstractions.DeviceState.Disconnected => FCOEBleDeviceState.Disconnected,
-                Plugin.BLE.Abstractions.DeviceState.Limited => FCOEBleDeviceState.Limited,
+                DeviceState.Connected => FCOEBleDeviceState.Connected,
+                DeviceState.Connecting => FCOEBleDeviceState.Connecting,
+                DeviceState.Disconnected => FCOEBleDeviceState.Disconnected,
+                DeviceState.Limited => FCOEBleDeviceState.Limited,
                 _ => FCOEBleDeviceState.Unknown,
             };
 
