@@ -38,7 +38,7 @@ namespace ZenmeRel
         private string? m_szFileUri = null;
         private string? m_szFileTempUri = null;
 
-        private readonly string m_szErrorApp, m_szAppName, m_szAppUID, m_szVersion, m_szSource;
+        private readonly string m_szFullVersion, m_szAppName, m_szAppUID, m_szVersion, m_szSource;
         private readonly Assembly m_oMainAssembly;
         private readonly string? m_szSaveDirectory;
         private readonly FCOEErrTypes m_eErrorType;
@@ -72,7 +72,7 @@ namespace ZenmeRel
             m_szVersion = ms_oVersionRegex.Match(szVersion).Groups[1].Captures[0].Value;
             m_oMainAssembly = oMainAssembly ?? throw new ArgumentNullException(nameof(oMainAssembly));
             // Keeps the full, unstripped version string, unlike m_szVersion.
-            m_szErrorApp = szVersion;
+            m_szFullVersion = szVersion;
             m_szSaveDirectory = szSaveDirectory;
             m_eErrorType = eErrorType;
 

@@ -103,8 +103,8 @@ namespace ZenmeRel
                     szMessageType += Environment.NewLine;
 
                     // ASCII encoding turns non-ASCII characters into '?'.
-                    this.m_oStream.Write(new ReadOnlySpan<byte>(Encoding.ASCII.GetBytes(szMessageType)));
-                    this.m_oAltStream?.Write(new ReadOnlySpan<byte>(Encoding.ASCII.GetBytes(szMessageType)));
+                    this.m_oStream.Write(Encoding.ASCII.GetBytes(szMessageType));
+                    this.m_oAltStream?.Write(Encoding.ASCII.GetBytes(szMessageType));
 
                     try
                     {
@@ -121,7 +121,7 @@ namespace ZenmeRel
 
                 // Trimming the start drops the handled newline, and leading spaces of the next
                 // buffered line, but keeps that line's own newline.
-                this.m_szCurrentMsg = this.m_szCurrentMsg.Substring(nEol, this.m_szCurrentMsg.Length - nEol).TrimStart();
+                this.m_szCurrentMsg = this.m_szCurrentMsg.Substring(nEol).TrimStart();
             }
         }
 
@@ -210,10 +210,7 @@ namespace ZenmeRel
         private bool m_isHasBeenUsed = false;
         private bool m_isFileSizeWarningDone = false;
 
-        public FCOCErrFileStreamWriter(string szType, FileStream oFileStream) : this(szType, oFileStream, null)
-        {
-            this.m_oFileStream = oFileStream;
-        }
+        public FCOCErrFileStreamWriter(string szType, FileStream oFileStream) : this(szType, oFileStream, null) { }
 
         public FCOCErrFileStreamWriter(string szType, FileStream oFileStream, Stream? oAltStream) : base(szType, oFileStream, oAltStream)
         {
