@@ -13,13 +13,11 @@ namespace CalsaLix.Devices
     public class FCOCRAPDevice : FCOCDevice, FCOIRAPDevice
     {
         /// <summary>
-        /// This is the largest frame length that fits in the single-byte size form (7 bits). It
-        /// also serves as the 0x80 flag for the extended size.
+        /// Initial packet size, and the largest buffer size the constructor accepts.
         /// </summary>
         private const int INITMAXPACKETSIZE = 128;
         /// <summary>
-        /// Besides the routing timeout, the value 255 is used as the address limit and as a byte
-        /// mask.
+        /// Routing timeout of a sub-device created without one.
         /// </summary>
         public const int DEFAULTROUTINGTIMEOUT = 255;
         private readonly int m_nLocalAddress;
@@ -66,7 +64,7 @@ namespace CalsaLix.Devices
             get => m_nRemoteAddress;
             set
             {
-                if (value < 0 || value > DEFAULTROUTINGTIMEOUT)
+                if (value < 0 || value > 255)
                     throw new ArgumentException("Remote address must be between 0 and 255 !");
                 m_nRemoteAddress = value;
             }
@@ -81,9 +79,9 @@ namespace CalsaLix.Devices
             // The buffer size given here may not exceed 128 bytes.
             if (nBufferSize > INITMAXPACKETSIZE) throw new ArgumentException("This FRAP protocol implementation need an initial packet size not greater than " + INITMAXPACKETSIZE.ToString() + " bytes!");
             // Address 0 is reserved for the remote side, so the local address must be 1-255.
-            if (nLocalAddress < 1 || nLocalAddress > DEFAULTROUTINGTIMEOUT)
+            if (nLocalAddress < 1 || nLocalAddress > 255)
                 throw new ArgumentException("Local address must be between 1 and 255 !");
-            if (nRemoteAddress < 0 || nRemoteAddress > DEFAULTROUTINGTIMEOUT)
+            if (nRemoteAddress < 0 || nRemoteAddress > 255)
                 throw new ArgumentException("Remote address must be between 0 and 255 !");
             m_nLocalAddress = nLocalAddress;
             m_nRemoteAddress = nRemoteAddress;
@@ -119,14 +117,14 @@ namespace CalsaLix.Devices
         {
             // Nested devices are given 255 as their local address. Their answers are matched
             // without address checks.
-            FCOCRAPDevice subDevice = new(nNumberOfRegisters, INITMAXPACKETSIZE, null!, DEFAULTROUTINGTIMEOUT, nSubAddress, nInterface, true, 
+            FCOCRAPDevice subDevice = new(nNumberOfRegisters, INITMAXPACKETSIZE, null!, 255, nSubAddress, nInterface, true, 
                                             nParentMaxBufferSize: -1, nTimeout: m_nTimeout);
             if (m_oNestedDevicesList.TryAdd(szNestedDeviceName, subDevice) == false) throw new ArgumentException("An nested device with Key = " + szNestedDeviceName + " already exists.");
             return subDevice;
         }
         public FCOCDevice AddSubDevice(string szNestedDeviceName, int nSubAddress, int nNumberOfRegisters, int nInterface, int nTimeout)
         {
-            FCOCRAPDevice subDevice = new(nNumberOfRegisters, INITMAXPACKETSIZE, null!, DEFAULTROUTINGTIMEOUT, nSubAddress, nInterface, true, 
+            FCOCRAPDevice subDevice = new(nNumberOfRegisters, INITMAXPACKETSIZE, null!, 255, nSubAddress, nInterface, true, 
                                             nParentMaxBufferSize: -1, nTimeout: nTimeout);
             return m_oNestedDevicesList.TryAdd(szNestedDeviceName, subDevice) == false ? throw new ArgumentException("An nested device with Key = " + szNestedDeviceName + " already exists.", nameof(szNestedDeviceName)) : subDevice;
         }
@@ -211,19 +209,19 @@ namespace CalsaLix.Devices
             }
         }
         /// <summary>
-        /// Returns [size, index just past the size bytes]. The value 255 is used here as a byte
-        /// mask. A first byte above 127 means the size continues in the next byte: 0x85 then 0x02
-        /// gives 5 + 2 * 128 = 261, and the returned index moves past both bytes.
+        /// Returns [size, index just past the size bytes]. A first byte above 127 means the size
+        /// continues in the next byte: 0x85 then 0x02 gives 5 + 2 * 128 = 261, and the returned
+        /// index moves past both bytes.
         /// </summary>
         private static int[] GetDataSize(byte[] aucBuffer, int nDataSizeIndex)
         {
-            int nDataSize = aucBuffer[nDataSizeIndex++] & DEFAULTROUTINGTIMEOUT;
+            int nDataSize = aucBuffer[nDataSizeIndex++] & 0xFF;
             if (nDataSize > 127) //0x7f
             { // if size is bigger than 127, we use extended size
                 // A set high bit in the second size byte would mean the length needs more than 14
                 // bits, which is beyond 16383.
-                if ((aucBuffer[nDataSizeIndex] & INITMAXPACKETSIZE) == INITMAXPACKETSIZE) Console.Error.WriteLine("FCOCRAPDevice error : Packet size > 16383");
-                nDataSize = (nDataSize & 127) + ((aucBuffer[nDataSizeIndex++] & DEFAULTROUTINGTIMEOUT) * INITMAXPACKETSIZE); //0x80
+                if ((aucBuffer[nDataSizeIndex] & 0x80) == 0x80) Console.Error.WriteLine("FCOCRAPDevice error : Packet size > 16383");
+                nDataSize = (nDataSize & 127) + ((aucBuffer[nDataSizeIndex++] & 0xFF) * 0x80);
             }
             int[] aiRetVal = [nDataSize, nDataSizeIndex];
             return aiRetVal;
@@ -397,7 +395,7 @@ namespace CalsaLix.Devices
                 // Lengths under 128 fit in one size byte, so everything after the reserved
                 // extended-size slot is shifted down by one. In the example above the frame ends
                 // at offset 8, with byte 2 set to 6 and no extended byte.
-                if (nLength < INITMAXPACKETSIZE)
+                if (nLength < 0x80)
                 {
                     for (int i = nInitialTxStartIndex + 4; i < nBufferOffset; i++) aucBuffer[i - 1] = aucBuffer[i];
                     nBufferOffset--;
@@ -408,7 +406,7 @@ namespace CalsaLix.Devices
                     // Longer lengths use two size bytes: the low 7 bits with the high bit set,
                     // then the next 7 bits. For example, 300 is written as 0xAC followed by 0x02,
                     // and 0x2C + 2 * 128 = 300.
-                    aucBuffer[nInitialTxStartIndex + 2] = (byte)((byte)nLength | INITMAXPACKETSIZE); // 0x80);
+                    aucBuffer[nInitialTxStartIndex + 2] = (byte)((byte)nLength | 0x80);
                     aucBuffer[nInitialTxStartIndex + 3] = (byte)((nLength >> 7) & 0x7f);
                 }
                 if (nLength > 16383) Console.Error.WriteLine("FCORAPDevice: Packet size is > 16383 !");
@@ -420,7 +418,7 @@ namespace CalsaLix.Devices
                 // The checksum is the low byte of the sum of every byte from the frame start
                 // through the end marker. It is appended as the last byte.
                 for (int i = nInitialTxStartIndex; i < nBufferOffset; i++) nChecksum += aucBuffer[i];
-                aucBuffer[nBufferOffset++] = (byte)(nChecksum & DEFAULTROUTINGTIMEOUT);
+                aucBuffer[nBufferOffset++] = (byte)(nChecksum & 0xFF);
             }
             // NotFinished is true while requests remain queued. The caller then sends another
             // frame before moving on to nested and other devices.
@@ -448,9 +446,9 @@ namespace CalsaLix.Devices
             { // Disable Local &&Remote Addr checking for nested device
                 int nInitialStartIndex = nBufferOffset;
                 int nDataSize = aucBuffer[nInitialStartIndex + 2] & 0x7F;
-                if ((aucBuffer[nInitialStartIndex + 2] & INITMAXPACKETSIZE) != 0)
+                if ((aucBuffer[nInitialStartIndex + 2] & 0x80) != 0)
                 {
-                    nDataSize += aucBuffer[nInitialStartIndex + 3] * INITMAXPACKETSIZE;  // "Hi byte" of data size is here
+                    nDataSize += aucBuffer[nInitialStartIndex + 3] * 0x80;  // "Hi byte" of data size is here
                     nBufferOffsetDelta = 4;    // Start '0xFF' + '0xFF'+ size + extendedsize
                 }
                 if (nDataSize > 16383)
@@ -463,13 +461,13 @@ namespace CalsaLix.Devices
                 // lies inside the buffer.
                 if (nBytesReceived >= nDataSize + 3 && nInitialStartIndex + nDataSize + nBufferOffsetDelta <= aucBuffer.Length)
                 {    // + 3 because we need to have checksum byte
-                    int checksum = 0;
+                    int nChecksum = 0;
                     // The checksum covers every byte from the frame start up to the byte before
                     // the checksum itself.
                     for (int nIndex = nInitialStartIndex; nIndex < nInitialStartIndex + nDataSize + nBufferOffsetDelta - 1; nIndex++)
-                        checksum += aucBuffer[nIndex] & 0xFF;    // Since the protocol cannot handle packets bigger than 16383, we don't need to add the high Byte of the data size.
+                        nChecksum += aucBuffer[nIndex] & 0xFF;    // Since the protocol cannot handle packets bigger than 16383, we don't need to add the high Byte of the data size.
 
-                    if (aucBuffer[nInitialStartIndex + nDataSize + nBufferOffsetDelta - 1] == (byte)checksum)
+                    if (aucBuffer[nInitialStartIndex + nDataSize + nBufferOffsetDelta - 1] == (byte)nChecksum)
                     {
                         nBufferOffset += nBufferOffsetDelta;
                         // Routed answers (0xD0-0xD7) and answers addressed to this device are
@@ -589,9 +587,9 @@ namespace CalsaLix.Devices
                                                         // in one or two bytes.
                                                         int nNestedInterface = aucBuffer[nIndex++] & 0x0F;
                                                         int nNestedDataSize = aucBuffer[nIndex] & 0x7F;
-                                                        if ((aucBuffer[nIndex++] & INITMAXPACKETSIZE) != 0)
+                                                        if ((aucBuffer[nIndex++] & 0x80) != 0)
                                                         {
-                                                            nNestedDataSize += aucBuffer[nIndex++] * INITMAXPACKETSIZE;    // "Hi byte" of data size is here
+                                                            nNestedDataSize += aucBuffer[nIndex++] * 0x80;    // "Hi byte" of data size is here
                                                         }
                                                         lock (m_oNestedDevicesList)
                                                         {
@@ -738,13 +736,12 @@ namespace CalsaLix.Devices
                                                 // is removed too, else it is written in two bytes.
                                                 // nNewDataOffset counts how far the inner data must
                                                 // move down, either 1 or 2.
-                                                if (nDataSize < INITMAXPACKETSIZE)
+                                                if (nDataSize < 0x80)
                                                 {
-                                                    int nNewDataOffset = 0;
-                                                    nNewDataOffset++;
+                                                    int nNewDataOffset = 1;
                                                     aucBuffer[nIndexData - 2] = (byte)(nDataSize & 0x7F);
                                                     nDataSize = (oGNPResult.BufferOffset - 3) - nTmpBufferOffset;
-                                                    if (nDataSize < INITMAXPACKETSIZE)
+                                                    if (nDataSize < 0x80)
                                                     {
                                                         nNewDataOffset++;
                                                         aucBuffer[nTmpBufferOffset + 2] = (byte)(nDataSize & 0x7F);
@@ -753,7 +750,7 @@ namespace CalsaLix.Devices
                                                     else
                                                     {
                                                         // The outer frame keeps the two-byte size form.
-                                                        aucBuffer[nTmpBufferOffset + 2] = (byte)(nDataSize | INITMAXPACKETSIZE);
+                                                        aucBuffer[nTmpBufferOffset + 2] = (byte)(nDataSize | 0x80);
                                                         aucBuffer[nTmpBufferOffset + 3] = (byte)((nDataSize >> 7) & 0x7F);
                                                     }
                                                     for (int i = nIndexData; i < oGNPResult.BufferOffset; i++) aucBuffer[i - nNewDataOffset] = aucBuffer[i];
@@ -764,11 +761,11 @@ namespace CalsaLix.Devices
                                                     // With an inner frame of 128 bytes or more, both
                                                     // size fields keep the two-byte form and nothing is
                                                     // shifted.
-                                                    aucBuffer[nIndexData - 2] = (byte)(nDataSize | INITMAXPACKETSIZE);
+                                                    aucBuffer[nIndexData - 2] = (byte)(nDataSize | 0x80);
                                                     aucBuffer[nIndexData - 1] = (byte)((nDataSize >> 7) & 0x7F);
                                                     if (nDataSize > 16383) Console.Error.WriteLine("Size of Message to Route is bigger than 16383");
                                                     nDataSize = (oGNPResult.BufferOffset - 2) - nTmpBufferOffset;
-                                                    aucBuffer[nTmpBufferOffset + 2] = (byte)(nDataSize | INITMAXPACKETSIZE);
+                                                    aucBuffer[nTmpBufferOffset + 2] = (byte)(nDataSize | 0x80);
                                                     aucBuffer[nTmpBufferOffset + 3] = (byte)((nDataSize >> 7) & 0x7F);
                                                     if (nDataSize > 16383) 
                                                         Console.Error.WriteLine("Size of Message to send is bigger than 16383");
@@ -781,7 +778,7 @@ namespace CalsaLix.Devices
                                                 oGNPResult.ExpectedReturnBufSize += 9;
                                                 var nChecksum = 0;
                                                 for (int i = nTmpBufferOffset; i < oGNPResult.BufferOffset; i++) nChecksum += aucBuffer[i];
-                                                aucBuffer[oGNPResult.BufferOffset++] = (byte)(nChecksum & DEFAULTROUTINGTIMEOUT);
+                                                aucBuffer[oGNPResult.BufferOffset++] = (byte)(nChecksum & 0xFF);
                                                 // NotFinished stays true while the current nested
                                                 // device still has queued requests or further nested
                                                 // devices follow. The index only advances once a
@@ -973,11 +970,11 @@ namespace CalsaLix.Devices
                         {    // If we have data to send
                             // RetryCount counts extra attempts beyond the first one, so 0 means a
                             // single send.
-                            uint tryCount = RetryCount + 1;
+                            uint unTryCount = RetryCount + 1;
                             // The answer is read into the same buffer, so a retry sends this copy
                             // of the request.
                             byte[] aucRequest = aucBuffer[..nBufferOffset];
-                            while (tryCount > 0 & isComConnected)
+                            while (unTryCount > 0 & isComConnected)
                             {
                                 if (m_oComPort == null || m_oComPort.State != FCOEPortState.Open)
                                 {
@@ -1030,14 +1027,14 @@ namespace CalsaLix.Devices
                                         }
                                         else
                                         {
-                                            if (tryCount > 1)
+                                            if (unTryCount > 1)
                                             {    // After the last try, we consider the manager doesn't have information to send and loop should stop
                                                 Console.WriteLine("FCOCRAPDevice : Retry to Send");
                                                 if (m_isDebugLogEnabled) WriteComLog("Retry to send !", aucRequest, 0, nBufferOffset, false);
                                             }
                                             else
                                             {
-                                                Console.Error.WriteLine($"Timeout for ID={m_nFrameID - 1 & DEFAULTROUTINGTIMEOUT:X2}");
+                                                Console.Error.WriteLine($"Timeout for ID={m_nFrameID - 1 & 0xFF:X2}");
                                                 NotifyComDevEvtOccured(FCOEComState.Timeout);
                                             }
                                         }
@@ -1058,7 +1055,7 @@ namespace CalsaLix.Devices
                                         continue;
                                     }
                                 }
-                                tryCount--;
+                                unTryCount--;
                             }
                         }
                         // While a device still has queued requests, the next packet is sent
