@@ -224,15 +224,14 @@ namespace CalsaLix.Tools
                     case EBinFileType.nBIN_PIC:
                     case EBinFileType.nBIN_ARM32:
                     case EBinFileType.nBIN_ARM_MIMXRT:
-                        // Versions are stored as major << 16 | minor. The 16-bit shift reuses
-                        // ENDPATTERNLENGTH, so 0x00030004 prints as 3.4.
-                        return (m_lFileVersion >> (ENDPATTERNLENGTH)).ToString() + "." + (m_lFileVersion & 0xFFFF).ToString();
+                        // Versions are stored as major << 16 | minor, so 0x00030004 prints as 3.4.
+                        return (m_lFileVersion >> 16).ToString() + "." + (m_lFileVersion & 0xFFFF).ToString();
                     case EBinFileType.nBIN_LTBGBL:
                         {
                             // The 0x80 mode bit is removed so little and big builds print the same
                             // version.
                             int nTmp = (int)(m_anFileVersionLTBG[0] & 0xFFFFFF7F); // Masque BootMode
-                            return "LT : " + (nTmp >> (ENDPATTERNLENGTH)).ToString() + "." + (nTmp & 0xFFFF).ToString();
+                            return "LT : " + (nTmp >> 16).ToString() + "." + (nTmp & 0xFFFF).ToString();
                         }
                     default:
                         return "--.--";
@@ -248,7 +247,7 @@ namespace CalsaLix.Tools
                 return m_eBinType switch
                 {
                     EBinFileType.nBIN_PIC or EBinFileType.nBIN_ARM32 or EBinFileType.nBIN_ARM_MIMXRT => "",
-                    EBinFileType.nBIN_LTBGBL => "BG : " + (m_anFileVersionLTBG[1] >> (ENDPATTERNLENGTH)).ToString() + "." + (m_anFileVersionLTBG[1] & 0xFFFF).ToString(),
+                    EBinFileType.nBIN_LTBGBL => "BG : " + (m_anFileVersionLTBG[1] >> 16).ToString() + "." + (m_anFileVersionLTBG[1] & 0xFFFF).ToString(),
                     _ => string.Empty,
                 };
             }
@@ -294,10 +293,10 @@ namespace CalsaLix.Tools
             }
 
             m_aucFlashPointer = new byte[6];
-            m_aucFlashData0 = new byte[ENDPATTERNLENGTH];
-            m_aucFlashData1 = new byte[ENDPATTERNLENGTH];
-            m_aucFlashData2 = new byte[ENDPATTERNLENGTH];
-            m_aucFlashData3 = new byte[ENDPATTERNLENGTH];
+            m_aucFlashData0 = new byte[16];
+            m_aucFlashData1 = new byte[16];
+            m_aucFlashData2 = new byte[16];
+            m_aucFlashData3 = new byte[16];
 
             m_oAskToDowngrade = oAskDelegate;
             m_oAskUpdateLittleCode = oAskUpdateLittleCode;
@@ -326,15 +325,15 @@ namespace CalsaLix.Tools
             // Room for the longest signature and its terminator.
             byte[] aucSignaturesx86 = new byte[ms_aszSignatures.Max(szSignature => szSignature.Length) + 1];
             bool isSignTablePresent = false;
-            byte[] aucBuf = new byte[ENDPATTERNLENGTH];
+            byte[] aucBuf = new byte[16];
 
             oBinFile.Seek(0, SeekOrigin.Begin);
-            oBinFile.Read(aucBuf, 0, ENDPATTERNLENGTH);
-            var PLEncoder = new UTF8Encoding();
+            oBinFile.Read(aucBuf, 0, 16);
+            var oEncoding = new UTF8Encoding();
 
             // A file may start with a 16-byte table: the text "SignatureTable" plus a 16-bit
             // version.
-            if (PLEncoder.GetString(aucBuf, 0, 14) == "SignatureTable")
+            if (oEncoding.GetString(aucBuf, 0, 14) == "SignatureTable")
             {
                 int nSignAddr;
                 ushort usSignTableVersion = BitConverter.ToUInt16(aucBuf, 14);
@@ -348,15 +347,15 @@ namespace CalsaLix.Tools
                         oBinFile.Read(aucBuf, 0, 8);
                         nSignAddr = BitConverter.ToInt32(aucBuf, 4);
 
-                        if (PLEncoder.GetString(aucBuf, 0, 4) == "LT :")
+                        if (oEncoding.GetString(aucBuf, 0, 4) == "LT :")
                         {
                             anSignaturesAdd[(int)ESignatures.nSIGN_5COLT] = nSignAddr;
                         }
-                        else if (PLEncoder.GetString(aucBuf, 0, 4) == "BG :")
+                        else if (oEncoding.GetString(aucBuf, 0, 4) == "BG :")
                         {
                             anSignaturesAdd[(int)ESignatures.nSIGN_5COBG] = nSignAddr;
                         }
-                        else if (PLEncoder.GetString(aucBuf, 0, 4) == "BL :")
+                        else if (oEncoding.GetString(aucBuf, 0, 4) == "BL :")
                         {
                             anSignaturesAdd[(int)ESignatures.nSIGN_5COBL] = nSignAddr;
                         }
@@ -383,7 +382,7 @@ namespace CalsaLix.Tools
 
                         // Each table address must point at the expected signature text. The byte
                         // after it is the processor code, and the first mismatch stops the check.
-                        if (PLEncoder.GetString(aucSignaturesx86, 0, ms_aszSignatures[i].Length) == ms_aszSignatures[i])
+                        if (oEncoding.GetString(aucSignaturesx86, 0, ms_aszSignatures[i].Length) == ms_aszSignatures[i])
                         {
                             aucProcessor[i] = (byte)oBinFile.ReadByte();
                             nTreatedSign++;
@@ -414,7 +413,7 @@ namespace CalsaLix.Tools
                         oBinFile.Seek(i, SeekOrigin.Begin);
                         oBinFile.Read(aucSignaturesx86, 0, ms_aszSignatures[j].Length);
                         aucSignaturesx86[ms_aszSignatures[j].Length] = 0;
-                        if (PLEncoder.GetString(aucSignaturesx86, 0, ms_aszSignatures[j].Length) == ms_aszSignatures[j])
+                        if (oEncoding.GetString(aucSignaturesx86, 0, ms_aszSignatures[j].Length) == ms_aszSignatures[j])
                         {
                             anSignaturesAdd[j] = i;
                             aucProcessor[j] = (byte)oBinFile.ReadByte();
@@ -605,10 +604,10 @@ namespace CalsaLix.Tools
             {
                 // Otherwise each pair of bytes is packed as major << 16 | minor. With bytes 4..7 =
                 // 01 02 03 04, the hardware version is 0x00010002 and the minimum version is
-                // 0x00030004. The 16-bit shift comes from ENDPATTERNLENGTH.
-                unHWVer = Convert.ToUInt32(aucBufHeaderData[4] << (ENDPATTERNLENGTH) & 0x00FF0000);
+                // 0x00030004.
+                unHWVer = Convert.ToUInt32(aucBufHeaderData[4] << 16 & 0x00FF0000);
                 unHWVer += Convert.ToUInt32(aucBufHeaderData[5] & 0x000000FF);
-                unMinVersion = Convert.ToUInt32(aucBufHeaderData[6] << (ENDPATTERNLENGTH) & 0x00FF0000);
+                unMinVersion = Convert.ToUInt32(aucBufHeaderData[6] << 16 & 0x00FF0000);
                 unMinVersion += Convert.ToUInt32(aucBufHeaderData[7] & 0x000000FF);
             }
 
@@ -624,9 +623,9 @@ namespace CalsaLix.Tools
             }
             else
             {
-                unMinHWVer = Convert.ToUInt32(aucBufHeaderData[8] << (ENDPATTERNLENGTH) & 0x00FF0000);
+                unMinHWVer = Convert.ToUInt32(aucBufHeaderData[8] << 16 & 0x00FF0000);
                 unMinHWVer += Convert.ToUInt32(aucBufHeaderData[9] & 0x000000FF);
-                unHWVersion = Convert.ToUInt32(aucBufHeaderData[10] << (ENDPATTERNLENGTH) & 0x00FF0000);
+                unHWVersion = Convert.ToUInt32(aucBufHeaderData[10] << 16 & 0x00FF0000);
                 unHWVersion += Convert.ToUInt32(aucBufHeaderData[11] & 0x000000FF);
             }
 
@@ -656,9 +655,9 @@ namespace CalsaLix.Tools
             {
                 // Here the high byte of each pair comes second: byte 7 is the major and byte 6 the
                 // minor.
-                unMinHWVer = Convert.ToUInt32(aucBufHeaderData[7] << (ENDPATTERNLENGTH) & 0x00FF0000);
+                unMinHWVer = Convert.ToUInt32(aucBufHeaderData[7] << 16 & 0x00FF0000);
                 unMinHWVer += Convert.ToUInt32(aucBufHeaderData[6] & 0x000000FF);
-                unVersion = Convert.ToUInt32(aucBufHeaderData[5] << (ENDPATTERNLENGTH) & 0x00FF0000);
+                unVersion = Convert.ToUInt32(aucBufHeaderData[5] << 16 & 0x00FF0000);
                 unVersion += Convert.ToUInt32(aucBufHeaderData[4] & 0x000000FF);
             }
             if (aucBufHeaderData[11] == 0)
@@ -668,9 +667,9 @@ namespace CalsaLix.Tools
             }
             else
             {
-                unHWVersion = Convert.ToUInt32(aucBufHeaderData[11] << (ENDPATTERNLENGTH) & 0x00FF0000);
+                unHWVersion = Convert.ToUInt32(aucBufHeaderData[11] << 16 & 0x00FF0000);
                 unHWVersion += Convert.ToUInt32(aucBufHeaderData[10] & 0x000000FF);
-                unMinVersion = Convert.ToUInt32(aucBufHeaderData[9] << (ENDPATTERNLENGTH) & 0x00FF0000);
+                unMinVersion = Convert.ToUInt32(aucBufHeaderData[9] << 16 & 0x00FF0000);
                 unMinVersion += Convert.ToUInt32(aucBufHeaderData[8] & 0x000000FF);
             }
 
@@ -693,14 +692,14 @@ namespace CalsaLix.Tools
 
                 // LTBGBL headers use the same little-endian pair layout, once for LT (index 0) and
                 // once for BG (index 1).
-                aunVersion[i] = Convert.ToUInt32(aucBufHeaderData[i][7] << (ENDPATTERNLENGTH) & 0x00FF0000);
+                aunVersion[i] = Convert.ToUInt32(aucBufHeaderData[i][7] << 16 & 0x00FF0000);
                 aunVersion[i] += Convert.ToUInt32(aucBufHeaderData[i][6] & 0x000000FF);
-                aunMinHWVer[i] = Convert.ToUInt32(aucBufHeaderData[i][5] << (ENDPATTERNLENGTH) & 0x00FF0000);
+                aunMinHWVer[i] = Convert.ToUInt32(aucBufHeaderData[i][5] << 16 & 0x00FF0000);
                 aunMinHWVer[i] += Convert.ToUInt32(aucBufHeaderData[i][4] & 0x000000FF);
 
-                aunMinVersion[i] = Convert.ToUInt32(aucBufHeaderData[i][11] << (ENDPATTERNLENGTH) & 0x00FF0000);
+                aunMinVersion[i] = Convert.ToUInt32(aucBufHeaderData[i][11] << 16 & 0x00FF0000);
                 aunMinVersion[i] += Convert.ToUInt32(aucBufHeaderData[i][10] & 0x000000FF);
-                aunHWVer[i] = Convert.ToUInt32(aucBufHeaderData[i][9] << (ENDPATTERNLENGTH) & 0x00FF0000);
+                aunHWVer[i] = Convert.ToUInt32(aucBufHeaderData[i][9] << 16 & 0x00FF0000);
                 aunHWVer[i] += Convert.ToUInt32(aucBufHeaderData[i][8] & 0x000000FF);
             }
 
@@ -936,12 +935,9 @@ namespace CalsaLix.Tools
                             return false;
                         }
 
-                        if (m_oDevice is FCOCRAPDevice)
+                        if (m_oDevice is FCOCRAPDevice oRAPDevice)
                         {
-                            var device = m_oDevice as FCOCRAPDevice;
-
-                            var com = device.GetCommunicationPort();
-                            if (com is FCOCPortBLE)
+                            if (oRAPDevice.GetCommunicationPort() is FCOCPortBLE)
                             {
                                 isBleDevice = true;
                             }
@@ -1211,10 +1207,10 @@ namespace CalsaLix.Tools
                                     // If the little code already on the device has the same
                                     // version as the file's, the callback may skip reflashing it
                                     // and go straight to the big code.
-                                    var ncBigVersion = (int)(m_anFileVersionLTBG[0] & 0xFFFFFF7F); // Masque BootMode
-                                    var ncLittleVersion = (int)(m_nDeviceFWVersion & 0xFFFFFF7F); // Masque BootMode
+                                    int nBigVersion = (int)(m_anFileVersionLTBG[0] & 0xFFFFFF7F); // Masque BootMode
+                                    int nLittleVersion = (int)(m_nDeviceFWVersion & 0xFFFFFF7F); // Masque BootMode
                                     m_nUpgrateTimeOut = TIMEOUT;
-                                    if (ncBigVersion == ncLittleVersion && m_oAskUpdateLittleCode != null)
+                                    if (nBigVersion == nLittleVersion && m_oAskUpdateLittleCode != null)
                                     {
                                         if (isBleDevice)
                                         {
@@ -1541,7 +1537,7 @@ namespace CalsaLix.Tools
             {
                 if (!m_oDevice.GetRegisterAddress("FlashData0_FWU", out unRegAddress))
                 { // Register is not existing
-                    m_oDevice.AddRegister("FlashData0_FWU", REG_FLASHDATA0, ENDPATTERNLENGTH, FCOERegisterAccessType.RW, FCOERegisterDataType.ARRAY, false);
+                    m_oDevice.AddRegister("FlashData0_FWU", REG_FLASHDATA0, 16, FCOERegisterAccessType.RW, FCOERegisterDataType.ARRAY, false);
                 }
                 else if (unRegAddress != REG_FLASHDATA0)
                 {
@@ -1549,7 +1545,7 @@ namespace CalsaLix.Tools
                 }
                 if (!m_oDevice.GetRegisterAddress("FlashData1_FWU", out unRegAddress))
                 { // Register is not existing
-                    m_oDevice.AddRegister("FlashData1_FWU", REG_FLASHDATA1, ENDPATTERNLENGTH, FCOERegisterAccessType.RW, FCOERegisterDataType.ARRAY, false);
+                    m_oDevice.AddRegister("FlashData1_FWU", REG_FLASHDATA1, 16, FCOERegisterAccessType.RW, FCOERegisterDataType.ARRAY, false);
                 }
                 else if (unRegAddress != REG_FLASHDATA1)
                 {
@@ -1557,7 +1553,7 @@ namespace CalsaLix.Tools
                 }
                 if (!m_oDevice.GetRegisterAddress("FlashData2_FWU", out unRegAddress))
                 { // Register is not existing
-                    m_oDevice.AddRegister("FlashData2_FWU", REG_FLASHDATA2, ENDPATTERNLENGTH, FCOERegisterAccessType.RW, FCOERegisterDataType.ARRAY, false);
+                    m_oDevice.AddRegister("FlashData2_FWU", REG_FLASHDATA2, 16, FCOERegisterAccessType.RW, FCOERegisterDataType.ARRAY, false);
                 }
                 else if (unRegAddress != REG_FLASHDATA2)
                 {
@@ -1565,7 +1561,7 @@ namespace CalsaLix.Tools
                 }
                 if (!m_oDevice.GetRegisterAddress("FlashData3_FWU", out unRegAddress))
                 { // Register is not existing
-                    m_oDevice.AddRegister("FlashData3_FWU", REG_FLASHDATA3, ENDPATTERNLENGTH, FCOERegisterAccessType.RW, FCOERegisterDataType.ARRAY, false);
+                    m_oDevice.AddRegister("FlashData3_FWU", REG_FLASHDATA3, 16, FCOERegisterAccessType.RW, FCOERegisterDataType.ARRAY, false);
                 }
                 else if (unRegAddress != REG_FLASHDATA3)
                 {
@@ -1722,7 +1718,7 @@ namespace CalsaLix.Tools
             {
                 if (nMinHW > m_nDeviceHWVersion)
                 {
-                    FwUpgraderRaiseEvent(FCOEMessageType.Error, "Older hardware version not valid. Actual hadware of the device must be at least " + (nMinHW >> ENDPATTERNLENGTH) + "." + (nMinHW & 0xFFFF) + " to be upgraded with this file !");
+                    FwUpgraderRaiseEvent(FCOEMessageType.Error, "Older hardware version not valid. Actual hadware of the device must be at least " + (nMinHW >> 16) + "." + (nMinHW & 0xFFFF) + " to be upgraded with this file !");
                     return false;
                 }
             }
@@ -1733,7 +1729,7 @@ namespace CalsaLix.Tools
                 {
                     if (m_nDeviceHWVersion > nHWVer)
                     {
-                        FwUpgraderRaiseEvent(FCOEMessageType.Error, "This firmware is not compatible with your hardware version.\r\nThe hardware version must be less or equal than " + (nHWVer >> ENDPATTERNLENGTH) + "." + (nHWVer & 0xFFFF) + " to be upgraded with this file !");
+                        FwUpgraderRaiseEvent(FCOEMessageType.Error, "This firmware is not compatible with your hardware version.\r\nThe hardware version must be less or equal than " + (nHWVer >> 16) + "." + (nHWVer & 0xFFFF) + " to be upgraded with this file !");
                         return false;
                     }
                 }
@@ -1744,7 +1740,7 @@ namespace CalsaLix.Tools
             {
                 if (nMinDevVer > m_nDeviceFWVersion)
                 {
-                    FwUpgraderRaiseEvent(FCOEMessageType.Error, "Older version not valid. Actual firmware of the device must be at least " + ((nMinDevVer >> ENDPATTERNLENGTH) + "." + (nMinDevVer & 0xFFFF)) + " to be upgraded with this file !");
+                    FwUpgraderRaiseEvent(FCOEMessageType.Error, "Older version not valid. Actual firmware of the device must be at least " + ((nMinDevVer >> 16) + "." + (nMinDevVer & 0xFFFF)) + " to be upgraded with this file !");
                     return false;
                 }
 
@@ -1797,7 +1793,7 @@ namespace CalsaLix.Tools
                 {
                     if (nBIGMinFileVer > nLITTLEVer)
                     {
-                        FwUpgraderRaiseEvent(FCOEMessageType.Error, "Older version not valid. Actual firmware of the device must be at least " + (nBIGMinFileVer >> ENDPATTERNLENGTH) + "." + (nBIGMinFileVer & 0xFFFF) + " to be upgraded with this file !");
+                        FwUpgraderRaiseEvent(FCOEMessageType.Error, "Older version not valid. Actual firmware of the device must be at least " + (nBIGMinFileVer >> 16) + "." + (nBIGMinFileVer & 0xFFFF) + " to be upgraded with this file !");
                         return false;
                     }
 
@@ -1834,7 +1830,7 @@ namespace CalsaLix.Tools
                     {
                         if (nBIGMinFileVer > nLITTLEVer)
                         {
-                            FwUpgraderRaiseEvent(FCOEMessageType.Error, "Older version not valid. Actual firmware of the device must be at least " + (nBIGMinFileVer >> ENDPATTERNLENGTH) + "." + (nBIGMinFileVer & 0xFFFF) + " to be upgraded with this file !");
+                            FwUpgraderRaiseEvent(FCOEMessageType.Error, "Older version not valid. Actual firmware of the device must be at least " + (nBIGMinFileVer >> 16) + "." + (nBIGMinFileVer & 0xFFFF) + " to be upgraded with this file !");
                             return false;
                         }
                     }
@@ -1884,11 +1880,11 @@ namespace CalsaLix.Tools
         {
             byte[] aucCodingBuf = new byte[8] {Convert.ToByte(CODINGNUMBER1 & 0xFF),
                                                Convert.ToByte((CODINGNUMBER1 >> 8) & 0xFF),
-                                               Convert.ToByte((CODINGNUMBER1 >> (ENDPATTERNLENGTH)) & 0xFF),
+                                               Convert.ToByte((CODINGNUMBER1 >> 16) & 0xFF),
                                                Convert.ToByte((CODINGNUMBER1 >> 24) & 0xFF),
                                                Convert.ToByte(CODINGNUMBER2 & 0xFF),
                                                Convert.ToByte((CODINGNUMBER2 >> 8) & 0xFF),
-                                               Convert.ToByte((CODINGNUMBER2 >> (ENDPATTERNLENGTH)) & 0xFF),
+                                               Convert.ToByte((CODINGNUMBER2 >> 16) & 0xFF),
                                                Convert.ToByte((CODINGNUMBER2 >> 24) & 0xFF)
             };
 
@@ -1985,11 +1981,11 @@ namespace CalsaLix.Tools
                         // rounded to whole 64-byte packets plus one spare packet. For a 1000-byte
                         // payload over serial, (1000 + 2) / 64 = 15, so the length is 64 + 960 =
                         // 1024.
-                        m_unFileLength = (uint)(64 + ((m_oBinFile.Length - (nSeek - ENDPATTERNLENGTH) + 15 + 2) / 64) * 64);
+                        m_unFileLength = (uint)(64 + ((m_oBinFile.Length - (nSeek - 16) + 15 + 2) / 64) * 64);
                     }
                     else
                     {
-                        m_unFileLength = (uint)(64 + ((m_oBinFile.Length - (nSeek - ENDPATTERNLENGTH) + 2) / 64) * 64);
+                        m_unFileLength = (uint)(64 + ((m_oBinFile.Length - (nSeek - 16) + 2) / 64) * 64);
                     }
 
                     m_aucBinBuf = new byte[m_unFileLength];
@@ -2019,8 +2015,8 @@ namespace CalsaLix.Tools
                     // IP header when there is one.
                     m_aucBinBuf[nPos++] = 0x55;
                     m_aucBinBuf[nPos++] = 0xAA;
-                    m_oBinFile.Seek(nSeek - ENDPATTERNLENGTH, SeekOrigin.Begin);
-                    m_oBinFile.Read(m_aucBinBuf, nPos, (int)m_oBinFile.Length - (nSeek - ENDPATTERNLENGTH));
+                    m_oBinFile.Seek(nSeek - 16, SeekOrigin.Begin);
+                    m_oBinFile.Read(m_aucBinBuf, nPos, (int)m_oBinFile.Length - (nSeek - 16));
                     break;
                 case EBinFileType.nBIN_ARM32:
                     int nSeek2 = m_anSignaturesAdd[(int)ESignatures.nSIGN_TORSANEX32];
@@ -2248,7 +2244,7 @@ namespace CalsaLix.Tools
                     // before the checksum is computed. The eight checksum bytes go to bytes
                     // 28..35.
                     m_aucFATBufBG[27] = (byte)(nBigCRCComputeSize >> 24 & 0xFF);
-                    m_aucFATBufBG[26] = (byte)(nBigCRCComputeSize >> (ENDPATTERNLENGTH) & 0xFF);
+                    m_aucFATBufBG[26] = (byte)(nBigCRCComputeSize >> 16 & 0xFF);
                     m_aucFATBufBG[25] = (byte)(nBigCRCComputeSize >> 8 & 0xFF);
                     m_aucFATBufBG[24] = (byte)(nBigCRCComputeSize >> 0 & 0xFF);
                     // Bytes 0..3 of the BG buffer are the header-size word that
@@ -2257,13 +2253,13 @@ namespace CalsaLix.Tools
                     // into bytes 24..35.
                     int nOffset = m_aucFATBufBG[0];
                     nOffset += m_aucFATBufBG[1] << 8;
-                    nOffset += m_aucFATBufBG[2] << (ENDPATTERNLENGTH);
+                    nOffset += m_aucFATBufBG[2] << 16;
                     nOffset += m_aucFATBufBG[3] << 24;
 
                     UInt64 ulCheckSum = FCOCFwUpgrader.ComputeFileChecksum(m_aucFATBufBG, nBigCRCComputeSize, nOffset);
                     byte[] ucCheckSum = BitConverter.GetBytes(ulCheckSum);
 
-                    for (int i = 0; i < SIGNATUREMAXLENGTH; i++)
+                    for (int i = 0; i < 8; i++)
                     {
                         m_aucFATBufBG[28 + i] = ucCheckSum[i];
                     }
@@ -2300,7 +2296,7 @@ namespace CalsaLix.Tools
             // 194 (0xC2). Bytes 4 and 5 always carry 0x55, 0xAA.
             aucBufPointer[0] = (byte)(64 * m_unPacketNumber + 2);
             aucBufPointer[1] = (byte)((64 * m_unPacketNumber >> 8) & 0xFF);
-            aucBufPointer[2] = (byte)((64 * m_unPacketNumber >> (ENDPATTERNLENGTH)) & 0xFF);
+            aucBufPointer[2] = (byte)((64 * m_unPacketNumber >> 16) & 0xFF);
             aucBufPointer[3] = (byte)((64 * m_unPacketNumber >> 24) & 0xFF);
             aucBufPointer[4] = 0x55;
             aucBufPointer[5] = 0xAA;
@@ -2309,10 +2305,10 @@ namespace CalsaLix.Tools
 
             // Copies 64 bytes as four 16-byte chunks. The buffer length is always a multiple of
             // 64, so the last packet is in range.
-            Array.Copy(m_aucBinBuf, (64 * m_unPacketNumber), m_aucFlashData0, 0, ENDPATTERNLENGTH);
-            Array.Copy(m_aucBinBuf, (64 * m_unPacketNumber + ENDPATTERNLENGTH), m_aucFlashData1, 0, ENDPATTERNLENGTH);
-            Array.Copy(m_aucBinBuf, (64 * m_unPacketNumber + 2 * ENDPATTERNLENGTH), m_aucFlashData2, 0, ENDPATTERNLENGTH);
-            Array.Copy(m_aucBinBuf, (64 * m_unPacketNumber + 3 * ENDPATTERNLENGTH), m_aucFlashData3, 0, ENDPATTERNLENGTH);
+            Array.Copy(m_aucBinBuf, (64 * m_unPacketNumber), m_aucFlashData0, 0, 16);
+            Array.Copy(m_aucBinBuf, (64 * m_unPacketNumber + 16), m_aucFlashData1, 0, 16);
+            Array.Copy(m_aucBinBuf, (64 * m_unPacketNumber + 2 * 16), m_aucFlashData2, 0, 16);
+            Array.Copy(m_aucBinBuf, (64 * m_unPacketNumber + 3 * 16), m_aucFlashData3, 0, 16);
 
             m_oDevice.SetValue("FlashData0_FWU", m_aucFlashData0);
             m_oDevice.SetValue("FlashData1_FWU", m_aucFlashData1);
@@ -2341,7 +2337,7 @@ namespace CalsaLix.Tools
                 // back and the replies fill m_aucFlashData0..3.
                 aucBufPointer[0] = (byte)(64 * (m_unPacketNumber + i) + 1);
                 aucBufPointer[1] = (byte)((64 * (m_unPacketNumber + i) >> 8) & 0xFF);
-                aucBufPointer[2] = (byte)((64 * (m_unPacketNumber + i) >> ENDPATTERNLENGTH) & 0xFF);
+                aucBufPointer[2] = (byte)((64 * (m_unPacketNumber + i) >> 16) & 0xFF);
                 aucBufPointer[3] = (byte)((64 * (m_unPacketNumber + i) >> 24) & 0xFF);
                 aucBufPointer[4] = 0x55;
                 aucBufPointer[5] = 0xAA;
@@ -2395,7 +2391,7 @@ namespace CalsaLix.Tools
             }
 
             aucBufPointer[1] = (byte)(nPointerOffset >> 8);
-            aucBufPointer[2] = (byte)(nPointerOffset >> ENDPATTERNLENGTH);
+            aucBufPointer[2] = (byte)(nPointerOffset >> 16);
             aucBufPointer[3] = (byte)(nPointerOffset >> 24);
             aucBufPointer[4] = 0x55;
             aucBufPointer[5] = 0xAA;
@@ -2461,7 +2457,7 @@ namespace CalsaLix.Tools
             // part of the offset. Masking with 0xF0 rebuilds the offset, so 0xC2 gives 192.
             uint unPointerOffset = (uint)(m_aucFlashPointer[0] & 0xF0);
             unPointerOffset += (uint)(m_aucFlashPointer[1] << 8);
-            unPointerOffset += (uint)(m_aucFlashPointer[2] << (ENDPATTERNLENGTH));
+            unPointerOffset += (uint)(m_aucFlashPointer[2] << 16);
             unPointerOffset += (uint)(m_aucFlashPointer[3] << 24);
 
             int nErr = -1;
@@ -2495,7 +2491,7 @@ namespace CalsaLix.Tools
                 // The 64-byte packet comes back through four 16-byte registers. They are compared
                 // in order against the buffer, and the absolute offset of the first differing byte
                 // is reported.
-                for (int i = 0; i < ENDPATTERNLENGTH; i++)
+                for (int i = 0; i < 16; i++)
                 {
                     if (m_aucBinBuf[unPointerOffset] != m_aucFlashData0[i])
                     {
@@ -2507,7 +2503,7 @@ namespace CalsaLix.Tools
 
                 if (nErr == -1)
                 {
-                    for (int i = 0; i < ENDPATTERNLENGTH; i++)
+                    for (int i = 0; i < 16; i++)
                     {
                         if (m_aucBinBuf[unPointerOffset] != m_aucFlashData1[i])
                         {
@@ -2520,7 +2516,7 @@ namespace CalsaLix.Tools
 
                 if (nErr == -1)
                 {
-                    for (int i = 0; i < ENDPATTERNLENGTH; i++)
+                    for (int i = 0; i < 16; i++)
                     {
                         if (m_aucBinBuf[unPointerOffset] != m_aucFlashData2[i])
                         {
@@ -2534,7 +2530,7 @@ namespace CalsaLix.Tools
 
                 if (nErr == -1)
                 {
-                    for (int i = 0; i < ENDPATTERNLENGTH; i++)
+                    for (int i = 0; i < 16; i++)
                     {
                         if (m_aucBinBuf[unPointerOffset] != m_aucFlashData3[i])
                         {
@@ -2603,9 +2599,9 @@ namespace CalsaLix.Tools
                 // starts at 0.
                 if ((m_unPacketNumber * 64) >= m_unFileLength)
                 {
-                    string SzText = String.Format("Max Write Time: {0}ms at packet number {1}.\nMin Write Time: {2}ms and moy time : {3}ms.",
+                    string szText = String.Format("Max Write Time: {0}ms at packet number {1}.\nMin Write Time: {2}ms and moy time : {3}ms.",
                     m_nMaxWriteInterval, m_unMaxWritePacket, m_nMinWriteInterval, m_unMoyWriteInterval / m_unPacketNumber);
-                    System.Console.WriteLine(SzText);
+                    System.Console.WriteLine(szText);
 
                     m_nMaxWriteInterval = 0;
                     m_nMinWriteInterval = TIMEOUT;
@@ -2698,11 +2694,11 @@ namespace CalsaLix.Tools
 
                     if ((m_unPacketNumber * 64) >= m_unFileLength)
                     {
-                        string SzText;
+                        string szText;
 
-                        SzText = String.Format("Max Read Time: {0}ms at packet number {1}.\nMin Read Time: {2}ms and moy time : {3}ms.",
+                        szText = String.Format("Max Read Time: {0}ms at packet number {1}.\nMin Read Time: {2}ms and moy time : {3}ms.",
                             m_nMaxWriteInterval, m_unMaxWritePacket, m_nMinWriteInterval, m_unMoyWriteInterval * m_unReadPacketSimultaneous / m_unPacketNumber);
-                        System.Console.WriteLine(SzText);
+                        System.Console.WriteLine(szText);
 
                         m_nMaxWriteInterval = 0;
                         m_nMinWriteInterval = TIMEOUT;
@@ -2774,7 +2770,7 @@ namespace CalsaLix.Tools
                             // becomes 0x00010002 (1.2).
                             m_nDeviceFWVersion = (int)((long)oDataDevEventArgs.Data & 0xFF);
                             m_nDeviceFWVersion += (int)(((long)oDataDevEventArgs.Data << 8) & 0xFF0000);
-                            m_nDeviceHWVersion = (int)(((long)oDataDevEventArgs.Data >> (ENDPATTERNLENGTH)) & 0xFF);
+                            m_nDeviceHWVersion = (int)(((long)oDataDevEventArgs.Data >> 16) & 0xFF);
                             m_nDeviceHWVersion += (int)(((long)oDataDevEventArgs.Data >> 8) & 0xFF0000);
                         }
                         m_isVersionRefresh = true;
