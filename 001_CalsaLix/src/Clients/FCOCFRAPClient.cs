@@ -183,8 +183,6 @@ namespace CalsaLix.Clients
 			int nCurIndex = 2 + nSizeByteCount;
 			List<byte> aucResponse = [aucRequest[1], aucRequest[0]];
 			int nSizeLength = 6;
-			if (m_nBufferSize >= 0x80)
-			{ nSizeLength = 6; }
 			if (m_nBufferSize >= 0x80 && m_nBufferSize < 0x4000)
 			{ nSizeLength = 7; }
 			if (m_nBufferSize >= 0x4000 && m_nBufferSize < 0x20_0000)
@@ -207,13 +205,13 @@ namespace CalsaLix.Clients
 					{
 						if (aucResponse.Count + nSizeLength + nNbRequested <= nRemainingSpace)
 						{
-							byte[] dataToSend = oRegister.Encode(oRegister.Value, true);
+							byte[] aucDataToSend = oRegister.Encode(oRegister.Value, true);
 							aucResponse.Add((byte)(0x20 | (nNbRequested & 0x1F)));
 							aucResponse.Add((byte)nRegAddress);
 							// Exactly the announced byte count: a shorter value is padded with zeros, a longer one cut.
 							for (int nCpt = 0; nCpt < nNbRequested; nCpt++)
 							{
-								aucResponse.Add(nCpt < dataToSend.Length ? dataToSend[nCpt] : (byte)0);
+								aucResponse.Add(nCpt < aucDataToSend.Length ? aucDataToSend[nCpt] : (byte)0);
 							}
 						}
 						else
@@ -245,8 +243,7 @@ namespace CalsaLix.Clients
 					FCOCRegisterLocal oRegister = m_oRegistersList.Values.FirstOrDefault(oReg => oReg.Address == nRegAddress);
 					if (oRegister is not null && oRegister.Size == nNbRequested && oRegister.AccessType != FCOERegisterAccessType.R)
 					{
-						var value = oRegister.Decode(aucRequest[++nCurIndex..(nCurIndex + nNbRequested)], true);
-						oRegister.Value = value;
+						oRegister.Value = oRegister.Decode(aucRequest[++nCurIndex..(nCurIndex + nNbRequested)], true);
 						nCurIndex += nNbRequested - 1;
 					}
 					else

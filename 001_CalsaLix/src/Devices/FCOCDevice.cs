@@ -283,9 +283,9 @@ namespace CalsaLix.Devices
         /// <param name="isAutoReadEnabled">New auotread state. True will add the register to autoread queue.</param>
         public bool SetRegisterAutoread(string szRegisterName, bool isAutoReadEnabled)
         {
-            if (m_oRegistersList.TryGetValue(szRegisterName, out FCOCRegisterDevice? m_oRegister))
+            if (m_oRegistersList.TryGetValue(szRegisterName, out FCOCRegisterDevice? oRegister))
             {
-                m_oRegister.IsAutoReadEnabled = isAutoReadEnabled;
+                oRegister.IsAutoReadEnabled = isAutoReadEnabled;
                 return true;
             }
             else return false;
@@ -299,9 +299,9 @@ namespace CalsaLix.Devices
         /// <returns>True if the requested register is found.</returns>
         public bool GetRegisterAddress(string szRegisterName, out int nRegisterAddress)
         {
-            if (m_oRegistersList.TryGetValue(szRegisterName, out FCOCRegisterDevice? m_oRegister))
+            if (m_oRegistersList.TryGetValue(szRegisterName, out FCOCRegisterDevice? oRegister))
             {
-                nRegisterAddress = m_oRegister.Address;
+                nRegisterAddress = oRegister.Address;
                 return true;
             }
             else
@@ -527,8 +527,8 @@ namespace CalsaLix.Devices
             // ForceDataFlash, reads the four data blocks, then reads FlashPointer back. That last
             // read carries the parameter that starts parsing, so the data blocks are already read
             // when it arrives.
-            byte[] oCommand = { GETINFO, SUBMENUGETINTERFACEINFO, 0, 0, 0, 0 };
-            SetValue("FlashPointer", oCommand);
+            byte[] aucCommand = { GETINFO, SUBMENUGETINTERFACEINFO, 0, 0, 0, 0 };
+            SetValue("FlashPointer", aucCommand);
             Call("ForceDataFlash");
             GetValue("FlashData0", true);
             GetValue("FlashData1", true);
@@ -598,23 +598,23 @@ namespace CalsaLix.Devices
                 // The four 16-byte FlashData registers are joined in address order into one
                 // 64-byte block. FlashData0 fills offsets 0..15, FlashData1 fills 16..31, and so
                 // on.
-                byte[] oInterfaceInfoBuf = new byte[64];
-                ((byte[])GetLastValueRead("FlashData0")).CopyTo(oInterfaceInfoBuf, 0);
-                ((byte[])GetLastValueRead("FlashData1")).CopyTo(oInterfaceInfoBuf, 16);
-                ((byte[])GetLastValueRead("FlashData2")).CopyTo(oInterfaceInfoBuf, 32);
-                ((byte[])GetLastValueRead("FlashData3")).CopyTo(oInterfaceInfoBuf, 48);
+                byte[] aucInterfaceInfoBuf = new byte[64];
+                ((byte[])GetLastValueRead("FlashData0")).CopyTo(aucInterfaceInfoBuf, 0);
+                ((byte[])GetLastValueRead("FlashData1")).CopyTo(aucInterfaceInfoBuf, 16);
+                ((byte[])GetLastValueRead("FlashData2")).CopyTo(aucInterfaceInfoBuf, 32);
+                ((byte[])GetLastValueRead("FlashData3")).CopyTo(aucInterfaceInfoBuf, 48);
 
                 // The answer is read from the four FlashData registers. It is accepted only when
                 // its version byte and submenu byte match the values sent, and a mismatch leaves
                 // m_aoInterfacesInfo fully cleared.
-                if ((oInterfaceInfoBuf[0] != GETINTERFACEINFOVERSION) || (oInterfaceInfoBuf[2] != SUBMENUGETINTERFACEINFO))
+                if ((aucInterfaceInfoBuf[0] != GETINTERFACEINFOVERSION) || (aucInterfaceInfoBuf[2] != SUBMENUGETINTERFACEINFO))
                 {
-                    Console.Error.WriteLine(String.Format("The get interfaces info answer is not correct. Version : {0} instead of {1}, Submenu: {2} instead of {3}.", oInterfaceInfoBuf[0], GETINTERFACEINFOVERSION, oInterfaceInfoBuf[2], SUBMENUGETINTERFACEINFO));
+                    Console.Error.WriteLine(String.Format("The get interfaces info answer is not correct. Version : {0} instead of {1}, Submenu: {2} instead of {3}.", aucInterfaceInfoBuf[0], GETINTERFACEINFOVERSION, aucInterfaceInfoBuf[2], SUBMENUGETINTERFACEINFO));
                     return false;
                 }
                 else
                 {
-                    byte bDataLength = oInterfaceInfoBuf[1];
+                    byte bDataLength = aucInterfaceInfoBuf[1];
                     // bDataLength is the end index for the element loop over a 64-byte buffer, so
                     // any value above 64 is rejected before parsing starts.
                     if (bDataLength > 64)
@@ -632,26 +632,26 @@ namespace CalsaLix.Devices
                         // The low nibble of each tag byte gives how many payload bytes follow it.
                         // For example, a tag of 0x32 has length 2, so the tag and the next two
                         // bytes form one element and parsing resumes three bytes later.
-                        byte bElementLength = (byte)(oInterfaceInfoBuf[i] & 0x0F);
+                        byte bElementLength = (byte)(aucInterfaceInfoBuf[i] & 0x0F);
                         switch (bElementLength)
                         {
                             case 0:
                                 // nIndexInfo is not checked against the 16 slots of
                                 // m_aoInterfacesInfo. The array length and the 64-byte buffer
                                 // together bound how many elements one answer can produce.
-                                m_aoInterfacesInfo[nIndexInfo++] = new FCOCInterfaceInfo(oInterfaceInfoBuf[i]);
+                                m_aoInterfacesInfo[nIndexInfo++] = new FCOCInterfaceInfo(aucInterfaceInfoBuf[i]);
                                 break;
 
                             case 1:
-                                m_aoInterfacesInfo[nIndexInfo++] = new FCOCInterfaceInfo(oInterfaceInfoBuf[i], oInterfaceInfoBuf[i + 1]);
+                                m_aoInterfacesInfo[nIndexInfo++] = new FCOCInterfaceInfo(aucInterfaceInfoBuf[i], aucInterfaceInfoBuf[i + 1]);
                                 break;
 
                             case 2:
-                                m_aoInterfacesInfo[nIndexInfo++] = new FCOCInterfaceInfo(oInterfaceInfoBuf[i], oInterfaceInfoBuf[i + 1], oInterfaceInfoBuf[i + 2]);
+                                m_aoInterfacesInfo[nIndexInfo++] = new FCOCInterfaceInfo(aucInterfaceInfoBuf[i], aucInterfaceInfoBuf[i + 1], aucInterfaceInfoBuf[i + 2]);
                                 break;
 
                             case 3:
-                                m_aoInterfacesInfo[nIndexInfo++] = new FCOCInterfaceInfo(oInterfaceInfoBuf[i], oInterfaceInfoBuf[i + 1], oInterfaceInfoBuf[i + 2], oInterfaceInfoBuf[i + 3]);
+                                m_aoInterfacesInfo[nIndexInfo++] = new FCOCInterfaceInfo(aucInterfaceInfoBuf[i], aucInterfaceInfoBuf[i + 1], aucInterfaceInfoBuf[i + 2], aucInterfaceInfoBuf[i + 3]);
                                 break;
 
                             default:
@@ -659,8 +659,8 @@ namespace CalsaLix.Devices
                                 // combine i+3 (low) and i+4 (high) into one little-endian ushort.
                                 // For example, 0x34 then 0x12 gives 0x1234. The index still
                                 // advances by the full low-nibble length.
-                                ushort wVidPid = (ushort)(oInterfaceInfoBuf[i + 3] + (oInterfaceInfoBuf[i + 4] * 256));
-                                m_aoInterfacesInfo[nIndexInfo++] = new FCOCInterfaceInfo(oInterfaceInfoBuf[i], oInterfaceInfoBuf[i + 1], oInterfaceInfoBuf[i + 2], wVidPid);
+                                ushort wVidPid = (ushort)(aucInterfaceInfoBuf[i + 3] + (aucInterfaceInfoBuf[i + 4] * 256));
+                                m_aoInterfacesInfo[nIndexInfo++] = new FCOCInterfaceInfo(aucInterfaceInfoBuf[i], aucInterfaceInfoBuf[i + 1], aucInterfaceInfoBuf[i + 2], wVidPid);
                                 break;
                         };
                         i += bElementLength;

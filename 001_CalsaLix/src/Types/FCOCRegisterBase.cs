@@ -34,7 +34,7 @@ namespace CalsaLix.Types
         /// <exception cref="ArgumentException">Size is greater than 8 for a numeric data type, or not 0 for a function.</exception>
         protected FCOCRegisterBase(int nAddress, int nSize, FCOERegisterAccessType eAccessType, FCOERegisterDataType eDataType)
         {
-            // A size of zero is allowed; only function registers (access NONE) require it.
+            // A size of zero is allowed; only function registers (access FCT) require it.
             if (nSize < 0) throw new ArgumentOutOfRangeException(nameof(nSize), "Register size cannot be negative !");
             if (eAccessType == FCOERegisterAccessType.FCT && nSize > 0) throw new ArgumentException("Function size must be 0 !", nameof(nSize));
 
@@ -158,10 +158,10 @@ namespace CalsaLix.Types
         {
             if (Size < 8)
             {
-                byte[] ucTempArray = new byte[8];
-                if (DataType == FCOERegisterDataType.INT && Size > 0 && (aucValue[Size - 1] & 0x80) != 0) Array.Fill(ucTempArray, (byte)0xFF);
-                Array.Copy(aucValue, ucTempArray, Size);
-                aucValue = ucTempArray;
+                byte[] aucTempArray = new byte[8];
+                if (DataType == FCOERegisterDataType.INT && Size > 0 && (aucValue[Size - 1] & 0x80) != 0) Array.Fill(aucTempArray, (byte)0xFF);
+                Array.Copy(aucValue, aucTempArray, Size);
+                aucValue = aucTempArray;
             }
 
             return MemoryMarshal.Read<T>(aucValue);
@@ -169,12 +169,12 @@ namespace CalsaLix.Types
 
         private byte[] ArrayFrom<T>(T oValue) where T : struct
         {
-            byte[] arr = new byte[8];
+            byte[] aucArray = new byte[8];
 
-            MemoryMarshal.Write(arr, in oValue);
+            MemoryMarshal.Write(aucArray, in oValue);
 
             // Keeps the low Size bytes of the little-endian 64-bit value, dropping higher bytes.
-            return (arr.AsSpan()[..Size]).ToArray(); // Copy into a new array that is Size long.
+            return (aucArray.AsSpan()[..Size]).ToArray(); // Copy into a new array that is Size long.
         }
 
     }
