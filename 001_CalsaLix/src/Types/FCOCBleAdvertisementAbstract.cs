@@ -109,7 +109,7 @@ namespace CalsaLix.Types
 
                         // Subclasses need a constructor taking (FCOCBleAdvertisementType, byte[],
                         // byte[]), public or not.
-                        var ctor = oAdvType.AdvertisementType.GetConstructor(
+                        var oConstructor = oAdvType.AdvertisementType.GetConstructor(
                             System.Reflection.BindingFlags.Public
                             | System.Reflection.BindingFlags.NonPublic
                             | System.Reflection.BindingFlags.Instance,
@@ -118,7 +118,7 @@ namespace CalsaLix.Types
                             null) ?? throw new InvalidOperationException("The AdvertisementType does not have a compatible constructor.");
 
                         return typeof(FCOCBleAdvertisementAbstract).IsAssignableFrom(oAdvType.AdvertisementType)
-                            ? (FCOCBleAdvertisementAbstract)ctor.Invoke(new object[] { oAdvType, aucMessage, aucCompanyID, })
+                            ? (FCOCBleAdvertisementAbstract)oConstructor.Invoke(new object[] { oAdvType, aucMessage, aucCompanyID, })
                             : throw new ArgumentException("The supplied type must be a subclass of AbstractProduct");
                     }
                 }
