@@ -271,8 +271,8 @@ namespace PelmeTro.Backend
         private static async Task<T> TreatHttpResponseMessage<T>(HttpResponseMessage oHttpResponseMessage,
                                                                  CancellationToken oCt) where T : class
         {
-            var sB = await oHttpResponseMessage.Content.ReadAsStringAsync(oCt);
-            return JsonConvert.DeserializeObject<T>(sB);
+            var szBody = await oHttpResponseMessage.Content.ReadAsStringAsync(oCt);
+            return JsonConvert.DeserializeObject<T>(szBody);
         }
     }
 }

@@ -21,7 +21,7 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
 {
     private bool m_isDisposed;
     private FCOCPortBLE? m_oPortBLE;
-    private CancellationTokenSource? m_oUpdateRRSICts;
+    private CancellationTokenSource? m_oUpdateRssiCts;
     private FCOIRAPDevice? m_oFRAPDevice;
     private FCOCTHEyeVersions? m_oVersions;
     private uint m_unComOptions;
@@ -508,7 +508,7 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
                 // source, so a loop still in its delay after a reconnect leaves the new one alone.
                 if (!oCt.IsCancellationRequested)
                 {
-                    CancellationTokenSource oUpdateRssiCts = m_oUpdateRRSICts = new CancellationTokenSource();
+                    CancellationTokenSource oUpdateRssiCts = m_oUpdateRssiCts = new CancellationTokenSource();
                     _ = Task.Run(async () =>
                     {
                         while (!oUpdateRssiCts.Token.IsCancellationRequested)
@@ -524,7 +524,7 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
                             await Task.Delay(500);
                         }
                         oUpdateRssiCts.Dispose();
-                        Interlocked.CompareExchange(ref m_oUpdateRRSICts, null, oUpdateRssiCts);
+                        Interlocked.CompareExchange(ref m_oUpdateRssiCts, null, oUpdateRssiCts);
                     });
                 }
 
@@ -565,7 +565,7 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
 
         // The loop sees the cancellation within one 500 ms delay, then disposes its source and
         // clears the field itself.
-        m_oUpdateRRSICts?.Cancel();
+        m_oUpdateRssiCts?.Cancel();
         RegistersUsedList.Clear();
 
         bool isSuccess = false;
@@ -1493,33 +1493,33 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
                 // The narrowing cast then truncates silently, so 70000 becomes 4464 as Int16.
                 oBaseResult.TrySetResult((Int16)(Int64)oEvtArg.Data);
             }
-            else if (oEvtArg.CallbackParameter is TaskCompletionSource<UInt16> oUExpResult
-                && oUExpResult != null)
+            else if (oEvtArg.CallbackParameter is TaskCompletionSource<UInt16> oUInt16Result
+                && oUInt16Result != null)
             {
                 // Convert.ToUInt16 and Convert.ToUInt32 check the range, so a value above the
                 // target type's maximum throws OverflowException instead of truncating like the
                 // signed branches.
-                oUExpResult.TrySetResult(Convert.ToUInt16((UInt64)oEvtArg.Data));
+                oUInt16Result.TrySetResult(Convert.ToUInt16((UInt64)oEvtArg.Data));
             }
-            else if (oEvtArg.CallbackParameter is TaskCompletionSource<Int32> oExpResult
-                        && oExpResult != null)
+            else if (oEvtArg.CallbackParameter is TaskCompletionSource<Int32> oInt32Result
+                        && oInt32Result != null)
             {
-                oExpResult.TrySetResult((Int32)(Int64)oEvtArg.Data);
+                oInt32Result.TrySetResult((Int32)(Int64)oEvtArg.Data);
             }
-            else if (oEvtArg.CallbackParameter is TaskCompletionSource<UInt32> oUXpResult
-                && oUXpResult != null)
+            else if (oEvtArg.CallbackParameter is TaskCompletionSource<UInt32> oUInt32Result
+                && oUInt32Result != null)
             {
-                oUXpResult.TrySetResult(Convert.ToUInt32((UInt64)oEvtArg.Data));
+                oUInt32Result.TrySetResult(Convert.ToUInt32((UInt64)oEvtArg.Data));
             }
-            else if (oEvtArg.CallbackParameter is TaskCompletionSource<Int64> oLExResult
-                        && oLExResult != null)
+            else if (oEvtArg.CallbackParameter is TaskCompletionSource<Int64> oInt64Result
+                        && oInt64Result != null)
             {
-                oLExResult.TrySetResult((Int64)oEvtArg.Data);
+                oInt64Result.TrySetResult((Int64)oEvtArg.Data);
             }
-            else if (oEvtArg.CallbackParameter is TaskCompletionSource<UInt64> oULXResult
-                && oULXResult != null)
+            else if (oEvtArg.CallbackParameter is TaskCompletionSource<UInt64> oUInt64Result
+                && oUInt64Result != null)
             {
-                oULXResult.TrySetResult((UInt64)oEvtArg.Data);
+                oUInt64Result.TrySetResult((UInt64)oEvtArg.Data);
             }
             else if (oEvtArg.CallbackParameter is TaskCompletionSource<string> oStrResult
                         && oStrResult != null)
@@ -1528,15 +1528,15 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
                 // 16-byte register holding "Kitchen" plus 9 zero bytes reads back as "Kitchen".
                 oStrResult.TrySetResult(Encoding.UTF8.GetString((byte[])oEvtArg.Data).Replace("\0", string.Empty));
             }
-            else if (oEvtArg.CallbackParameter is TaskCompletionSource<List<byte>> oU8Result
-                        && oU8Result != null)
+            else if (oEvtArg.CallbackParameter is TaskCompletionSource<List<byte>> oByteListResult
+                        && oByteListResult != null)
             {
-                oU8Result.TrySetResult([.. (byte[])oEvtArg.Data]);
+                oByteListResult.TrySetResult([.. (byte[])oEvtArg.Data]);
             }
-            else if (oEvtArg.CallbackParameter is TaskCompletionSource<byte[]> oXU8Result
-                        && oXU8Result != null)
+            else if (oEvtArg.CallbackParameter is TaskCompletionSource<byte[]> oByteArrayResult
+                        && oByteArrayResult != null)
             {
-                oXU8Result.TrySetResult((byte[])oEvtArg.Data);
+                oByteArrayResult.TrySetResult((byte[])oEvtArg.Data);
             }
             else if (oEvtArg.CallbackParameter is TaskCompletionSource<FCOCUserConfiguration> oUserConfigResult
                         && oUserConfigResult != null)

@@ -258,7 +258,7 @@ namespace PelmeTro.Resources
                 IsSensorCalibrationDate = Convert.ToBoolean(aucUserConfig[0] & 0b00000010);
                 IsPermissionFactoryMode = Convert.ToBoolean(aucUserConfig[0] & 0b00000100);
                 IsConfigurationFactoryMode = Convert.ToBoolean(aucUserConfig[0] & 0b00001000);
-                // Second byte setS
+                // Second byte set
                 IsTempAdvVisible = Convert.ToBoolean(aucUserConfig[1] & 0b00000001);
                 IsHumAdvVisible = Convert.ToBoolean(aucUserConfig[1] & 0b00000010);
                 IsBatAdvVisible = Convert.ToBoolean(aucUserConfig[1] & 0b00000100);

@@ -32,7 +32,7 @@ namespace PelmeTro.Devices.Logs
         /// </summary>
         public DateTime PointDateTime { get; private set; }
         /// <summary>
-        /// Start of TheyID
+        /// Start of TimeID
         /// </summary>
         public uint TimeID { get; private set; }
         /// <summary>
@@ -52,7 +52,7 @@ namespace PelmeTro.Devices.Logs
         /// </summary>
         public bool HasBeenInterrupted { get { return (StartDateTimestamp & 0x01) == 1; } }
         /// <summary>
-        /// Start of TheyID
+        /// Start of TimeID
         /// </summary>
         public uint StartTimeID { get; private set; }
         /// <summary>
@@ -126,12 +126,12 @@ namespace PelmeTro.Devices.Logs
 
             StartDateTimestamp = BitConverter.ToUInt32(oStartDateSpan);
 
-            Span<byte> oStartTheyIDSpan = new Span<byte>(new byte[4], 0, 4);
-            oStartTheyIDSpan[0] = oData[nIndex++];
-            oStartTheyIDSpan[1] = oData[nIndex++];
-            oStartTheyIDSpan[2] = oData[nIndex++];
-            oStartTheyIDSpan[3] = oData[nIndex++];
-            StartTimeID = BitConverter.ToUInt32(oStartTheyIDSpan);
+            Span<byte> oStartTimeIDSpan = new Span<byte>(new byte[4], 0, 4);
+            oStartTimeIDSpan[0] = oData[nIndex++];
+            oStartTimeIDSpan[1] = oData[nIndex++];
+            oStartTimeIDSpan[2] = oData[nIndex++];
+            oStartTimeIDSpan[3] = oData[nIndex++];
+            StartTimeID = BitConverter.ToUInt32(oStartTimeIDSpan);
 
             SyncStatus = oData[nIndex++];
 
