@@ -477,16 +477,16 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
                 var oNameTCS = ReadFRAPRegister<string>("Name", oComEvtCt);
                 var oDeviceUUIDTCS = ReadFRAPRegister<byte[]>("DeviceUUID", oComEvtCt);
                 var oUniversalKeyIDTCS = ReadFRAPRegister<int>("UniversalKeyID", oComEvtCt);
-                var oUserConfiguration = ReadFRAPRegister<FCOCUserConfiguration>("UserConfig", oComEvtCt);
+                var oUserConfigurationTCS = ReadFRAPRegister<FCOCUserConfiguration>("UserConfig", oComEvtCt);
                 var oPermissionsTCS = ReadFRAPRegister<FCOCUserConfiguration>("Permissions", oComEvtCt);
-                var oDefaultUserConfiguration = ReadFRAPRegister<FCOCUserConfiguration>("DefaultUserConfiguration", oComEvtCt);
+                var oDefaultUserConfigurationTCS = ReadFRAPRegister<FCOCUserConfiguration>("DefaultUserConfiguration", oComEvtCt);
                 var oLockStatusTCS = ReadFRAPRegister<uint>("DeviceLockStatus", oComEvtCt);
 
-                var unASyncVersion = await oVersionTCS.Task;
-                var unSyncVersion = await oTypeTCS.Task;
+                var unVersion = await oVersionTCS.Task;
+                var unType = await oTypeTCS.Task;
                 // The Version register's value is passed first and the Type register's value
                 // second.
-                Versions = new FCOCTHEyeVersions(unASyncVersion, unSyncVersion);
+                Versions = new FCOCTHEyeVersions(unVersion, unType);
 
                 Name = await oNameTCS.Task;
 
@@ -494,15 +494,13 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
                 // slices.
                 DeviceUUID = Convert.ToHexString(await oDeviceUUIDTCS.Task);
 
-                var nTempValue = await oUniversalKeyIDTCS.Task;
-                UniversalKeyID = nTempValue;
+                UniversalKeyID = await oUniversalKeyIDTCS.Task;
 
-                UserConfiguration = await oUserConfiguration.Task;
+                UserConfiguration = await oUserConfigurationTCS.Task;
                 Permissions = await oPermissionsTCS.Task;
-                DefaultUserConfiguration = await oDefaultUserConfiguration.Task;
+                DefaultUserConfiguration = await oDefaultUserConfigurationTCS.Task;
 
-                var unTempValue = await oLockStatusTCS.Task;
-                LockStatus = new FCOCTHEyeLockStatus(unTempValue);
+                LockStatus = new FCOCTHEyeLockStatus(await oLockStatusTCS.Task);
                 // The RSSI loop uses its own source, not linked to oCt, so only DisconnectAsync
                 // stops it. It polls every 500 ms and ignores update failures. It keeps its own
                 // source, so a loop still in its delay after a reconnect leaves the new one alone.
@@ -730,7 +728,7 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
         {
             var oUserConfigTCS = ReadFRAPRegister<FCOCUserConfiguration>("UserConfig", oCt);
             var oPermissionsTCS = ReadFRAPRegister<FCOCUserConfiguration>("Permissions", oCt);
-            var oDefaultUserConfiguration = ReadFRAPRegister<FCOCUserConfiguration>("DefaultUserConfiguration", oCt);
+            var oDefaultUserConfigurationTCS = ReadFRAPRegister<FCOCUserConfiguration>("DefaultUserConfiguration", oCt);
 
             var oUserConfig = await oUserConfigTCS.Task;
             UserConfiguration = oUserConfig;
@@ -738,7 +736,7 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
             oUserConfig = await oPermissionsTCS.Task;
             Permissions = oUserConfig;
 
-            oUserConfig = await oDefaultUserConfiguration.Task;
+            oUserConfig = await oDefaultUserConfigurationTCS.Task;
             DefaultUserConfiguration = oUserConfig;
 
             FRAPDevice.ComDevEvtOccured -= OnComEvt;
@@ -800,10 +798,10 @@ public class FCOCTHEyeDeviceBase : FCOITHEyeDeviceBase, IDisposable, System.Comp
 
         try
         {
-            var oDefaultUserConfiguration = ReadFRAPRegister<FCOCUserConfiguration>("DefaultUserConfiguration", oCt);
+            var oDefaultUserConfigurationTCS = ReadFRAPRegister<FCOCUserConfiguration>("DefaultUserConfiguration", oCt);
             // The default configuration is read before the full-access write below, so it reflects
             // the save above.
-            DefaultUserConfiguration = await oDefaultUserConfiguration.Task;
+            DefaultUserConfiguration = await oDefaultUserConfigurationTCS.Task;
             var unBLETypeModel = BleDevice.BleAdvertisement.TypeModel;
             var oDummyFCOCUserConfiguration = new FCOCUserConfiguration(FCOEServerConfigs.nFULLACCESS, (FCOETHEyeTypeModel)unBLETypeModel, false, false);
             // UserConfiguration and the returned value come from the read after this second write,
