@@ -117,16 +117,16 @@ namespace CalsaLix.Devices
         {
             // Nested devices are given 255 as their local address. Their answers are matched
             // without address checks.
-            FCOCRAPDevice subDevice = new(nNumberOfRegisters, INITMAXPACKETSIZE, null!, 255, nSubAddress, nInterface, true, 
+            FCOCRAPDevice oSubDevice = new(nNumberOfRegisters, INITMAXPACKETSIZE, null!, 255, nSubAddress, nInterface, true, 
                                             nParentMaxBufferSize: -1, nTimeout: m_nTimeout);
-            if (m_oNestedDevicesList.TryAdd(szNestedDeviceName, subDevice) == false) throw new ArgumentException("An nested device with Key = " + szNestedDeviceName + " already exists.");
-            return subDevice;
+            if (m_oNestedDevicesList.TryAdd(szNestedDeviceName, oSubDevice) == false) throw new ArgumentException("An nested device with Key = " + szNestedDeviceName + " already exists.");
+            return oSubDevice;
         }
         public FCOCDevice AddSubDevice(string szNestedDeviceName, int nSubAddress, int nNumberOfRegisters, int nInterface, int nTimeout)
         {
-            FCOCRAPDevice subDevice = new(nNumberOfRegisters, INITMAXPACKETSIZE, null!, 255, nSubAddress, nInterface, true, 
+            FCOCRAPDevice oSubDevice = new(nNumberOfRegisters, INITMAXPACKETSIZE, null!, 255, nSubAddress, nInterface, true, 
                                             nParentMaxBufferSize: -1, nTimeout: nTimeout);
-            return m_oNestedDevicesList.TryAdd(szNestedDeviceName, subDevice) == false ? throw new ArgumentException("An nested device with Key = " + szNestedDeviceName + " already exists.", nameof(szNestedDeviceName)) : subDevice;
+            return m_oNestedDevicesList.TryAdd(szNestedDeviceName, oSubDevice) == false ? throw new ArgumentException("An nested device with Key = " + szNestedDeviceName + " already exists.", nameof(szNestedDeviceName)) : oSubDevice;
         }
         public override void RemoveSubDevice(string szNestedDeviceName)
         {
@@ -136,9 +136,9 @@ namespace CalsaLix.Devices
         {
             // Like a nested device, an other device has no port or thread of its own: this device's
             // thread drives it.
-            FCOCRAPDevice otherDevice = new(nNumberOfRegisters, INITMAXPACKETSIZE, null!, m_nLocalAddress, nAddress, -1, true, 
+            FCOCRAPDevice oOtherDevice = new(nNumberOfRegisters, INITMAXPACKETSIZE, null!, m_nLocalAddress, nAddress, -1, true, 
                                     nParentMaxBufferSize: -1, nTimeout: DEFAULTROUTINGTIMEOUT);
-            return m_oOtherDevicesList.TryAdd(szOtherDeviceName, otherDevice) == false ? throw new ArgumentException("An other device with Key = " + szOtherDeviceName + " already exists.", nameof(szOtherDeviceName)) : otherDevice;
+            return m_oOtherDevicesList.TryAdd(szOtherDeviceName, oOtherDevice) == false ? throw new ArgumentException("An other device with Key = " + szOtherDeviceName + " already exists.", nameof(szOtherDeviceName)) : oOtherDevice;
         }
         public void RemoveOtherDevice(string szOtherDeviceName)
         {
@@ -188,24 +188,24 @@ namespace CalsaLix.Devices
             // file do not interleave.
             lock (ms_oLogFileMutex)
             {
-                using StreamWriter logFile = File.AppendText(m_szLogFilename);
-                logFile.Write(Environment.NewLine + szCurrentLocalDateTime + " " + szDesc);
+                using StreamWriter oLogFile = File.AppendText(m_szLogFilename);
+                oLogFile.Write(Environment.NewLine + szCurrentLocalDateTime + " " + szDesc);
                 // If there's useful data to print
                 if (aucBuffer != null && nFirstIndex < nLastIndex)
                 {
                     // The size field starts at offset 2 after the two address bytes.
                     int[] aiDataSizeInfo = GetDataSize(aucBuffer, nFirstIndex + 2);
-                    logFile.Write(string.Format(" (data length={0,3:G}", aiDataSizeInfo[0]) + "):");
+                    oLogFile.Write(string.Format(" (data length={0,3:G}", aiDataSizeInfo[0]) + "):");
                     string[] aszMsg = [" "];
                     PrintMsg(aucBuffer, nFirstIndex, nLastIndex, aszMsg);
-                    logFile.Write(aszMsg[0]);
+                    oLogFile.Write(aszMsg[0]);
                 }
                 if (isAddExtraReturn)
                 {
-                    logFile.Write(Environment.NewLine);
+                    oLogFile.Write(Environment.NewLine);
                 }
-                logFile.Flush();
-                logFile.Close();
+                oLogFile.Flush();
+                oLogFile.Close();
             }
         }
         /// <summary>
